@@ -8,10 +8,8 @@ using Kingdee.BOS.Contracts;
 using System.Linq;
 using System.Data;
 using System.ComponentModel;
-using Kingdee.BOS.Orm.Metadata.DataEntity;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.Core.Metadata.EntityElement;
-using Kingdee.BOS.Core.Metadata.SubSystem;
 
 namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn
 {

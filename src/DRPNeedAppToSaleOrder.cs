@@ -10,7 +10,6 @@ using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.Core.Metadata.FieldElement;
 using Kingdee.BOS.Core;
 using Kingdee.K3.SCM.App.Service;
-using Kingdee.K3.BD.Contracts.FIN;
 using Kingdee.BOS.Util;
 using Kingdee.BOS.Resource;
 

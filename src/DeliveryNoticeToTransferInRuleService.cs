@@ -1,10 +1,7 @@
 using Kingdee.BOS;
 using Kingdee.BOS.App;
-using Kingdee.BOS.Core.BusinessFlow;
 using Kingdee.BOS.Core.Metadata.ConvertElement.PlugIn;
 using Kingdee.BOS.Core.Metadata.ConvertElement.PlugIn.Args;
-using Kingdee.BOS.Core.Metadata.ConvertElement.ServiceArgs;
-using Kingdee.BOS.Log;
 using Kingdee.BOS.ServiceHelper;
 using Kingdee.BOS.Util;
 using Kingdee.K3.SCM.App.Sal.ServicePlugIn;

@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using Kingdee.K3.SCM.App.Core.ConvertBusinessService;
 using Kingdee.K3.SCM.App.Core.ConvertBusinessService.LotPickArgs;
 using Kingdee.BOS.Util;
 

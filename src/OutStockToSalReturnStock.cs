@@ -15,19 +15,13 @@ using Kingdee.BOS.Util;
 using Kingdee.K3.BD.Contracts;
 using Kingdee.K3.Core.BD;
 using Kingdee.K3.Core.BD.ServiceArgs;
-using Kingdee.K3.Core.SCM;
-using Kingdee.K3.Core.SCM.Enums;
-using Kingdee.K3.SCM.App.Core.BD;
-using Kingdee.K3.SCM.App.Core.SAL;
 using Kingdee.K3.SCM.App.Credit.Core;
 using Kingdee.K3.SCM.App.Utils;
-using Kingdee.K3.SCM.Common.BusinessEntity;
 using Kingdee.K3.SCM.Contracts;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Core.Enums;
 using Kingdee.BOS.Core;
 using Kingdee.K3.SCM.App.Core;
-using Kingdee.K3.SCM.App.Core.STK;
 
 namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn
 {

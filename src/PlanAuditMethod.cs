@@ -9,19 +9,13 @@ using Kingdee.BOS.Core;
 using Kingdee.BOS.Core.DynamicForm;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Validation;
-using Kingdee.BOS.KDThread;
 using Kingdee.BOS.Orm;
 using Kingdee.BOS.Orm.DataEntity;
-using Kingdee.BOS.Orm.Metadata.DataEntity;
 using Kingdee.BOS.Resource;
 using Kingdee.BOS.ServiceHelper;
 using Kingdee.BOS.Util;
 using Kingdee.BOS.Core.Log;
-using Kingdee.K3.BD.ServiceHelper.Common;
-using Kingdee.K3.Core.Base.ServiceHelper;
-using Kingdee.K3.SCM.Common.BusinessEntity.Sal;
 using Kingdee.K3.SCM.App.Sal.ServicePlugIn.PAT;
-using Kingdee.BOS.Orm.Metadata.EntityAppearance;
 using Kingdee.BOS.Core.Enums;
 
 namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn

@@ -10,7 +10,6 @@ using Kingdee.BOS.Core.SqlBuilder;
 using Kingdee.BOS.Core.Validation;
 using Kingdee.BOS.Orm;
 using Kingdee.BOS.Orm.DataEntity;
-using Kingdee.BOS.Orm.Metadata.DataEntity;
 using Kingdee.BOS.Resource;
 using Kingdee.BOS.Util;
 using Kingdee.K3.SCM.App.Sal.ServicePlugIn.PAT;

@@ -4,7 +4,6 @@ using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Contracts;
 using Kingdee.BOS.Core;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
-using Kingdee.BOS.Core.ExtRegister;
 using Kingdee.BOS.Core.List;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Metadata.ConvertElement.PlugIn;
@@ -13,22 +12,14 @@ using Kingdee.BOS.Core.Metadata.EntityElement;
 using Kingdee.BOS.Core.Metadata.FieldElement;
 using Kingdee.BOS.Core.Validation;
 using Kingdee.BOS.JSON;
-using Kingdee.BOS.Log;
 using Kingdee.BOS.Orm;
 using Kingdee.BOS.Orm.DataEntity;
-using Kingdee.BOS.Orm.Metadata.DataEntity;
 using Kingdee.BOS.Resource;
 using Kingdee.BOS.Util;
-using Kingdee.K3.BD.App.Core.Util;
 using Kingdee.K3.BD.Contracts;
-using Kingdee.K3.BD.ServiceHelper;
 using Kingdee.K3.Core.BD;
-using Kingdee.K3.Core.MFG.EnumConst;
-using Kingdee.K3.Core.MFG.ENU;
-using Kingdee.K3.Core.SCM.Common.DataEntity.BD;
 using Kingdee.K3.SCM.App;
 using Kingdee.K3.SCM.App.Core;
-using Kingdee.K3.SCM.App.Core.SCMUtil;
 using Kingdee.K3.SCM.App.Utils ;
 using Kingdee.K3.SCM.Contracts;
 using System;
@@ -36,7 +27,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.ComponentModel;
 using System.Linq;
-using Kingdee.K3.Core.SCM;
 
 namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn
 {

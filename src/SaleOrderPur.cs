@@ -10,13 +10,10 @@ using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Metadata.FieldElement;
 using Kingdee.BOS.Core.Metadata.ConvertElement.PlugIn.Args;
 using Kingdee.BOS.Core.Metadata.ConvertElement.PlugIn;
-using Kingdee.BOS.Orm.Metadata.DataEntity;
 using Kingdee.BOS.ServiceHelper;
 using Kingdee.BOS.Util;
-using Kingdee.BOS.App.Core;
 using Kingdee.BOS.App;
 using Kingdee.BOS.Orm;
-using Kingdee.BOS.BusinessEntity.Organizations;
 
 namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn
 {

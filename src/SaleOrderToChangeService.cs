@@ -11,7 +11,6 @@ using Kingdee.BOS.Orm;
 using Kingdee.BOS.Resource;
 using Kingdee.BOS.Core.List;
 using Kingdee.BOS.ServiceHelper;
-using Kingdee.K3.Core.SCM;
 using Kingdee.K3.SCM.Contracts;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Util;

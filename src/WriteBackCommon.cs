@@ -14,10 +14,7 @@ using Kingdee.BOS.App;
 using Kingdee.K3.BD.Contracts;
 using Kingdee.K3.Core.BD;
 using Kingdee.K3.Core.BD.ServiceArgs;
-using Kingdee.K3.BD.ServiceHelper;
 using Kingdee.K3.SCM.Contracts;
-using Kingdee.K3.SCM.Contracts.RuleProvider;
-using Kingdee.K3.Core;
 
 namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn
 {

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using Kingdee.BOS;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.BusinessEntity.BusinessFlow;
-using Kingdee.BOS.Core.BusinessFlow;
 using Kingdee.BOS.Core.BusinessFlow.PlugIn;
 using Kingdee.BOS.Core.BusinessFlow.PlugIn.Args;
 using Kingdee.BOS.Core.Metadata.FieldElement;

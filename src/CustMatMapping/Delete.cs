@@ -1,4 +1,5 @@
 using Kingdee.BOS;
+using Kingdee.BOS.Core.DynamicForm.PlugIn;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
 using Kingdee.BOS.Core;
 using Kingdee.BOS.Core.Validation;
@@ -8,7 +9,6 @@ using System.Collections.Generic;
 using Kingdee.BOS.Orm.DataEntity;
 using System.Linq;
 using System;
-using Kingdee.BOS.Core.DynamicForm.Operation;
 using Kingdee.BOS.Orm;
 using Kingdee.BOS.Resource;
 

@@ -1,11 +1,9 @@
 using Kingdee.BOS;
 using Kingdee.BOS.App;
 using Kingdee.BOS.App.Data;
-using Kingdee.BOS.BusinessEntity;
 using Kingdee.BOS.BusinessEntity.BusinessFlow;
 using Kingdee.BOS.Contracts;
 using Kingdee.BOS.Core;
-using Kingdee.BOS.Core.BusinessFlow;
 using Kingdee.BOS.Core.BusinessFlow.PlugIn;
 using Kingdee.BOS.Core.BusinessFlow.PlugIn.Args;
 using Kingdee.BOS.Core.DynamicForm;

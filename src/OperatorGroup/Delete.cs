@@ -11,7 +11,6 @@ using Kingdee.BOS.Core.Validation;
 using Kingdee.BOS;
 using Kingdee.BOS.Resource;
 using Kingdee.K3.SCM.Contracts;
-using Kingdee.BOS.Core.Base.Object;
 using Kingdee.BOS.Contracts;
 
 namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.OperatorGroup

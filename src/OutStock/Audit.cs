@@ -1,6 +1,5 @@
 using Kingdee.BOS;
 using Kingdee.BOS.App.Data;
-using Kingdee.BOS.Core.DynamicForm.Operation;
 using Kingdee.BOS.Core.DynamicForm.PlugIn;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
 using Kingdee.BOS.Core.List;
@@ -8,16 +7,10 @@ using Kingdee.BOS.Core.Metadata.FieldElement;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.ServiceHelper;
 using Kingdee.BOS.Util;
-using Kingdee.K3.Core.SCM.Args;
-using Kingdee.K3.Core.SCM.EnumConst;
-using Kingdee.K3.SCM.Common.BusinessEntity.Sal.OutStock.OutStock;
-using Kingdee.K3.SCM.Common.BusinessEntity.Sal.OutStock;
-using Kingdee.K3.SCM.Common.BusinessEntity.StockCommon;
 using Kingdee.K3.SCM.Contracts;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Kingdee.K3.SCM.App.Sal.ServicePlugIn.DataService.Validator;
 using Kingdee.BOS.Contracts;
 using Kingdee.BOS.Core.Metadata;
 

@@ -1,7 +1,5 @@
 using Kingdee.BOS.Core.DynamicForm.PlugIn;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
-using Kingdee.BOS.Orm.Metadata.EntityElement;
-using Kingdee.BOS.Core.Metadata.ConvertElement.ServicePlugIn;
 using Kingdee.BOS.Core.Metadata.ConvertElement;
 using Kingdee.BOS.Core.Metadata.ConvertElement.PlugIn.Args;
 using Kingdee.BOS.Core.Validation;
@@ -10,7 +8,6 @@ using Kingdee.BOS;
 using Kingdee.BOS.Core.Metadata.FieldElement;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.K3.SCM.App.Credit.Core;
-using Kingdee.BOS.Core.Bill.PlugIn;
 
 namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.OutStock
 {

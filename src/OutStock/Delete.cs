@@ -8,9 +8,7 @@ using Kingdee.BOS.Core;
 using Kingdee.BOS.Core.DynamicForm.PlugIn;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
 using Kingdee.BOS.Core.Enums;
-using Kingdee.BOS.KDThread;
 using Kingdee.BOS.Util;
-using Kingdee.K3.Core.SCM;
 using Kingdee.K3.SCM.Contracts;
 using Kingdee.K3.SCM.App.Core;
 

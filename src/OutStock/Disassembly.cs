@@ -14,12 +14,10 @@ using Kingdee.BOS.Util;
 using System;
 using System.ComponentModel;
 using System.Linq;
-using Kingdee.BOS.SqlBuilder;
 using Kingdee.BOS.App;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Core.Metadata.ConvertElement;
 using Kingdee.K3.BD.Contracts;
-using Kingdee.K3.BD.ServiceHelper;
 using Kingdee.K3.SCM.Contracts;
 
 namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.OutStock

@@ -15,9 +15,7 @@ using System.ComponentModel;
 using System.Linq;
 using Kingdee.BOS.Core.Metadata.FormElement;
 using Kingdee.K3.BD.Contracts;
-using Kingdee.K3.BD.ServiceHelper;
 using Kingdee.BOS.Core.DynamicForm;
-using Kingdee.BOS.Core.DynamicForm.Operation;
 using Kingdee.BOS.Core.SqlBuilder;
 using Kingdee.K3.SCM.App.Core.AppBusinessService;
 

@@ -1,22 +1,17 @@
 using Kingdee.BOS;
 using Kingdee.BOS.Contracts;
-using Kingdee.BOS.Core.BusinessFlow;
 using Kingdee.BOS.Core.BusinessFlow.ServiceArgs;
-using Kingdee.BOS.App.Core.Messages;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Metadata.EntityElement;
 using Kingdee.BOS.Core.Validation;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.Resource;
 using Kingdee.BOS.ServiceHelper;
-using Kingdee.BOS.SqlBuilder;
-using Kingdee.BOS.Core.Exceptions;
 using Kingdee.BOS.Core;
 using Kingdee.BOS.Util;
 using System;
 using System.Collections.Generic;
 using Kingdee.K3.BD.Contracts;
-using Kingdee.K3.BD.ServiceHelper;
 using Kingdee.K3.Core.BD;
 using Kingdee.K3.Core.BD.ServiceArgs;
 

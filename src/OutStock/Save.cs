@@ -11,7 +11,6 @@ using Kingdee.K3.SCM.Contracts;
 using Kingdee.BOS;
 using Kingdee.BOS.App;
 using Kingdee.BOS.App.Data;
-using Kingdee.K3.SCM.App.Sal.ServicePlugIn.Common;
 using Kingdee.BOS.Core;
 using Kingdee.BOS.Core.Interaction;
 using Kingdee.BOS.Core.Metadata;
@@ -19,7 +18,6 @@ using Kingdee.BOS.Resource;
 using Kingdee.BOS.Core.Validation;
 using Kingdee.K3.SCM.App.Validator;
 using Kingdee.BOS.Util;
-using Kingdee.K3.Core.SCM.STK;
 using Kingdee.K3.BD.App.Core.Validator.SCM;
 
 namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.OutStock

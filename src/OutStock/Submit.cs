@@ -2,12 +2,9 @@ using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Core.DynamicForm.PlugIn;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
 using Kingdee.BOS.Orm.DataEntity;
-using Kingdee.BOS.Orm.Metadata.EntityElement;
-using Kingdee.K3.Core.SCM;
 using Kingdee.BOS.Core.Enums;
 using Kingdee.K3.SCM.Contracts;
 using Kingdee.K3.SCM.App.Core;
-using Kingdee.K3.SCM.App.Core.PRD;
 
 namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.OutStock
 {

@@ -5,7 +5,6 @@ using Kingdee.BOS.Core.BusinessFlow.PlugIn.Args;
 using Kingdee.BOS.Core.Metadata.FieldElement;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.Util;
-using Kingdee.K3.BD.Contracts.ECC;
 using System;
 using System.ComponentModel;
 

@@ -7,7 +7,6 @@ using Kingdee.BOS.App;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.BusinessEntity.BusinessFlow;
 using Kingdee.BOS.Contracts;
-using Kingdee.BOS.Core.BusinessFlow;
 using Kingdee.BOS.Core.BusinessFlow.PlugIn;
 using Kingdee.BOS.Core.BusinessFlow.PlugIn.Args;
 using Kingdee.BOS.Core.Metadata.FieldElement;

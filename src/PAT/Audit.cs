@@ -6,30 +6,18 @@ using Kingdee.BOS.Core.DynamicForm;
 using Kingdee.BOS.Util;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.Core.Metadata;
-using Kingdee.BOS.Core.Metadata.ConvertElement.ServiceArgs;
 using Kingdee.BOS.Contracts;
 using Kingdee.BOS.ServiceHelper;
-using Kingdee.SCM.Common;
 using Kingdee.BOS.Core.SqlBuilder;
-using Kingdee.BOS.Core.Metadata.Util;
 using Kingdee.BOS.Core.Metadata.FieldElement;
-using Kingdee.BOS.Log;
 using Kingdee.BOS.Orm;
-using Kingdee.BOS.Contracts.Report;
 using Kingdee.BOS.Core.List;
 using Kingdee.BOS.Core.Enums;
-using Kingdee.BOS.Core.List.PlugIn.Args;
-using Kingdee.BOS.Core.DynamicForm.Operation;
 using System.ComponentModel;
 using Kingdee.BOS.App.Data;
-using Kingdee.BOS.Core.SqlBuilder.Base;
-using Kingdee.BOS.Core.Bill.ServicePlugIn;
-using Kingdee.SCM.Resource;
 using Kingdee.K3.Core.BD;
-using Kingdee.BOS.Core.Cache;
 using Kingdee.BOS.Core.DynamicForm.PlugIn;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
-using Kingdee.BOS.Contracts.DynamicForm.PlugIn.Args;
 
 namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.PAT
 {

@@ -11,7 +11,6 @@ using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Log;
 using Kingdee.BOS.Orm.DataEntity;
-using Kingdee.BOS.Orm.Metadata.DataEntity;
 using Kingdee.BOS.Resource;
 using Kingdee.BOS.App;
 using Kingdee.BOS.Contracts;
@@ -611,7 +610,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.PAT
             //不存在插入当条记录
             if (priceListMaterial == null)
             {
-                this.InsertPriceEntry(salAdjustPriceMaterial, docPriceListMaterials, doType);
+                InsertPriceEntry(salAdjustPriceMaterial, docPriceListMaterials, doType);
                 return;
             }
 

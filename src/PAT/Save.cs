@@ -13,7 +13,6 @@ using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.Resource;
 using Kingdee.BOS.Util;
 using Kingdee.BOS.Orm;
-using Kingdee.K3.BD.ServiceHelper;
 
 namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.PAT
 {

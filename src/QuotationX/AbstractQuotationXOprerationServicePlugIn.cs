@@ -2,7 +2,6 @@ using Kingdee.BOS;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Core.DynamicForm.PlugIn;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
-using Kingdee.K3.Core.SCM.PUR;
 using System.Collections.Generic;
 
 namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.QuotationX

@@ -11,9 +11,7 @@ using Kingdee.BOS.Core.Validation;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.Resource;
 using Kingdee.BOS.Util;
-using Kingdee.K3.Core.SCM.PUR;
 using Kingdee.K3.SCM.Contracts;
-using Kingdee.K3.SCM.Core.SAL;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -21,7 +19,6 @@ using System.Data;
 using System.Linq;
 using System.Text;
 using Kingdee.K3.SCM.Common.BusinessEntity.Common;
-using ServiceHelper = Kingdee.K3.SCM.Core.ServiceHelper.ServiceHelper;
 
 namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.QuotationX
 {

@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
-using Kingdee.K3.Core.SCM.PUR;
 
 namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.QuotationX
 {

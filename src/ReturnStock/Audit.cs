@@ -11,7 +11,6 @@ using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.Resource;
 using Kingdee.BOS.ServiceHelper;
 using Kingdee.BOS.Util;
-using Kingdee.K3.Core.SCM;
 using Kingdee.K3.SCM.App.Core;
 using Kingdee.K3.SCM.Contracts;
 

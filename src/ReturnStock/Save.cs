@@ -14,8 +14,6 @@ using Kingdee.BOS.Core.Metadata.FieldElement;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.Resource;
 using Kingdee.BOS.Util;
-using Kingdee.K3.Core.SCM;
-using Kingdee.K3.Core.SCM.STK;
 using Kingdee.K3.SCM.App.Core;
 using Kingdee.K3.SCM.App.Validator;
 using Kingdee.K3.SCM.Contracts;

@@ -5,25 +5,19 @@ using System.Data;
 using System.Linq;
 using Kingdee.BOS;
 using Kingdee.BOS.App.Data;
-using Kingdee.BOS.Core.Context;
 using Kingdee.BOS.Core.DynamicForm;
 using Kingdee.BOS.Core.DynamicForm.PlugIn;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
-using Kingdee.BOS.Core.Metadata.Operation.Validate;
 using Kingdee.BOS.ServiceHelper;
 
 using Kingdee.BOS.Orm.DataEntity;
-using Kingdee.BOS.Orm.Metadata.DataEntity;
 
 using Kingdee.K3.Core.BD;
 using Kingdee.K3.SCM.App.Validator;
 using Kingdee.K3.BD.App.Core.Validator.SCM;
-using Kingdee.K3.SCM.ServiceHelper;
 using Kingdee.BOS.Core.Metadata.FieldElement;
 using Kingdee.BOS.Util;
 using Kingdee.BOS.Core.Metadata;
-using Kingdee.K3.SCM.Common.BusinessEntity.Credit;
-using Kingdee.K3.SCM.Core.Inventory;
 namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.ReturnStock
 {
     /// <summary>

@@ -5,13 +5,10 @@ using Kingdee.BOS.Core;
 using Kingdee.BOS.Core.DynamicForm.PlugIn;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
 using Kingdee.BOS.Core.Metadata.EntityElement;
-using Kingdee.BOS.Core.NumberRule;
-using Kingdee.BOS.Core.NumberRule.PlugIn.Args;
 using Kingdee.BOS.Orm;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.K3.SCM.App.Core;
 using Kingdee.K3.SCM.App.Core.Utils;
-using Kingdee.K3.SCM.App.Credit.Core.DebtMgr;
 using System;
 using System.Collections.Generic;
 

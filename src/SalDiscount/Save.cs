@@ -2,8 +2,6 @@ using System.ComponentModel.Design;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.ServiceHelper;
-using Kingdee.K3.Core.SCM;
-using Kingdee.K3.Core.SCM.Enums;
 
 namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.SalDiscount
 {

@@ -9,7 +9,6 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.SalPrice
     using Kingdee.BOS.App.Data;
     using Kingdee.BOS.Contracts;
     using Kingdee.BOS.Core;
-    using Kingdee.BOS.Core.CommonFilter;
     using Kingdee.BOS.Core.DynamicForm.PlugIn;
     using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
     using Kingdee.BOS.Core.Enums;

@@ -1,4 +1,3 @@
-using Kingdee.K3.Core.SCM;
 using Kingdee.BOS;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel;
@@ -10,11 +9,7 @@ using System.Text;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
 using System.ComponentModel;
 using Kingdee.BOS.App;
-using Kingdee.BOS.Serialization;
 using Kingdee.BOS.Orm.DataEntity;
-using Kingdee.K3.Core.SCM.CRM;
-using Kingdee.K3.Core.SCM.CRM.Storage;
-using Kingdee.K3.Core.SCM.CRM.Service;
 namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.SalPrice
 {
     /// <summary>

@@ -1,6 +1,5 @@
 using Kingdee.BOS;
 using Kingdee.BOS.Core;
-using Kingdee.BOS.Core.Bill.PlugIn;
 using Kingdee.BOS.Core.DynamicForm.PlugIn;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
 using Kingdee.BOS.Orm.DataEntity;

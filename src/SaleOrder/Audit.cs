@@ -6,12 +6,8 @@ using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
 using Kingdee.K3.SCM.Contracts;
 using Kingdee.BOS.Contracts;
 using Kingdee.K3.SCM.App.Core;
-using Kingdee.K3.Core.SCM;
 using Kingdee.BOS.Core.Validation;
 using Kingdee.K3.SCM.App.Validator;
-using Kingdee.BOS.Orm.Metadata.DataEntity;
-using Kingdee.K3.Core.SCM.SAL;
-using Kingdee.K3.SCM.Common.BusinessEntity;
 
 namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.SaleOrder
 {

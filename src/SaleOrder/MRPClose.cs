@@ -7,12 +7,6 @@ using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
 using Kingdee.BOS.Core.Enums;
 using Kingdee.BOS.Orm;
 using Kingdee.BOS.Orm.DataEntity;
-using Kingdee.K3.Core.SCM;
-using Kingdee.K3.SCM.Core;
-using Kingdee.K3.SCM.Core.PLN.Parameter;
-using Kingdee.K3.SCM.Core.PLN.Reserve;
-using Kingdee.K3.SCM.Core.PLN.Reserve.Model;
-using Kingdee.K3.SCM.Core.PLN.Reserve.Service;
 using System.ComponentModel;
 
 namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.SaleOrder

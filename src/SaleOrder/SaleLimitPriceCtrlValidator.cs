@@ -3,16 +3,12 @@ using Kingdee.BOS.App;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Core;
 using Kingdee.BOS.Core.DynamicForm;
-using Kingdee.BOS.Core.Message;
 using Kingdee.BOS.Core.Validation;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.Resource;
 using Kingdee.BOS.ServiceHelper;
 using Kingdee.BOS.Util;
 using Kingdee.K3.BD.Contracts;
-using Kingdee.K3.Core.BD.Common;
-using Kingdee.K3.Core.BD.Common.Model;
-using Kingdee.K3.SCM.Contracts.Sal.Const;
 using System.ComponentModel;
 
 namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.SaleOrder

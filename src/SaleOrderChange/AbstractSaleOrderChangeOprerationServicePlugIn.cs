@@ -5,16 +5,12 @@ using System.Linq;
 using Kingdee.BOS;
 using Kingdee.BOS.App;
 using Kingdee.BOS.App.Data;
-using Kingdee.BOS.Core.Context;
 using Kingdee.BOS.Core.DynamicForm;
 using Kingdee.BOS.Core.DynamicForm.PlugIn;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.Util;
-using Kingdee.K3.Core.SCM;
-using Kingdee.K3.Core.SCM.PUR;
-using Kingdee.K3.SCM.Core;
 namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.SaleOrderChange
 {
     [Description("销售订单变更单操作服务基类")]

@@ -8,8 +8,6 @@ using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.App.Data;
 using System.Data;
 using Kingdee.K3.BD.Contracts;
-using Kingdee.K3.Core.MFG.PLN.Reserved;
-using Kingdee.K3.Core.MFG.PLN.Reserved.ReserveArgs;
 
 namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.SaleOrderChange
 {

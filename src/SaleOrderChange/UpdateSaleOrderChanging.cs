@@ -5,11 +5,8 @@ using System.Data;
 using System.Linq;
 using Kingdee.BOS;
 using Kingdee.BOS.App.Data;
-using Kingdee.BOS.Core.Context;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
 using Kingdee.BOS.Orm.DataEntity;
-using Kingdee.BOS.Orm.Metadata.DataEntity;
-using Kingdee.K3.Core.SCM.PUR;
 namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.SaleOrderChange
 {
     [Description("更新销售订单变更")]

@@ -3,14 +3,11 @@ using System.Collections.Generic;
 using System.Data;
 using Kingdee.BOS;
 using Kingdee.BOS.App.Data;
-using Kingdee.BOS.BusinessEntity.Business;
 using Kingdee.BOS.Core;
 using Kingdee.BOS.Core.Validation;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.Resource;
 using Kingdee.BOS.ServiceHelper;
-using Kingdee.K3.Core.SCM.PUR;
-using Kingdee.K3.SCM.App.Core.SCMSystemParameterService;
 using Kingdee.K3.SCM.App.Sal.ServicePlugIn.SaleOrderChange.BillPushValidator;
 using Kingdee.K3.SCM.Contracts;
 

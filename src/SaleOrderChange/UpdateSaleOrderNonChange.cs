@@ -2,24 +2,14 @@ using Kingdee.BOS;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
 using Kingdee.BOS.ServiceHelper;
 using Kingdee.BOS.Orm.DataEntity;
-using Kingdee.BOS.BusinessEntity;
 using Kingdee.K3.SCM.Contracts;
-using Kingdee.K3.SCM.Common.BusinessEntity;
-using Kingdee.K3.SCM.App.Sal.ServicePlugIn.validator.SaleOrderValidator;
-using Kingdee.BOS.Core.List.PlugIn.Args;
-using Kingdee.BOS.Core.Bill.PlugIn;
 using Kingdee.BOS.Util;
-using Kingdee.K3.Core.SCM;
-using Kingdee.K3.Core.SCM.PUR;
 using Kingdee.BOS.Core.Validation;
 using Kingdee.BOS.Resource;
 using Kingdee.K3.SCM.App.Sal.ServicePlugIn.SaleOrderChange.BillPushValidator;
 using Kingdee.BOS.Core.Metadata.EntityElement;
 using Kingdee.BOS.App.Data;
 using Kingdee.K3.SCM.App.Sal.ServicePlugIn.SaleOrder;
-using Kingdee.BOS.Orm.Metadata.EntityMetadata;
-using Kingdee.BOS.BusinessEntity.Business;
-using Kingdee.K3.SCM.App.Core.SCMSystemParameterService;
 
 namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.SaleOrderChange
 {

@@ -1,6 +1,5 @@
 using Kingdee.BOS;
 using Kingdee.BOS.App.Data;
-using Kingdee.K3.Core.SCM.PUR;
 using System.Collections.Generic;
 
 namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.SaleOrderX

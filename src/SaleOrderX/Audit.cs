@@ -16,15 +16,10 @@ using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.Resource;
 using Kingdee.BOS.ServiceHelper;
 using Kingdee.BOS.Util;
-using Kingdee.K3.SCM.Core;
-using Kingdee.K3.SCM.Core.SAL;
 using Kingdee.K3.SCM.Contracts;
 using Kingdee.BOS.Core.Validation;
 using Kingdee.BOS.Core.Metadata.FormElement;
 using Kingdee.BOS.Core.Metadata.FieldElement;
-using Kingdee.K3.Core.SCM.PUR;
-using Kingdee.K3.Core.MFG.EntityHelper;
-using Kingdee.K3.Core.SCM.SAL;
 using Kingdee.K3.SCM.Common.BusinessEntity.Common;
 
 namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.SaleOrderX

@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Kingdee.BOS;
 using Kingdee.BOS.Orm.DataEntity;
-using Kingdee.BOS.SqlExpress.Extend;
 using Kingdee.BOS.Util;
 using Kingdee.BOS.Orm;
-using Kingdee.K3.SCM.Common.BusinessEntity;
 using System.Data;
 using Kingdee.BOS.App.Data;
 
