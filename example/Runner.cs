@@ -218,7 +218,7 @@ namespace Example
             return bills;
         }
 
-        /// <summary>Runs the validators on their entities; bills with an error go no further, as in the host.</summary>
+        /// <summary>Runs the validators on their entities; bills with an error go no further, and a fatal error stops all, as in the host.</summary>
         private static DynamicObject[] Validate(List<AbstractValidator> validators, Context ctx, BusinessInfo info, DynamicObject[] bills, string operation, TextWriter output)
         {
             ValidateContext validateContext = new ValidateContext { OperationNumber = operation };
@@ -230,7 +230,8 @@ namespace Example
             }
             validateContext.Errors.ForEach(e => output.WriteLine("error: " + e));
             HashSet<int> failed = validateContext.Errors.Select(e => e.DataEntityIndex).ToHashSet();
-            DynamicObject[] passed = bills.Where((b, i) => !failed.Contains(i)).ToArray();
+            bool fatal = validateContext.Errors.Any(e => e.Level == ErrorLevel.FatalError);
+            DynamicObject[] passed = bills.Where((b, i) => !fatal && !failed.Contains(i)).ToArray();
             if (passed.Length < bills.Length)
             {
                 output.WriteLine(passed.Length == 0 ? "operation stopped" : (bills.Length - passed.Length) + " bill(s) stopped");
@@ -395,8 +396,11 @@ namespace Example
         {
             var values = e.GetType().GetProperties().Where(p => p.PropertyType == typeof(string) || p.PropertyType == typeof(bool)
                 || (p.PropertyType.IsGenericType && p.PropertyType.GetGenericArguments()[0] != typeof(ListSelectedRow)))
-                .Select(p => (p.Name, Value: p.GetValue(e))).Where(v => v.Value != null && !(v.Value is ICollection c && c.Count == 0));
-            output.WriteLine(label + ": " + string.Join(", ", values.Select(v => v.Name + "=" + Host.Format(v.Value))));
+                .Select(p => (p.Name, Value: p.GetValue(e))).Where(v => v.Value != null && v.Value is not false && !(v.Value is ICollection c && c.Count == 0));
+            if (values.Any())
+            {
+                output.WriteLine(label + ": " + string.Join(", ", values.Select(v => v.Name + "=" + Host.Format(v.Value))));
+            }
         }
 
         private static string Settings(AbstractValidator validator)

@@ -31,5 +31,15 @@ namespace Tests
             Assert.Contains("SAL_OUTSTOCKENTRY {Id: 11, JoinSettleQty: 10}", output);
             Assert.DoesNotContain("T_SAL_CONSIGSETTENTRYROW_LK", output);
         }
+
+        [Theory]
+        [InlineData("ConsignSettle.Cancel", "field keys: FSrcId, FSrcEntryId")]
+        [InlineData("ConsignSettle.Delete", "field keys: FCancelStatus, FSrcId, FSrcEntryId")]
+        [InlineData("ConsignSettle.Submit", "field keys: FSettleTypeRow")]
+        public void OperationsAskForTheirFieldKeys(string plugIn, string keys)
+        {
+            string output = Run.PlugIn(plugIn, """{"bills": [{"Id": 1}, {"Id": 2}]}""");
+            Assert.Contains(keys + "\n", output);
+        }
     }
 }

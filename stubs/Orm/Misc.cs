@@ -84,6 +84,11 @@ namespace Kingdee.BOS.Orm.DataEntity
         public Kingdee.BOS.Core.Interaction.InteractionContext InteractionContext { get; set; }
 
         public object Sponsor { get; set; }
+
+        public override string ToString()
+        {
+            return "result IsSuccess=" + this.IsSuccess + string.Concat(this.ValidationErrors.Select(e => "; " + e));
+        }
     }
 
     public class OperateResultCollection : List<OperateResult>

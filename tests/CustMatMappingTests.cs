@@ -1,0 +1,61 @@
+using Xunit;
+
+namespace Tests
+{
+    public class CustMatMappingTests
+    {
+        private const string Bills = """
+            "bills": [{"Id": 1, "SaleOrgId": {"Id": 1, "Name": "Org"}, "CustomerId": {"Id": 5, "Name": "Cust"},
+                       "SAL_CustMatMappingEntry": [{"Id": 11, "CustMatNo": "A1", "DefCarry": true}, {"Id": 12, "CustMatNo": "A2", "DefCarry": false}]},
+                      {"Id": 2, "SaleOrgId": {"Id": 1}, "CustomerId": {"Id": 5}, "SAL_CustMatMappingEntry": [{"Id": 21, "CustMatNo": "B1", "DefCarry": false}]}]
+            """;
+
+        [Fact]
+        public void DeleteOfReferencedEntriesStopsTheOperation()
+        {
+            string output = Run.PlugIn("CustMatMapping.Delete", "{" + Bills + """, "answers": {"ISaleService.GetCustMatMappingRef": true}}""");
+            Assert.Contains("call ISaleService.GetCustMatMappingRef([\"11\", \"12\", \"21\"]) -> True", output);
+            Assert.Contains("error: FatalError Ref001", output);
+            Assert.Contains("operation stopped", output);
+        }
+
+        [Fact]
+        public void DeleteRunsThroughWhenNothingIsReferenced()
+        {
+            string output = Run.PlugIn("CustMatMapping.Delete", "{" + Bills + """, "answers": {"ISaleService.GetCustMatMappingRef": false}}""");
+            Assert.DoesNotContain("error", output);
+            Assert.DoesNotContain("stopped", output);
+        }
+
+        [Fact]
+        public void DeleteOfBillsWithoutEntriesAsksNothing()
+        {
+            string output = Run.PlugIn("CustMatMapping.Delete", """{"bills": [{"Id": 1}, {"Id": 2}], "answers": {"ISaleService.GetCustMatMappingRef": true}}""");
+            Assert.DoesNotContain("GetCustMatMappingRef", output);
+            Assert.DoesNotContain("error", output);
+        }
+
+        [Fact]
+        public void SaveClearsOtherDefaultsOnlyForBillsWithADefaultRow()
+        {
+            string output = Run.PlugIn("CustMatMapping.Save", "{" + Bills + """
+                , "database": [{"contains": "V_SAL_CUSTMATMAPPING", "rows": [{"Fid": "1&11"}, {"Fid": "2&21"}]}]}
+                """);
+            Assert.Contains("where tscme.fdefcarry = 1 AND tscm.fid in (1)\n", output);
+            Assert.Contains("update set CM.FDEFCARRY='0'", output);
+            Assert.Contains("@FHeadFId=[1, 2]", output);
+            Assert.Contains("cache remove Sal_CustMatMappingView 2&21", output);
+        }
+
+        [Fact]
+        public void SaveValitorFlagsANumberThatAnotherRowUses()
+        {
+            string output = Run.PlugIn("CustMatMapping.SaveValitor", "{" + Bills + """
+                , "database": [{"contains": "V_SAL_CustMatMapping", "rows": [{"FId": "9&99", "FSaleOrgId": 1, "FCustomerId": 5, "FNumber": "a2"}]}]}
+                """);
+            Assert.Contains("CustMatMappingSaveCheck001", output);
+            Assert.Contains("【A2】在销售组织【Org】客户【Cust】", output);
+            Assert.DoesNotContain("【B1】", output);
+        }
+    }
+}
