@@ -220,7 +220,7 @@ namespace Kingdee.BOS.Orm.DataEntity
 
     public static class DataEntityExtend
     {
-        public static void CopyAllPropertyValues(DynamicObject source, DynamicObject target)
+        public static void CopyAllPropertyValues(DynamicObject target, DynamicObject source)
         {
             foreach (string name in source.Names.ToList())
             {

@@ -172,7 +172,7 @@ namespace StandIn
                 Type[] a = concrete.GetGenericArguments();
                 foreach (var kv in (JsonObject)node)
                 {
-                    dictionary[ToValue(JsonValue.Create(kv.Key), a[0])] = ToValue(kv.Value, a[1]);
+                    dictionary[ToValue(JsonNode.Parse(System.Text.Json.JsonSerializer.Serialize(kv.Key)), a[0])] = ToValue(kv.Value, a[1]);
                 }
             }
             else if (result is IList list)
