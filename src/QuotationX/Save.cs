@@ -50,10 +50,9 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.QuotationX
                             lstEntryIds.Add(lEntryId);
                         }
                     }
+                    ChangeOrderBillChangeFlag(lPKIDX, lstEntryIds, PurchaseOrderChangeFlagEnum.ChangeFlag.Changing);
+                    lstEntryIds.Clear();
                 }
-                // Lines of all bills are gathered, but only the last bill's PKIDX is passed as the
-                // head id.
-                ChangeOrderBillChangeFlag(lPKIDX, lstEntryIds, PurchaseOrderChangeFlagEnum.ChangeFlag.Changing);
             }
 
             #region 2、销售报价变更的历史版本保存
