@@ -315,7 +315,7 @@ namespace Example
                     Op = (string)rule["op"] ?? plugIn.OperationNumber,
                     HistorySourceRows = (List<WRuleHistory>)Host.ToValue(rule["history"] ?? new JsonArray(), typeof(List<WRuleHistory>))
                 };
-                var commit = new AfterCommitAmountEventArgs
+                var commit = new WriteBackLogicEventArgs
                 {
                     SourceBusinessInfo = sourceInfo,
                     SourceActiveRow = sourceRow,

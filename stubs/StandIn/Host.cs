@@ -35,13 +35,14 @@ namespace StandIn
 
         /// <summary>
         /// Answers a call of <paramref name="member"/> ("Interface.Member") from the input, the n-th call
-        /// from "Interface.Member@n" where given; else an empty or default value. The call is recorded.
+        /// from "Interface.Member@n" where given (a null answer gives null); else an empty or default value. The call is recorded.
         /// </summary>
         public static object Answer(string member, Type type, object[] args, DynamicObjectType objectType = null)
         {
             int n = calls[member] = calls.GetValueOrDefault(member) + 1;
-            JsonNode node = answers[member + "@" + n] ?? answers[member];
-            object result = type == typeof(void) ? null : node == null ? Empty(type) : ToValue(node, type, objectType);
+            string key = answers.ContainsKey(member + "@" + n) ? member + "@" + n : member;
+            JsonNode node = answers[key];
+            object result = type == typeof(void) ? null : node == null && !answers.ContainsKey(key) ? Empty(type) : ToValue(node, type, objectType);
             Log.Add("call " + member + "(" + string.Join(", ", (args ?? new object[0]).Where(a => a is not Context && a is not DynamicObjectType).Select(Format)) + ")"
                 + (type == typeof(void) ? "" : " -> " + Format(result)));
             return result;
@@ -201,7 +202,10 @@ namespace StandIn
             {
                 return node == null ? null : ToValue(node, typeof(object));
             }
-            var element = value.GetValue<System.Text.Json.JsonElement>();
+            if (!value.TryGetValue(out System.Text.Json.JsonElement element))
+            {
+                return value.GetValue<object>();
+            }
             switch (element.ValueKind)
             {
                 case System.Text.Json.JsonValueKind.True:
