@@ -89,7 +89,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.Operator
                         string tableName = string.Empty;
                         string fromId = string.Empty;
                         // Each operator type maps to a view to query and a form id whose metadata
-                        // gives the cache type; an unknown type leaves both empty.
+                        // gives the cache type; a type without a view (FWRY, JSY) is skipped.
                         switch (operatorType)
                         {
                             case "XSY": // 销售员
@@ -117,7 +117,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.Operator
                                 fromId = "V_FIN_FINWORKER";
                                 break;
                             default:
-                                break;
+                                continue;
                         }
 
                         // The ids are passed as one comma-split parameter, so only those that
