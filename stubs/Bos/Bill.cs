@@ -67,7 +67,7 @@ namespace Kingdee.BOS.Core.Bill
 
     /// <summary>
     /// A bill view: it loads the bill of PkValue (the input's answer to "IBillViewService.LoadData"), reads and
-    /// writes its fields by key and records that it was locked and closed.
+    /// writes its fields by key and records each value set and that it was locked and closed.
     /// </summary>
     public class BillView : IBillView, IBillModel, IBillViewService, IDynamicFormView, IResourceServiceProvider
     {
@@ -119,6 +119,8 @@ namespace Kingdee.BOS.Core.Bill
             string name = field is BaseDataField && value is not DynamicObject ? field.PropertyName + "_Id" : field.PropertyName;
             this.Owner(field, row)[name] = value;
             this.DataChanged = true;
+            StandIn.Host.Log.Add("view set " + this.OpenParameter.FormId + " " + this.OpenParameter.PkValue + " " + key
+                + (field.Entity is HeadEntity ? "" : "[" + row + "]") + " = " + StandIn.Host.Format(value));
         }
 
         public void UpdateValue(string key, int row, object value)

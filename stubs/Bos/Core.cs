@@ -98,10 +98,10 @@ namespace Kingdee.BOS
         }
 
         /// <summary>The change types of an order change row: added and deleted rows.</summary>
-        public static class ChangeType
+        public enum ChangeType
         {
-            public const string 新增 = "A";
-            public const string 删除 = "D";
+            新增,
+            删除
         }
     }
 
