@@ -565,7 +565,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.SaleOrderChange
         //关闭原有订单打开的所有表单
         private void DisposeNetworkControl()
         {
-            foreach (var item in _dictPurchaseOrder.Values)
+            foreach (var item in _dictSaleOrder.Values)
             {
                 (item as IBillView).Model.DataChanged = false;
                 (item as IDynamicFormView).Close();
@@ -692,8 +692,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.SaleOrderChange
                 // before anything is saved.
                 DoActivation(base.Option);
             }
-            // This closes the views held in _dictPurchaseOrder. Nothing shown ever adds to that
-            // dictionary, so the views in _dictSaleOrder are not closed here.
+            // This closes the order views held in _dictSaleOrder.
             DisposeNetworkControl();
         }
 
