@@ -173,7 +173,7 @@ namespace StandIn
                 Type[] a = concrete.GetGenericArguments();
                 foreach (var kv in (JsonObject)node)
                 {
-                    dictionary[ToValue(JsonNode.Parse(System.Text.Json.JsonSerializer.Serialize(kv.Key)), a[0])] = ToValue(kv.Value, a[1]);
+                    dictionary[ToValue(JsonValue.Create(kv.Key), a[0])] = ToValue(kv.Value, a[1]);
                 }
             }
             else if (result is IList list)
@@ -204,6 +204,7 @@ namespace StandIn
             }
             if (!value.TryGetValue(out System.Text.Json.JsonElement element))
             {
+                // A value made in code (a dictionary key of an answer) holds its plain value.
                 return value.GetValue<object>();
             }
             switch (element.ValueKind)
