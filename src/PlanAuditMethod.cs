@@ -72,6 +72,8 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn
                 {
                     return false;
                 }
+                // The applied bill is marked effective, so the next scheduled run does not load it again.
+                Kingdee.BOS.App.Data.DBUtils.Execute(ctx, "UPDATE T_SAL_ADJUSTPRICE SET FEFFECTIVESTATUS = 'S' WHERE FID = @FID", new SqlParam("@FID", KDDbType.Int64, Convert.ToInt64(doAdjustPrice["Id"])));
             }
             return isSuccess;
         }
@@ -473,8 +475,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn
             // adding a duplicate period.
             if (effectiveDate == salAdjustPriceMaterial.EffectiveDate && expiryDate == salAdjustPriceMaterial.ExpiryDate)
             {
-                DynamicObject doPriceListEntry = GetPriceListEntry(docPriceListMaterials, priceListId);
-                // If the row is not found by its id, no branch below runs, so nothing is changed.
+                DynamicObject doPriceListEntry = doPriceList;
                 if (doPriceListEntry != null)
                 {
                     doPriceListEntry["Price"] = doSalAdjustPriceMaterial["AfterPrice"];
@@ -492,7 +493,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn
             }
             else if ((effectiveDate < salAdjustPriceMaterial.EffectiveDate) && (expiryDate > salAdjustPriceMaterial.EffectiveDate))
             {
-                DynamicObject doPriceListEntry = GetPriceListEntry(docPriceListMaterials, priceListId);
+                DynamicObject doPriceListEntry = doPriceList;
                 if (doPriceListEntry != null)
                 {
                     // Truncating before inserting keeps the two periods from overlapping.

@@ -346,7 +346,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn
 				DateTime d2 = Convert.ToDateTime(dynamicObject["ExpiryDate"]);
 				if (d == metaPatEntryData.EffectiveDate && d2 == metaPatEntryData.ExpiryDate)
 				{
-					DynamicObject priceListEntry = this.GetPriceListEntry(docPriceListMaterials, num);
+					DynamicObject priceListEntry = dynamicObject;
 					bool flag2 = priceListEntry != null;
 					if (flag2)
 					{
@@ -361,7 +361,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn
 					bool flag3 = d < metaPatEntryData.EffectiveDate && d2 > metaPatEntryData.EffectiveDate;
 					if (flag3)
 					{
-						DynamicObject priceListEntry2 = this.GetPriceListEntry(docPriceListMaterials, num);
+						DynamicObject priceListEntry2 = dynamicObject;
 						bool flag4 = priceListEntry2 != null;
 						if (flag4)
 						{

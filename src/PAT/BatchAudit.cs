@@ -84,13 +84,10 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.PAT
         /// </summary>
         public override void EndOperationTransaction(Kingdee.BOS.Core.DynamicForm.PlugIn.Args.EndOperationTransactionArgs e)
         {
-            // Only the first entity's org, number and id are used, so one parameter value and one
-            // message apply to every bill in the operation. With no entities the org is 0, and
-            // SetEffective still receives the null or empty set.
+            // Only the first entity's org is used, so one parameter value applies to every bill in
+            // the operation. With no entities the org is 0, and SetEffective still receives the
+            // null or empty set.
             long controlOrgId = ((OperationTransactionArgs)e).DataEntitys != null && ((OperationTransactionArgs)e).DataEntitys.Any() ? Convert.ToInt64(((OperationTransactionArgs)e).DataEntitys[0]["SaleOrgId_Id"]) : 0;
-            string billNo = ((OperationTransactionArgs)e).DataEntitys != null && ((OperationTransactionArgs)e).DataEntitys.Any() ? Convert.ToString(((OperationTransactionArgs)e).DataEntitys[0]["BillNo"]) : "";
-            // The key is "ID" here, while Audit uses "Id".
-            long billId = ((OperationTransactionArgs)e).DataEntitys != null && ((OperationTransactionArgs)e).DataEntitys.Any() ? Convert.ToInt64(((OperationTransactionArgs)e).DataEntitys[0]["ID"]) : 0;
 
             bool isParam = Convert.ToBoolean(SystemParameterServiceHelper
                 .GetParamter(this.Context, controlOrgId, 0, "SAL_SystemParameter", "AdjustEffectWithoutClick"));
@@ -102,16 +99,16 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.PAT
                 // All bills are made effective in a single call, and one success flag covers the
                 // whole batch.
                 bool isSuccess = batchEffective.SetEffective(this.Context, ((OperationTransactionArgs)e).DataEntitys);
-                if (isSuccess)
+                // Each bill audited together is stamped effective and reported by its number; the
+                // key is "ID" here, while Audit uses "Id".
+                foreach (DynamicObject bill in isSuccess ? ((OperationTransactionArgs)e).DataEntitys : new DynamicObject[0])
                 {
-                    // The active flag is updated only for the first bill's id, even when several
-                    // bills were audited together.
-                    batchEffective.UpdateBillActiveData(base.Context, billId);
+                    batchEffective.UpdateBillActiveData(base.Context, Convert.ToInt64(bill["ID"]));
 
                     var opResult = new OperateResult
                     {
                         Message =
-                            string.Format(ResManager.LoadKDString("单据编号为【{0}】的批量调价单，生效成功！", "004103000033459", SubSystemType.SCM), billNo)
+                            string.Format(ResManager.LoadKDString("单据编号为【{0}】的批量调价单，生效成功！", "004103000033459", SubSystemType.SCM), Convert.ToString(bill["BillNo"]))
                     };
                     // Without this entry the user sees only the audit result and would not know
                     // the bill is already effective.

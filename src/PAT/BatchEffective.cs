@@ -85,11 +85,11 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.PAT
                 e.CancelFormService = true;
                 e.CancelOperation = true;
             }
-            // Only the first document in the batch is stamped effective; with no documents the
-            // update targets FID 0.
-            long id = (e.DataEntitys != null && e.DataEntitys.Any())
-                           ? Convert.ToInt64(e.DataEntitys[0]["ID"]) : 0;
-            UpdateBillActiveData(this.Context, id);
+            // Every document in the batch is stamped effective.
+            foreach (DynamicObject bill in e.DataEntitys ?? new DynamicObject[0])
+            {
+                UpdateBillActiveData(this.Context, Convert.ToInt64(bill["ID"]));
+            }
         }
         /// <summary>
         /// SetEffective
@@ -619,14 +619,12 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.PAT
             var bef_date = Convert.ToDateTime(priceListMaterial["EffectiveDate"]);
             var bef_undate = Convert.ToDateTime(priceListMaterial["ExpiryDate"]);
 
-            // An exact match on both dates overwrites the row's prices and dates in place; if the
-            // row can no longer be found by its entry Id, nothing is inserted and the line is
-            // silently skipped.
+            // An exact match on both dates overwrites the row's prices and dates in place.
             if (bef_date == salAdjustPriceMaterial.EffectiveDate
                 && bef_undate == salAdjustPriceMaterial.ExpiryDate)
             {
                 // 更新策略,获取价目表fsid相同的行（不考虑是否含参与日期调价的情况）,有则更新
-                DynamicObject priceListentry = GetPriceListEntry(docPriceListMaterials, fsid);
+                DynamicObject priceListentry = priceListMaterial;
                 if (priceListentry != null)
                 {
                     priceListentry["Price"] = doSalAdjustPriceMaterial["AfterPrice"];
@@ -645,7 +643,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.PAT
             else if (bef_date < salAdjustPriceMaterial.EffectiveDate && bef_undate > salAdjustPriceMaterial.EffectiveDate)
             {
                 // 更新策略,获取价目表fsid相同的行（不考虑是否含参与日期调价的情况）,有则更新
-                DynamicObject priceListentry = GetPriceListEntry(docPriceListMaterials, fsid);
+                DynamicObject priceListentry = priceListMaterial;
                 if (priceListentry != null)
                 {
                     // The split is by whole days, so the old row expires the calendar day before

@@ -518,7 +518,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.PAT
             //当生效日和失效日都相同
             if (exDynFeatureOldPriceEntryED == salAdjPriceMaterial.EffectiveDate && exDynFeatureOldPriceEntryUD == salAdjPriceMaterial.ExpiryDate)
             {
-                DynamicObject priceListEntry = GetPriceListEntry(docPriceListMaterials, exDynFeaturePriceEntryId);
+                DynamicObject priceListEntry = exDynFeatureOldPriceEntry;
                 if (priceListEntry != null)
                 {
                     priceListEntry["Price"] = doSalAdjustPriceMaterial["AfterPrice"];
@@ -534,7 +534,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.PAT
             }
             else if (exDynFeatureOldPriceEntryED < salAdjPriceMaterial.EffectiveDate && exDynFeatureOldPriceEntryUD > salAdjPriceMaterial.EffectiveDate)
             {
-                DynamicObject priceListEntry = GetPriceListEntry(docPriceListMaterials, exDynFeaturePriceEntryId);
+                DynamicObject priceListEntry = exDynFeatureOldPriceEntry;
                 if (priceListEntry != null)
                 {
                     // The cut is one day before the new start, so the two periods touch without

@@ -543,7 +543,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.PAT
                     && LstExpiryDate == salAdjustPriceMaterial.ExpiryDate)
                 {
                     //匹配的行存在
-                    DynamicObject sPriceListMaterial = GetPriceListEntry(docPriceListMaterials, fid);
+                    DynamicObject sPriceListMaterial = doLastPriceListMaterial;
                     if (sPriceListMaterial != null)
                     {
                         // Only prices and dates are refreshed here. The custom attributes already
@@ -568,14 +568,13 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.PAT
                     else if (LstEffectiveDate < salAdjustPriceMaterial.EffectiveDate && LstExpiryDate > salAdjustPriceMaterial.EffectiveDate)
                     {
                         //刚保存的调价单生效日大于之前的销售定价方案的生效日且调价单的生效日小于之前的调价方案的失效日
-                        DynamicObject sPriceListMaterial = GetPriceListEntry(docPriceListMaterials, fid);
+                        DynamicObject sPriceListMaterial = doLastPriceListMaterial;
                         if (sPriceListMaterial != null)
                         {
                             // Closes the older row the day before the new one starts so the two
                             // date ranges do not overlap. If the old row runs from 1 January to 31
                             // December and the new row starts on 1 July, the old row now expires
-                            // on 30 June. The new row is inserted only when the older row is found
-                            // again by its Id.
+                            // on 30 June.
                             sPriceListMaterial["ExpiryDate"] = salAdjustPriceMaterial.EffectiveDate.AddDays(-1);//之前的销售定价方案的失效日期修改为刚保存的销售价目表的生效日期-1
                             InsertPriceEntry(salAdjustPriceMaterial, docPriceListMaterials, doType);//物料或物料组插入价目表数据
                         }

@@ -337,9 +337,10 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.SalPrice
                                                 FNumber, ErrorLevel.NonSavable);
 
                                         validateContext.AddError(dataEntity.DataEntity, errorInfo);
-                                        // Stops the whole validation at the first error. Later
-                                        // entities are not checked either.
-                                        return;
+                                        // Stops this entity at its first error; later entities are
+                                        // still checked.
+                                        i = entityRows;
+                                        break;
                                     }
                                     // Same key and same upper bound: the dates must then lie
                                     // apart.
@@ -364,9 +365,10 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.SalPrice
                                                     SubSystemType.SCM), (pTindex + 1).ToString(), (nI + 1).ToString()),
                                                     FNumber, ErrorLevel.NonSavable);
 
-                                                // Like line 635, this returns at the first error.
+                                                // Like the check above, this stops the entity at its first error.
                                                 validateContext.AddError(dataEntity.DataEntity, errorInfo);
-                                                return;
+                                                i = entityRows;
+                                                break;
                                             }
                                         }
                                     }
@@ -421,7 +423,8 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.SalPrice
                                                 FNumber, ErrorLevel.NonSavable);
 
                                         validateContext.AddError(dataEntity.DataEntity, errorInfo);
-                                        return;
+                                        i = entityRows;
+                                        break;
                                     }
                                     // Same upper bound: the dates must not overlap. The date test
                                     // works the same way as in the material branch.
@@ -440,9 +443,10 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.SalPrice
                                                     string.Format(ResManager.LoadKDString("物料分组、单位、至、自定义字段相同情况下，分录第{0}行与第{1}行的至不能允许有效日期交叉，请重新设置", "004103000024990",
                                                     SubSystemType.SCM), (pTindex + 1).ToString(), (nI + 1).ToString()),
                                                     FNumber, ErrorLevel.NonSavable);
-                                                // Returns at the first error in this branch too.
+                                                // Stops the entity at its first error in this branch too.
                                                 validateContext.AddError(dataEntity.DataEntity, errorInfo);
-                                                return;
+                                                i = entityRows;
+                                                break;
                                             }
                                         }
                                     }

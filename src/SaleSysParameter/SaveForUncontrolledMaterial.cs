@@ -430,9 +430,9 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.SaleSysParameter
 
         public override int GetHashCode()
         {
-            // The hash is case-sensitive while Equals ignores case. So keys that differ only in
-            // case can fall into different buckets and never be compared as equal.
-            return this.BillAllInfoString.GetHashCode();
+            // The hash ignores case as Equals does, so keys that differ only in case meet in one
+            // bucket.
+            return StringComparer.CurrentCultureIgnoreCase.GetHashCode(this.BillAllInfoString);
         }
     }
 }

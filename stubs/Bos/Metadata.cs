@@ -289,5 +289,10 @@ namespace Kingdee.BOS.Core.SqlBuilder
         public string FormId { get; set; }
 
         public string FilterClauseWihtKey { get; set; }
+
+        public override string ToString()
+        {
+            return "{FormId: " + this.FormId + ", filter: " + this.FilterClauseWihtKey + "}";
+        }
     }
 }

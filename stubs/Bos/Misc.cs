@@ -209,5 +209,10 @@ namespace Kingdee.BOS.ServiceHelper
         {
             return (Dictionary<long, object>)Host.Answer("SystemParameterServiceHelper.GetParamter", typeof(Dictionary<long, object>), new[] { orgIds, formId, key });
         }
+
+        public static object GetParamter(Context ctx, long orgId, int acctBookId, string formId, string key)
+        {
+            return Host.Answer("SystemParameterServiceHelper.GetParamter", typeof(object), new object[] { orgId, formId, key });
+        }
     }
 }

@@ -44,7 +44,24 @@ namespace StandIn
             object result = type == typeof(void) ? null : node == null ? Empty(type) : ToValue(node, type, objectType);
             Log.Add("call " + member + "(" + string.Join(", ", (args ?? new object[0]).Where(a => a is not Context && a is not DynamicObjectType).Select(Format)) + ")"
                 + (type == typeof(void) ? "" : " -> " + Format(result)));
+            foreach (DynamicObject obj in (args ?? new object[0]).SelectMany(a => a as IEnumerable<DynamicObject> ?? new[] { a as DynamicObject }).Where(o => o != null))
+            {
+                LogRows(obj, "  ");
+            }
             return result;
+        }
+
+        /// <summary>Records the entry rows of an object handed to a service, so that what it was given shows.</summary>
+        private static void LogRows(DynamicObject obj, string indent)
+        {
+            foreach (string name in obj.DynamicObjectType.CollectionNames.ToList())
+            {
+                foreach (DynamicObject row in obj[name] as DynamicObjectCollection ?? new DynamicObjectCollection(null))
+                {
+                    Log.Add(indent + name + " " + row);
+                    LogRows(row, indent + "  ");
+                }
+            }
         }
 
         /// <summary>Records a statement with its parameters and returns the rows that the input gives for it.</summary>
