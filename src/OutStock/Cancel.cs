@@ -149,6 +149,9 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.OutStock
                                             // delivered. For example, 10 + 5 out with 6 revoked
                                             // leaves 9.
                                             targetMainQty = hasMianQty - targetMainQty;
+                                            // The read rows keep this deduction, so a later line on
+                                            // the same settlement entry starts from what is left.
+                                            rowData[0]["FBASEOUTQTY"] = Convert.ToDecimal(rowData[0]["FBASEOUTQTY"]) - Convert.ToDecimal(link["BaseUnitQty"]);
 
                                             if (targetMainQty > decimal.Zero)
                                             {
