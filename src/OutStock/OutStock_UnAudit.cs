@@ -363,7 +363,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.OutStock
                     errorInfo.BaseOutQty = Convert.ToDecimal(item["FBaseUnitQty"]);
                     orderBillNo = Convert.ToString(item["OrderBillNo"]);
                     // An order number already contained in the list is not appended again.
-                    errorInfo.OrderBillNos += errorInfo.OrderBillNos.Contains(orderBillNo) ? "" : "," + orderBillNo;
+                    errorInfo.OrderBillNos += (errorInfo.OrderBillNos + ",").Contains("," + orderBillNo + ",") ? "" : "," + orderBillNo;
                     errorInfo.SumCanRetQty += Convert.ToDecimal(item["FBaseCanReturnQty"]);
                 }
             }
