@@ -35,13 +35,14 @@ namespace StandIn
 
         /// <summary>
         /// Answers a call of <paramref name="member"/> ("Interface.Member") from the input, the n-th call
-        /// from "Interface.Member@n" where given; else an empty or default value. The call is recorded.
+        /// from "Interface.Member@n" where given (a JSON null answers null); else an empty or default value. The call is recorded.
         /// </summary>
         public static object Answer(string member, Type type, object[] args, DynamicObjectType objectType = null)
         {
             int n = calls[member] = calls.GetValueOrDefault(member) + 1;
             JsonNode node = answers[member + "@" + n] ?? answers[member];
-            object result = type == typeof(void) ? null : node == null ? Empty(type) : ToValue(node, type, objectType);
+            bool answeredNull = node == null && !type.IsValueType && (answers.ContainsKey(member + "@" + n) || answers.ContainsKey(member));
+            object result = type == typeof(void) || answeredNull ? null : node == null ? Empty(type) : ToValue(node, type, objectType);
             Log.Add("call " + member + "(" + string.Join(", ", (args ?? new object[0]).Where(a => a is not Context && a is not DynamicObjectType).Select(Format)) + ")"
                 + (type == typeof(void) ? "" : " -> " + Format(result)));
             return result;
@@ -172,7 +173,7 @@ namespace StandIn
                 Type[] a = concrete.GetGenericArguments();
                 foreach (var kv in (JsonObject)node)
                 {
-                    dictionary[ToValue(JsonValue.Create(kv.Key), a[0])] = ToValue(kv.Value, a[1]);
+                    dictionary[Convert.ChangeType(kv.Key, a[0], CultureInfo.InvariantCulture)] = ToValue(kv.Value, a[1]);
                 }
             }
             else if (result is IList list)
