@@ -190,7 +190,7 @@ namespace StandIn
                 Type[] a = concrete.GetGenericArguments();
                 foreach (var kv in (JsonObject)node)
                 {
-                    dictionary[ToValue(JsonValue.Create(kv.Key), a[0])] = ToValue(kv.Value, a[1]);
+                    dictionary[Convert.ChangeType(kv.Key, a[0], CultureInfo.InvariantCulture)] = ToValue(kv.Value, a[1]);
                 }
             }
             else if (result is IList list)
