@@ -219,11 +219,7 @@ namespace StandIn
             {
                 return node == null ? null : ToValue(node, typeof(object));
             }
-            if (!value.TryGetValue(out System.Text.Json.JsonElement element))
-            {
-                // A value made in code (a dictionary key of an answer) holds its plain value.
-                return value.GetValue<object>();
-            }
+            var element = value.GetValue<System.Text.Json.JsonElement>();
             switch (element.ValueKind)
             {
                 case System.Text.Json.JsonValueKind.True:
