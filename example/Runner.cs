@@ -85,7 +85,8 @@ namespace Example
             {
                 Finish(bills, option, output);
                 Exception inner = ex is TargetInvocationException ? ex.InnerException : ex;
-                output.WriteLine("exception " + inner.GetType().Name + ": " + inner.Message);
+                string code = (inner as KDException)?.Code;
+                output.WriteLine("exception " + inner.GetType().Name + (string.IsNullOrEmpty(code) ? "" : " " + code) + ": " + inner.Message);
                 return 1;
             }
         }

@@ -146,6 +146,11 @@ namespace Kingdee.BOS.Core.List
     /// <summary>A row selected in a list: bill id, entry id and bill number.</summary>
     public class ListSelectedRow
     {
+        /// <summary>A row that the runner fills from the input's selected rows.</summary>
+        public ListSelectedRow()
+        {
+        }
+
         public ListSelectedRow(string primaryKeyValue, string entryPrimaryKeyValue, int rowKey, string formId)
         {
             this.PrimaryKeyValue = primaryKeyValue;

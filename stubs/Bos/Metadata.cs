@@ -80,7 +80,12 @@ namespace Kingdee.BOS.Core.Metadata
             {
                 string key = this.entityKeys.FirstOrDefault(k => string.Equals(k.Value, name, StringComparison.OrdinalIgnoreCase)).Key;
                 DynamicObjectType itemType = type.GetItemType(name);
-                entities.Add(new EntryEntity { Key = key ?? name, EntryName = name, DynamicObjectType = itemType });
+                // Rows held in an entry's rows are of a sub-entry.
+                EntryEntity entry = type == this.headType ? new EntryEntity() : new SubEntryEntity();
+                entry.Key = key ?? name;
+                entry.EntryName = name;
+                entry.DynamicObjectType = itemType;
+                entities.Add(entry);
                 this.AddEntries(itemType, entities);
             }
         }

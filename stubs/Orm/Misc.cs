@@ -112,7 +112,10 @@ namespace Kingdee.BOS.Orm.DataEntity
     {
         public KDException(string code, string message) : base(message)
         {
+            this.Code = code;
         }
+
+        public string Code { get; }
     }
 
     /// <summary>A text in several languages, by locale id.</summary>

@@ -169,10 +169,10 @@ namespace StandIn
             object result = Activator.CreateInstance(concrete);
             if (result is IDictionary dictionary)
             {
-                Type[] a = concrete.GetGenericArguments();
+                Type[] a = concrete.GetInterface("IDictionary`2").GetGenericArguments();
                 foreach (var kv in (JsonObject)node)
                 {
-                    dictionary[ToValue(JsonValue.Create(kv.Key), a[0])] = ToValue(kv.Value, a[1]);
+                    dictionary[Convert.ChangeType(kv.Key, a[0], CultureInfo.InvariantCulture)] = ToValue(kv.Value, a[1]);
                 }
             }
             else if (result is IList list)
