@@ -48,7 +48,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn
             // joins give one result row per tax line for the same FSTKEntryID.
             DynamicObjectCollection dyCollection = GetStkTransDirectSourceInfo(e.Context, FEntryIDs);
             List<DynamicObject> list = null;
-            int i = 0;
+            HashSet<int> filledHeads = new HashSet<int>();
 
             foreach (ExtendedDataEntity item in HeadEntitySet)
             {
@@ -57,16 +57,13 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn
                 list = dyCollection.Where(p => FindInLk(Convert.ToInt64(p["FSTKEntryID"]), item.DataEntity["FEntity_Link"] as DynamicObjectCollection)).ToList();
                 if (list.Count > 0)
                 {
-                    // The header is filled only from the first target row, so all rows are taken
-                    // to share one source header. If that first row finds no match, i is still
-                    // incremented and the header is never filled.
-                    if (i == 0)
+                    // Each header is filled once, from its first target row that finds a match.
+                    if (filledHeads.Add(item.DataEntityIndex))
                     {
                         SetHeadFieldValue(e.Context, item.DataEntityIndex, e.TargetExtendedDataEntities, list, e.TargetBusinessInfo);
                     }
                     SetRowValueBySource(e.Context, item, list, e.TargetBusinessInfo);
                 }
-                i++;
             }
         }
 

@@ -36,22 +36,20 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn
             }
             var lstSourceInfo = GetStkTransDirectSourceInfo(e.Context, lstStkEntryIds);
             List<DynamicObject> lstSourcelist = null;
-            int index = 0;
+            HashSet<int> filledHeads = new HashSet<int>();
             foreach (var item in selBillEntity)
             {
                 // Keep the source rows whose transfer entry id appears among this entry's link
                 // SIDs. An entry with no match leaves the header untouched.
                 lstSourcelist = lstSourceInfo.Where(p => FindInLk(Convert.ToInt64(p["FSTKEntryID"]), item.DataEntity["FSelBillEntity_Link"] as DynamicObjectCollection)).ToList();
-                // Only the first selected-bill entry may write the header, and only if it found
-                // sources. Because index grows on every pass, a first entry with no sources means
-                // no entry writes the header at all.
-                if (lstSourcelist.Count > 0&&index==0)
+                // Each header is written once, by its first selected-bill entry that found
+                // sources.
+                if (lstSourcelist.Count > 0&&filledHeads.Add(item.DataEntityIndex))
                 {
                     // DataEntityIndex of the selected-bill entry is used to index the FBillHead
                     // array, so the two arrays must line up by position.
                     SetHeadFieldValue(e.Context, item.DataEntityIndex, e.TargetExtendedDataEntities, lstSourcelist, e.TargetBusinessInfo);
                 }
-                index++;
             }
             //收货方为空时，将客户ID作为收货方ID
             var FBillHead = e.TargetExtendedDataEntities.FindByEntityKey("FBillHead");
