@@ -275,9 +275,9 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn
                 settleCurrentID = outStockFin["SettleCurrId"] as DynamicObject;
                 if (localCurrentID == null || exchangeTypeID == null || settleCurrentID == null)
                 {
-                    // A missing currency or rate type ends the whole method, so later heads and
-                    // every entry-level default below are skipped.
-                    return;
+                    // A missing currency or rate type skips this head's rate and business type;
+                    // later heads and the entry-level defaults below are still set.
+                    continue;
                 }
                 long localCurrencyId = Convert.ToInt64(localCurrentID["Id"]);
                 long exchangeTypeId = Convert.ToInt64(exchangeTypeID["Id"]);

@@ -53,14 +53,13 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn
                 localCurrObj = tEntity["LocalCurrId"] as DynamicObject;
                 exchangeTypeObj = tEntity["ExchangeTypeId"] as DynamicObject;
                 settleCurrObj = tEntity["SettleCurrId"] as DynamicObject;
-                // A missing currency or exchange type ends the whole method with return, not just
-                // this bill. Later headers keep their mapped rate, and the mapping re-point below
-                // is skipped for every row.
+                // A missing currency or exchange type skips this bill's rate and business type;
+                // later headers and the mapping re-point below are still handled.
                 if (localCurrObj == null
                     || exchangeTypeObj == null
                     || settleCurrObj == null)
                 {
-                    return;
+                    continue;
                 }
                 long localCurrId = Convert.ToInt64(localCurrObj["Id"]);
                 long exchangeTypeId = Convert.ToInt64(exchangeTypeObj["Id"]);

@@ -56,9 +56,9 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn
                     dyn_SettleCurrency = dy["SettleCurrId"] as DynamicObject;
                     if (dyn_LocalCurr == null || dyn_ExchangeType == null || dyn_SettleCurrency == null)
                     {
-                        // A missing currency or rate type stops the whole step, so later bills get
-                        // no rate, business type or mapping id.
-                        return;
+                        // A missing currency or rate type skips this bill's rate and business type;
+                        // later bills and the mapping ids are still filled.
+                        continue;
                     }
                     long currencyId = Convert.ToInt64(dyn_LocalCurr["Id"]),
                           exchangeTypeId = Convert.ToInt64(dyn_ExchangeType["Id"]),
