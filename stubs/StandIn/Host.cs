@@ -187,7 +187,7 @@ namespace StandIn
             object result = Activator.CreateInstance(concrete);
             if (result is IDictionary dictionary)
             {
-                Type[] a = concrete.GetGenericArguments();
+                Type[] a = concrete.GetInterface("IDictionary`2").GetGenericArguments();
                 foreach (var kv in (JsonObject)node)
                 {
                     dictionary[Convert.ChangeType(kv.Key, a[0], CultureInfo.InvariantCulture)] = ToValue(kv.Value, a[1]);
