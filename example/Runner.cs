@@ -338,7 +338,7 @@ namespace Example
             }
             plugIn.AfterSaveWriteBackData(new AfterSaveWriteBackDataEventArgs());
             plugIn.FinishWriteBack(new FinishWriteBackEventArgs());
-            sources.ToList().ForEach(s => Dump("source bill", s, "", output));
+            sources.ToList().ForEach(s => Dump("source bill", s, output));
             return bills;
         }
 
@@ -375,21 +375,15 @@ namespace Example
             }
             foreach (DynamicObject bill in bills)
             {
-                Dump("bill", bill, "", output);
+                Dump("bill", bill, output);
             }
             Host.Log.ForEach(output.WriteLine);
         }
 
-        private static void Dump(string label, DynamicObject obj, string indent, TextWriter output)
+        private static void Dump(string label, DynamicObject obj, TextWriter output)
         {
-            output.WriteLine(indent + label + " " + obj);
-            foreach (string name in obj.DynamicObjectType.CollectionNames.ToList())
-            {
-                foreach (DynamicObject row in obj[name] as DynamicObjectCollection ?? new DynamicObjectCollection(null))
-                {
-                    Dump(name, row, indent + "  ", output);
-                }
-            }
+            output.WriteLine(label + " " + obj);
+            Host.RowLines(obj, "  ").ToList().ForEach(output.WriteLine);
         }
 
         /// <summary>Prints what a plug-in can set on event arguments: texts, flags and lists of them.</summary>

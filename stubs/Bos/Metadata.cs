@@ -280,10 +280,6 @@ namespace Kingdee.BOS.Core.Metadata.ConvertElement
     public class ConvertRuleElement
     {
         public string Id { get; set; }
-
-        public string SourceFormId { get; set; }
-
-        public string TargetFormId { get; set; }
     }
 }
 

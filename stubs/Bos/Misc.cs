@@ -22,8 +22,6 @@ namespace Kingdee.BOS.Core.Enums
     {
         public enum Enu_OrgFuncs
         {
-            XS = 101,
-            CG = 102,
             IK = 103
         }
     }

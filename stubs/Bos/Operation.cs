@@ -93,7 +93,6 @@ namespace Kingdee.BOS.Core.Validation
 {
     public enum ErrorLevel
     {
-        Warning,
         Error,
         FatalError,
         NonSavable
@@ -328,7 +327,6 @@ namespace Kingdee.BOS.Core.DynamicForm
 
     public enum MessageType
     {
-        Normal,
         InformationOnly,
         Modal
     }

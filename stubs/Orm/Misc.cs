@@ -150,9 +150,7 @@ namespace Kingdee.BOS.Orm.DataEntity
 
     public enum OperationStatus
     {
-        ADDNEW,
-        EDIT,
-        VIEW
+        EDIT
     }
 
     public static class KDTimeZone

@@ -45,22 +45,26 @@ namespace StandIn
             object result = type == typeof(void) ? null : node == null && !answers.ContainsKey(key) ? Empty(type) : ToValue(node, type, objectType);
             Log.Add("call " + member + "(" + string.Join(", ", (args ?? new object[0]).Where(a => a is not Context && a is not DynamicObjectType).Select(Format)) + ")"
                 + (type == typeof(void) ? "" : " -> " + Format(result)));
+            // The entry rows of the bill objects handed over show what the service was given.
             foreach (DynamicObject obj in (args ?? new object[0]).SelectMany(a => a as IEnumerable<DynamicObject> ?? new[] { a as DynamicObject }).Where(o => o != null))
             {
-                LogRows(obj, "  ");
+                Log.AddRange(RowLines(obj, "  "));
             }
             return result;
         }
 
-        /// <summary>Records the entry rows of an object handed to a service, so that what it was given shows.</summary>
-        private static void LogRows(DynamicObject obj, string indent)
+        /// <summary>The entry rows of a bill object, a line each, indented by depth.</summary>
+        public static IEnumerable<string> RowLines(DynamicObject obj, string indent)
         {
             foreach (string name in obj.DynamicObjectType.CollectionNames.ToList())
             {
                 foreach (DynamicObject row in obj[name] as DynamicObjectCollection ?? new DynamicObjectCollection(null))
                 {
-                    Log.Add(indent + name + " " + row);
-                    LogRows(row, indent + "  ");
+                    yield return indent + name + " " + row;
+                    foreach (string line in RowLines(row, indent + "  "))
+                    {
+                        yield return line;
+                    }
                 }
             }
         }
