@@ -467,7 +467,6 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn
                 InsertPriceEntry(salAdjustPriceMaterial, docPriceListMaterials, priceListType);
                 return;
             }
-            long priceListId = Convert.ToInt64(doPriceList["Id"]);
             DateTime effectiveDate = Convert.ToDateTime(doPriceList["EffectiveDate"]);
             DateTime expiryDate = Convert.ToDateTime(doPriceList["ExpiryDate"]);
             #region  判断生效日期需要重新插入一条，还是直接更新
@@ -625,25 +624,6 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn
                 #endregion
                 #endregion
             }
-        }
-        /// <summary>
-        /// 根据Id获取相应的价格表项
-        /// </summary>
-        /// <param name="entry"></param>
-        /// <param name="fsid">Id</param>
-        /// <returns></returns>
-        private DynamicObject GetPriceListEntry(DynamicObjectCollection entry, long fsid)
-        {
-            // Linear search that returns the first row with the given id, or null when there is
-            // none.
-            foreach (var item in entry)
-            {
-                if (Convert.ToInt64(item["Id"]) == fsid)
-                {
-                    return item;
-                }
-            }
-            return null;
         }
     }
 }

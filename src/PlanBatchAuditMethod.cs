@@ -341,7 +341,6 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn
 			}
 			else
 			{
-				long num = Convert.ToInt64(dynamicObject["Id"]);
 				DateTime d = Convert.ToDateTime(dynamicObject["EffectiveDate"]);
 				DateTime d2 = Convert.ToDateTime(dynamicObject["ExpiryDate"]);
 				if (d == metaPatEntryData.EffectiveDate && d2 == metaPatEntryData.ExpiryDate)
@@ -472,19 +471,6 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn
 					dynamicObject["ExpiryDate"] = doSalAdjustPriceMaterial["AfterUnEffDate"];
 				}
 			}
-		}
-
-		private DynamicObject GetPriceListEntry(DynamicObjectCollection entry, long fsid)
-		{
-			foreach (DynamicObject dynamicObject in entry)
-			{
-				bool flag = Convert.ToInt64(dynamicObject["Id"]) == fsid;
-				if (flag)
-				{
-					return dynamicObject;
-				}
-			}
-			return null;
 		}
 	}
 }

@@ -615,7 +615,6 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.PAT
             }
 
             //存在，根据生效日 失效日判断
-            var fsid = Convert.ToInt64(priceListMaterial["Id"]);
             var bef_date = Convert.ToDateTime(priceListMaterial["EffectiveDate"]);
             var bef_undate = Convert.ToDateTime(priceListMaterial["ExpiryDate"]);
 
@@ -710,26 +709,6 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.PAT
             insertrow["DefaultPriceT"] = salAdjustPriceMaterial.AfterDefPriceT;
             insertrow["MapId_Id"] = salAdjustPriceMaterial.MapId;
             docPriceListMaterials.Add(insertrow); //添加
-        }
-
-        /// <summary>
-        /// 根据分录内码获取价目表中对应的一行
-        /// </summary>
-        /// <param name="entry">销售价目表单体</param>
-        /// <param name="fsid">分录内码</param>
-        /// <returns>销售价目表对象</returns>
-        private DynamicObject GetPriceListEntry(DynamicObjectCollection entry, long fsid)
-        {
-            foreach (DynamicObject priceListEntry in entry)
-            {
-                // Finds the row by entry Id; newly inserted rows carry no Id yet, so those rows
-                // only match an Id of 0.
-                if (Convert.ToInt64(priceListEntry["Id"]) == fsid)
-                {
-                    return priceListEntry;
-                }
-            }
-            return null;
         }
         #endregion SetEffective
     }

@@ -509,7 +509,6 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.PAT
             }
 
             //存在该条件下的对象：对源对象进行操作
-            long exDynFeaturePriceEntryId = Convert.ToInt64(exDynFeatureOldPriceEntry["Id"]);
 
             //存在记录的生效日
             DateTime exDynFeatureOldPriceEntryED = Convert.ToDateTime(exDynFeatureOldPriceEntry["EffectiveDate"]);
@@ -682,26 +681,6 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.PAT
             }
 
             #endregion
-        }
-
-        /// <summary>
-        /// 获取价目表中的一行对象
-        /// </summary>
-        /// <param name="entry">价目表明细对象</param>
-        /// <param name="fsid">价格ID</param>
-        /// <returns>价目表中的一行对象</returns>
-        private DynamicObject GetPriceListEntry(DynamicObjectCollection entry, long fsid)
-        {
-            DynamicObject dynProductPriceEntry = null;
-            foreach (DynamicObject dynPriceEntry in entry)
-            {
-                if (Convert.ToInt64(dynPriceEntry["Id"]) == fsid)
-                {
-                    dynProductPriceEntry = dynPriceEntry;
-                    break;
-                }
-            }
-            return dynProductPriceEntry;
         }
 
         #endregion

@@ -529,7 +529,6 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.PAT
             else
             {
                 //记录当前物料的主键
-                long fid = Convert.ToInt64(doLastPriceListMaterial["Id"]);
                 // These conversions throw if the matched row has a null or unparsable date.
                 DateTime LstEffectiveDate;
                 DateTime LstExpiryDate;
@@ -774,23 +773,6 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.PAT
                 }
             }
 
-        }
-        /// <summary>
-        /// 根据物料表内码id获取销售价目表中的行数据
-        /// </summary>
-        /// <param name="entry">销售价目表entry集合</param>
-        /// <param name="fsid">物料表记录的内码标识</param>
-        /// <returns></returns>
-        private DynamicObject GetPriceListEntry(DynamicObjectCollection entry, long fsid)
-        {
-            foreach (DynamicObject dyn in entry)
-            {
-                if (Convert.ToInt64(dyn["Id"]) == fsid)
-                {
-                    return dyn;
-                }
-            }
-            return null;
         }
 
     }

@@ -781,7 +781,6 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.SaleOrderChange
 
         //销售订单变更单元数据
         private FormMetadata _SOOrderMetadata;
-        private Dictionary<long, object> _dictPurchaseOrder = new Dictionary<long, object>();
         private Dictionary<long, object> _dictSaleOrder = new Dictionary<long, object>();
 
         private DynamicObject[] dynamicobj;
