@@ -39,8 +39,11 @@ namespace Tests
         public void SaveClearsOtherDefaultsOnlyForBillsWithADefaultRow()
         {
             string output = Run.PlugIn("CustMatMapping.Save", "{" + Bills + """
-                , "database": [{"contains": "V_SAL_CUSTMATMAPPING", "rows": [{"Fid": "1&11"}, {"Fid": "2&21"}]}]}
+                , "database": [{"contains": "FCreateOrgId", "rows": [{"FId": "1&11", "FSaleOrgId": 1, "FCustomerId": 5, "FNumber": "A1"}]},
+                               {"contains": "V_SAL_CUSTMATMAPPING", "rows": [{"Fid": "1&11"}, {"Fid": "2&21"}]}]}
                 """);
+            Assert.Contains("validator SaveValitor AlwaysValidate=True EntityKey=\"FBillHead\"", output);
+            Assert.DoesNotContain("error", output);
             Assert.Contains("where tscme.fdefcarry = 1 AND tscm.fid in (1)\n", output);
             Assert.Contains("update set CM.FDEFCARRY='0'", output);
             Assert.Contains("@FHeadFId=[1, 2]", output);
@@ -48,14 +51,15 @@ namespace Tests
         }
 
         [Fact]
-        public void SaveValitorFlagsANumberThatAnotherRowUses()
+        public void SaveStopsOnANumberThatAnotherRowUses()
         {
-            string output = Run.PlugIn("CustMatMapping.SaveValitor", "{" + Bills + """
-                , "database": [{"contains": "V_SAL_CustMatMapping", "rows": [{"FId": "9&99", "FSaleOrgId": 1, "FCustomerId": 5, "FNumber": "a2"}]}]}
+            string output = Run.PlugIn("CustMatMapping.Save", "{" + Bills + """
+                , "database": [{"contains": "FCreateOrgId", "rows": [{"FId": "9&99", "FSaleOrgId": 1, "FCustomerId": 5, "FNumber": "b1"}]}]}
                 """);
-            Assert.Contains("CustMatMappingSaveCheck001", output);
-            Assert.Contains("【A2】在销售组织【Org】客户【Cust】", output);
-            Assert.DoesNotContain("【B1】", output);
+            Assert.Contains("CustMatMappingSaveCheck001 (bill , index 1, row 0): 客户物料编号【B1】", output);
+            Assert.DoesNotContain("【A1】", output);
+            Assert.DoesNotContain("FDEFCARRY", output);
+            Assert.DoesNotContain("cache remove", output);
         }
     }
 }

@@ -38,6 +38,10 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.CustMatMapping
         }
         public override void OnAddValidators(AddValidatorsEventArgs e)
         {
+            SaveValitor saveValitor = new SaveValitor();
+            saveValitor.AlwaysValidate = true;
+            saveValitor.EntityKey = "FBillHead";
+            e.Validators.Add(saveValitor);
         }
         /// <summary>
         /// 在操作事务以后执行
