@@ -275,6 +275,7 @@ namespace Example
             }
             var mapping = new BeforeFieldMappingEventArgs();
             plugIn.OnBeforeFieldMapping(mapping);
+            Args("field mapping", mapping, output);
             ExtendedDataEntitySet set = DataSet(bills, info);
             plugIn.OnAfterFieldMapping(new AfterFieldMappingEventArgs { TargetBusinessInfo = info, TargetExtendDataEntitySet = set });
             var link = new CreateLinkEventArgs { Context = ctx, TargetBusinessInfo = info, TargetExtendedDataEntities = set };

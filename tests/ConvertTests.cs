@@ -53,7 +53,7 @@ namespace Tests
 
         [Theory]
         [InlineData(100, "exception KDException: 销售订单SO002与变更单中源订单不同")]
-        [InlineData(0, "bill {Id: 1, SourceBillId: 0}")]
+        [InlineData(0, "field mapping: FireFieldMappingEvent=True")]
         public void SaleOrderToChangeServiceTakesRowsOfTheChangedOrderOnly(long sourceBillId, string expected)
         {
             string output = Run.PlugIn("SaleOrderToChangeService", """

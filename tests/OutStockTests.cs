@@ -88,7 +88,7 @@ namespace Tests
             Assert.Contains("SoorDerno: \"SO001\", PickDeptId_Id: 31,", output);
             Assert.Contains("SoorDerno: \"\", PickDeptId_Id: 41,", output);
             Assert.Contains("SoorDerno: \"SO002\", PickDeptId_Id: 32,", output);
-            Assert.Contains("call IDRPBaseService.AutoCreateBillByConvertRule(", output);
+            Assert.Contains("call IDRPBaseService.AutoCreateBillByConvertRule({SrcFormId: \"SAL_OUTSTOCK\", DestFormId: \"STK_InStock\", DestBillTypeId: \"503b2f425825455ea0a9c545a8045b01\", DestDocumentStatus: \"P\"}, [{PrimaryKeyValue: \"200\",", output);
             Assert.Contains("TT.FOutQty=ST.FSTOCKOUTQTY | @FID=[501, 502]", output);
             Assert.Contains("MERGE INTO T_SAL_CONSIGSETTLEENTRY_R", output);
             Assert.Contains("update set TT.FSignStatus='B' | @FID=[11, 12, 21]", output);
@@ -179,6 +179,7 @@ namespace Tests
             string output = Run.PlugIn("OutStock.Disassembly", Disassembly.Replace("SPLIT", "4"));
             Assert.Contains("error: Error OutStockDisassembly001 (bill 0, index 0, row 0): 第1行分录物料【Bolt】拆分数量（计价）【4】不合法！最大拆分数量必须小于等于未关联应收的数量【2】！", output);
             Assert.Contains("error: Error OutStockDisassembly002 (bill 100, index 1, row 0)", output);
+            Assert.Contains("call IUnitConvertService.GetUnitConvertRate({MaterialId: 0, MasterId: 8, SourceUnitId: 0, DestUnitId: 0})", output);
             Assert.Contains("operation stopped", output);
             Assert.DoesNotContain("XSCKD001_", output);
         }

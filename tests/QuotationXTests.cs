@@ -17,9 +17,22 @@ namespace Tests
             Assert.Contains("option IsOrderChange = True", output);
             Assert.Contains("call ISaveService.Save(Kingdee.BOS.Core.Metadata.BusinessInfo, [{Id: 100}]", output);
             Assert.Contains("| @ActiveDate=2024-05-01 10:00:00 | @ActiverId=7 | @FIDs=[1]", output);
-            Assert.Contains("call ICommonService.SaveOrderChangeVersionData([Kingdee.BOS.Orm.DataEntity.OrderVersion], False)", output);
+            Assert.Contains("call ICommonService.SaveOrderChangeVersionData([{Type: \"B\", Data: {Id: 100}}], False)", output);
             Assert.Contains("的销售报价变更单，生效成功！", output);
             Assert.DoesNotContain("IViewService.Load([2])", output);
+        }
+
+        [Fact]
+        public void AuditFailsWithTheReasonsOfTheQuotationsFailedSave()
+        {
+            string output = Run.PlugIn("QuotationX.Audit", """
+                {"bills": [{"Id": 1, "BillNo": "XQ001", "SaleOrgId": {"Id": 10}}],
+                 "answers": {"ICommonService.GetSystemProfile@1": true, "IViewService.Load@1": [{"Id": 1, "PKIDX": 100}], "IViewService.Load@2": [{"Id": 100, "SAL_QUOTATIONENTRY": [{"Id": 1001}]}],
+                             "ISaveService.Save": {"IsSuccess": false, "ValidationErrors": [{"Message": "Price below floor"}, {"Message": "Customer frozen"}],
+                                                   "OperateResult": [{"Message": "Save refused"}]}}}
+                """);
+            Assert.Contains("exception KDInteractionException:  : 销售报价单变更失败。失败原因：\r\nPrice below floor\r\nCustomer frozen\r\nSave refused\r\n", output);
+            Assert.DoesNotContain("SaveOrderChangeVersionData", output);
         }
 
         [Fact]
@@ -35,18 +48,19 @@ namespace Tests
         }
 
         [Fact]
-        public void SaveMarksTheLinesAndHeadOfEachQuotationAsChanging()
+        public void SaveMarksEachQuotationAsChangingAndStoresTheOriginalOnTheFirstSaveOnly()
         {
             string output = Run.PlugIn("QuotationX.Save", """
                 {"bills": [{"Id": 1, "DocumentStatus": "A", "PKIDX": 100, "SAL_QUOTATIONENTRY": [{"Id": 11, "PKIdX": 1001}, {"Id": 12, "PKIdX": 1002}]},
-                           {"Id": 2, "DocumentStatus": "A", "PKIDX": 200, "SAL_QUOTATIONENTRY": [{"Id": 21, "PKIdX": 2001}]}],
-                 "answers": {"IViewService.Load@1": [{"Id": 100, "VersionNo": "000"}], "IViewService.Load@2": [{"Id": 200, "VersionNo": "001"}]}}
+                           {"Id": 2, "$fromDatabase": true, "DocumentStatus": "A", "PKIDX": 200, "SAL_QUOTATIONENTRY": [{"Id": 21, "PKIdX": 2001}]}],
+                 "answers": {"IViewService.Load@1": [{"Id": 100, "VersionNo": "000"}], "IViewService.Load@2": [{"Id": 200, "VersionNo": "000"}]}}
                 """);
             Assert.Contains("| @ChangeFlag=\"Changing\" | @FEntryID=[1001, 1002]\n", output);
             Assert.Contains("| @ChangeStatus=\"Changing\" | @FID=100\n", output);
             Assert.Contains("| @ChangeFlag=\"Changing\" | @FEntryID=[2001]\n", output);
             Assert.Contains("| @ChangeStatus=\"Changing\" | @FID=200\n", output);
-            Assert.Contains("SaveOrderChangeVersionData([Kingdee.BOS.Orm.DataEntity.OrderVersion, Kingdee.BOS.Orm.DataEntity.OrderVersion], True)", output);
+            Assert.Contains("SaveOrderChangeVersionData([{Type: \"C\", Data: {Id: 100, VersionNo: \"000\", ChangeStatus: \"\", ChangeReason: \"\"}}, {Type: \"\", Data: {Id: 100, VersionNo: \"000\"}}], True)", output);
+            Assert.Contains("SaveOrderChangeVersionData([{Type: \"\", Data: {Id: 200, VersionNo: \"000\"}}], False)", output);
         }
     }
 }

@@ -16,32 +16,46 @@ namespace Tests
                    {"Id": 72, "ChangeType": "C", "OQty": 5, "NQty": 2, "NPrice": 4, "MaterialId": {"Id": 501, "MaterialSale": []},
                     "FSaleOrderEntry_Link": [{"SId": 102}], "SaleOrderChangeDeliPlan": []}]},
                  {"Id": 8, "IsActive": "ACTIVE", "SourceBillId": 200, "Date": "2025-06-09", "SaleOrderChangeEntry": [
-                   {"Id": 81, "ChangeType": "C", "OQty": 3, "NQty": 1, "MaterialId": {"Id": 502, "MaterialSale": []},
-                    "FSaleOrderEntry_Link": [{"SId": 201}], "SaleOrderChangeDeliPlan": []}]}],
+                   {"Id": 81, "ChangeType": "A", "NQty": 6, "NBaseUnitQty": 12, "NPrice": 3, "NDeliveryDate": "2025-06-20",
+                    "MaterialId": {"Id": 503, "Number": "M503", "Name": "Bolt", "MaterialSale": []}, "UnitId": {"Id": 1, "Number": "PCS"},
+                    "SaleOrderChangeDeliPlan": [{"OrderFDetailId": 0, "NDeliveryDate": "2025-06-20", "NPlanQty": 6}]}]}],
                "IBillViewService.LoadData@1": {"Id": 100, "IsIncludedTax": false, "VersionNo": "004", "BillTypeID": {"Id": "BT1"}, "CloseStatus": "A",
-                 "ChangeDate": null, "ChangeReason": null, "ChangerId": null, "CloserId": 0, "CloseDate": null, "SaleOrderEntry": [
+                 "ChangeDate": null, "ChangeReason": null, "ChangerId": null, "CloserId": 0, "CloseDate": null, "SaleOrderFinance": [], "SaleOrderEntry": [
                    {"Id": 101, "Qty": 10, "BaseUnitQty": 10, "StockBaseQty": 10, "CanOutQty": 10, "BaseCanOutQty": 10, "StockBaseCanOutQty": 10, "MrpCloseStatus": "A", "IsFree": false, "Price": 5, "DeliveryDate": null},
                    {"Id": 102, "Qty": 5, "MrpCloseStatus": "A", "MRPTerminateStatus": "A", "IsFree": false, "Price": 4, "TerminateDate": null, "TerminaterId": 0}]},
-               "IBillViewService.LoadData@2": {"Id": 200, "IsIncludedTax": false, "VersionNo": "001", "BillTypeID": {"Id": "BT1"}, "CloseStatus": "A",
-                 "ChangeDate": null, "ChangeReason": null, "ChangerId": null, "CloserId": 0, "CloseDate": null, "SaleOrderEntry": [
-                   {"Id": 201, "Qty": 3, "MrpCloseStatus": "A", "MRPTerminateStatus": "A", "IsFree": false, "Price": 2, "TerminateDate": null, "TerminaterId": 0}]}}}
+               "IBillViewService.LoadData@2": {"Id": 200, "BusinessType": "NORMAL", "IsIncludedTax": false, "VersionNo": "001", "BillTypeID": {"Id": "BT1"}, "CloseStatus": "A",
+                 "ChangeDate": null, "ChangeReason": null, "ChangerId": null, "CloserId": 0, "CloseDate": null, "SaleOrderFinance": [], "SaleOrderEntry": [
+                   {"Id": 201, "MaterialId": {"Id": 502}, "UnitId": {"Id": 1}, "AuxPropId": {"Id": 0}, "Qty": 3, "StockQty": 3, "PriceUnitQty": 3, "CanOutQty": 3, "BaseCanOutQty": 3, "StockBaseCanOutQty": 3,
+                    "MrpCloseStatus": "A", "IsFree": false, "Price": 2, "DeliveryDate": null, "OrderEntryPlan": [{"Id": 2011, "PlanQty": 3}]}]}}}
             """;
 
         [Fact]
-        public void AuditAppliesTheChangesToTheOrdersAndClosesTheirViews()
+        public void AuditChangesAndAddsOrderLinesAndClosesTheViews()
         {
             string output = Run.PlugIn("SaleOrderChange.Audit", Audit.Replace("EFFECTIVE", "true").Replace("ACTIVE", "A"));
             Assert.Contains("view set SAL_SaleOrder 100 FQty[0] = 12\n", output);
             Assert.Contains("view set SAL_SaleOrder 100 FCanOutQty[0] = 12\n", output);
             Assert.Contains("view set SAL_SaleOrder 100 FQty[1] = 2\n", output);
             Assert.Contains("view set SAL_SaleOrder 100 FMRPTerminateStatus[1] = \"B\"\nview set SAL_SaleOrder 100 FTerminaterId[1] = 9", output);
-            Assert.Contains("view set SAL_SaleOrder 200 FMRPTerminateStatus[0] = \"B\"", output);
+            Assert.Contains("call BillView.FMaterialId(\"M503\") -> {Number: \"M503\"}", output);
+            Assert.Contains("  SaleOrderEntry {MaterialId: {Number: \"M503\"}, MaterialId_Id: null, IsFree: False, UnitId: {Number: \"PCS\"}, UnitId_Id: null, Qty: 6,", output);
+            Assert.Contains("    OrderEntryPlan {Seq: \"1\", PlanDate: \"2025-06-20\", PlanUnitId_Id: 1, TransportLeadTime: null, PlanDeliveryDate: \"2025-06-20\", PlanQty: 6, DeliRemainQty: 6}", output);
             Assert.Contains("call ISaveService.Save(Kingdee.BOS.Core.Metadata.BusinessInfo, [{Id: 100, IsIncludedTax: False, VersionNo: \"006\"", output);
-            Assert.Contains("{Id: 200, IsIncludedTax: False, VersionNo: \"002\"", output);
+            Assert.Contains("{Id: 200, BusinessType: \"NORMAL\", IsIncludedTax: False, VersionNo: \"002\"", output);
             Assert.Contains("call ISaveService.Save([{Id: 7, IsActive: \"B\"", output);
             Assert.Contains("view lock SAL_SaleOrder 100\n", output);
             Assert.Contains("view lock SAL_SaleOrder 200\n", output);
             Assert.Contains("view close SAL_SaleOrder 100\nview close SAL_SaleOrder 200\n", output);
+        }
+
+        [Fact]
+        public void AuditStopsWhenTheOrderRejectsTheMaterialOfAnAddedLine()
+        {
+            string output = Run.PlugIn("SaleOrderChange.Audit", Audit.Replace("EFFECTIVE", "true").Replace("ACTIVE", "A")
+                .Replace("\"ITimeService.GetSystemDateTime\"", "\"BillView.FMaterialId\": null, \"ITimeService.GetSystemDateTime\""));
+            Assert.Contains("call BillView.FMaterialId(\"M503\") -> null\nview delete SAL_SaleOrder 200 FSaleOrderEntry[1]\n", output);
+            Assert.Contains("exception KDException: 新增行失败。失败原因：存在物料【BoltM503】不符合以下条件：", output);
+            Assert.DoesNotContain("ISaveService", output);
         }
 
         [Theory]

@@ -1,6 +1,7 @@
 // Stand-in of the host platform: a bill view opened by a plug-in, a plain model over the bill object it loads.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Kingdee.BOS.Contracts;
 using Kingdee.BOS.Core.DynamicForm.PlugIn;
 using Kingdee.BOS.Core.Metadata;
@@ -113,14 +114,29 @@ namespace Kingdee.BOS.Core.Bill
             return this.Owner(field, row)[field.PropertyName];
         }
 
+        /// <summary>
+        /// Sets a field; a number or id set on a base data field loads its object: the input's answer to
+        /// "BillView.&lt;key&gt;" (null: the host rejects the value), else a reference carrying the value.
+        /// </summary>
         public void SetValue(string key, object value, int row = 0)
         {
             Field field = this.BusinessInfo.GetField(key);
-            string name = field is BaseDataField && value is not DynamicObject ? field.PropertyName + "_Id" : field.PropertyName;
-            this.Owner(field, row)[name] = value;
-            this.DataChanged = true;
             StandIn.Host.Log.Add("view set " + this.OpenParameter.FormId + " " + this.OpenParameter.PkValue + " " + key
                 + (field.Entity is HeadEntity ? "" : "[" + row + "]") + " = " + StandIn.Host.Format(value));
+            object loaded = value;
+            if (field is BaseDataField baseData && value != null && value is not DynamicObject)
+            {
+                DynamicObject reference = new DynamicObject(baseData.RefFormDynamicObjectType);
+                reference[value is string ? "Number" : "Id"] = value;
+                loaded = StandIn.Host.Answer("BillView." + key, typeof(DynamicObject), new[] { value }, reference.DynamicObjectType, reference);
+            }
+            DynamicObject owner = this.Owner(field, row);
+            owner[field.PropertyName] = loaded;
+            if (field is BaseDataField)
+            {
+                owner[field.PropertyName + "_Id"] = (loaded as DynamicObject)?["Id"];
+            }
+            this.DataChanged = true;
         }
 
         public void UpdateValue(string key, int row, object value)
@@ -136,12 +152,18 @@ namespace Kingdee.BOS.Core.Bill
         public void CreateNewEntryRow(Entity entity, int row)
         {
             DynamicObjectCollection rows = this.Rows(entity);
-            rows.Insert(Math.Min(row < 0 ? rows.Count : row, rows.Count), new DynamicObject(entity.DynamicObjectType));
+            DynamicObject newRow = new DynamicObject(entity.DynamicObjectType);
+            foreach (string name in entity.DynamicObjectType.CollectionNames.ToList())
+            {
+                newRow[name] = new DynamicObjectCollection(entity.DynamicObjectType.GetItemType(name));
+            }
+            rows.Insert(Math.Min(row < 0 ? rows.Count : row, rows.Count), newRow);
         }
 
         public void DeleteEntryRow(string entityKey, int row)
         {
             this.Rows(this.BusinessInfo.GetEntity(entityKey)).RemoveAt(row);
+            StandIn.Host.Log.Add("view delete " + this.OpenParameter.FormId + " " + this.OpenParameter.PkValue + " " + entityKey + "[" + row + "]");
         }
 
         public void SetEntryCurrentRowIndex(string entityKey, int row)

@@ -111,7 +111,7 @@ namespace Kingdee.BOS.Core.Metadata.ConvertElement.PlugIn.Args
 
     public class BeforeFieldMappingEventArgs
     {
-        public bool FireFieldMappingEvent { get; set; } = true;
+        public bool FireFieldMappingEvent { get; set; }
     }
 
     /// <summary>The target bills after field mapping, by entity key.</summary>
@@ -167,6 +167,11 @@ namespace Kingdee.BOS.Core.List
         public long MainOrgId { get; set; }
 
         public object BillNo { get; set; }
+
+        public override string ToString()
+        {
+            return StandIn.Host.Properties(this);
+        }
     }
 
     public class ListSelectedRowCollection : List<ListSelectedRow>

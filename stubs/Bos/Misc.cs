@@ -89,6 +89,11 @@ namespace Kingdee.BOS.Orm.DataEntity
         public string Type { get; set; }
 
         public DynamicObject Data { get; set; }
+
+        public override string ToString()
+        {
+            return Host.Properties(this);
+        }
     }
 
     /// <summary>Deletes the lot links of a merged bill; the stand-in records the call.</summary>
@@ -163,6 +168,11 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.Args
         public string DestBillTypeId { get; set; }
 
         public string DestDocumentStatus { get; set; }
+
+        public override string ToString()
+        {
+            return Host.Properties(this);
+        }
     }
 
     public class ReserveArgs<T>

@@ -100,6 +100,11 @@ namespace Kingdee.BOS.Core.Validation
 
     public class ValidationErrorInfo
     {
+        /// <summary>An error that a service's answer carries.</summary>
+        public ValidationErrorInfo()
+        {
+        }
+
         public ValidationErrorInfo(string fieldKey, string billPKID, int dataEntityIndex, int rowIndex, string id, string message, string title, ErrorLevel level = ErrorLevel.Error)
         {
             this.FieldKey = fieldKey;
@@ -112,21 +117,21 @@ namespace Kingdee.BOS.Core.Validation
             this.Level = level;
         }
 
-        public string FieldKey { get; }
+        public string FieldKey { get; set; }
 
-        public string BillPKID { get; }
+        public string BillPKID { get; set; }
 
-        public int DataEntityIndex { get; }
+        public int DataEntityIndex { get; set; }
 
-        public int RowIndex { get; }
+        public int RowIndex { get; set; }
 
-        public string Id { get; }
+        public string Id { get; set; }
 
-        public string Message { get; }
+        public string Message { get; set; }
 
-        public string Title { get; }
+        public string Title { get; set; }
 
-        public ErrorLevel Level { get; }
+        public ErrorLevel Level { get; set; }
 
         public override string ToString()
         {

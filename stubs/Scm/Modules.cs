@@ -55,7 +55,7 @@ namespace Kingdee.K3.Core.BD.ServiceArgs
 
         public override string ToString()
         {
-            return "material " + this.MaterialId + " unit " + this.SourceUnitId + "->" + this.DestUnitId;
+            return Host.Properties(this);
         }
     }
 
@@ -125,12 +125,16 @@ namespace Kingdee.K3.SCM.App.Utils
 {
     public static class FieldUtils
     {
-        /// <summary>Sets a base data field to the object of that id (its number where a string is given).</summary>
+        /// <summary>
+        /// Sets a base data field to the object that the host loads for that id: the input's answer to
+        /// "FieldUtils.SetBaseDataFieldValue", else a bare reference of that id.
+        /// </summary>
         public static void SetBaseDataFieldValue(Context ctx, BaseDataField field, DynamicObject dataEntity, object value)
         {
             DynamicObject reference = new DynamicObject(field.RefFormDynamicObjectType);
             reference["Id"] = value;
-            dataEntity[field.PropertyName] = reference;
+            dataEntity[field.PropertyName] = Host.Answer("FieldUtils.SetBaseDataFieldValue", typeof(DynamicObject),
+                new object[] { field.Key, value }, field.RefFormDynamicObjectType, reference);
         }
 
         public static void SetAssistantFieldValue(Context ctx, AssistantField field, DynamicObject dataEntity, string value)

@@ -35,14 +35,15 @@ namespace StandIn
 
         /// <summary>
         /// Answers a call of <paramref name="member"/> ("Interface.Member") from the input, the n-th call
-        /// from "Interface.Member@n" where given (a null answer gives null); else an empty or default value. The call is recorded.
+        /// from "Interface.Member@n" where given (a null answer gives null); else <paramref name="otherwise"/>, or an empty or
+        /// default value. The call is recorded.
         /// </summary>
-        public static object Answer(string member, Type type, object[] args, DynamicObjectType objectType = null)
+        public static object Answer(string member, Type type, object[] args, DynamicObjectType objectType = null, object otherwise = null)
         {
             int n = calls[member] = calls.GetValueOrDefault(member) + 1;
             string key = answers.ContainsKey(member + "@" + n) ? member + "@" + n : member;
             JsonNode node = answers[key];
-            object result = type == typeof(void) ? null : node == null && !answers.ContainsKey(key) ? Empty(type) : ToValue(node, type, objectType);
+            object result = type == typeof(void) ? null : node == null && !answers.ContainsKey(key) ? otherwise ?? Empty(type) : ToValue(node, type, objectType);
             Log.Add("call " + member + "(" + string.Join(", ", (args ?? new object[0]).Where(a => a is not Context && a is not DynamicObjectType).Select(Format)) + ")"
                 + (type == typeof(void) ? "" : " -> " + Format(result)));
             // The entry rows of the bill objects handed over show what the service was given.
@@ -199,7 +200,7 @@ namespace StandIn
             }
             else if (result is IList list)
             {
-                Type item = concrete.IsGenericType ? concrete.GetGenericArguments()[0] : typeof(object);
+                Type item = concrete.GetInterface("IList`1")?.GetGenericArguments()[0] ?? typeof(object);
                 foreach (JsonNode child in (JsonArray)node)
                 {
                     list.Add(ToValue(child, item, objectType));
@@ -241,14 +242,19 @@ namespace StandIn
 
         /// <summary>
         /// A JSON object as a bill object: nested objects are reference objects (their Id also under Name_Id),
-        /// arrays of objects entry collections, an object of locale ids a LocaleValue.
+        /// arrays of objects entry collections, an object of locale ids a LocaleValue; "$fromDatabase": true marks it loaded
+        /// from the database.
         /// </summary>
         public static DynamicObject ToObject(JsonObject node, DynamicObjectType type)
         {
             DynamicObject obj = new DynamicObject(type ?? new DynamicObjectType("Object"));
             foreach (var kv in node)
             {
-                if (kv.Value is JsonArray array && (array.Count == 0 || array[0] is JsonObject))
+                if (kv.Key == "$fromDatabase")
+                {
+                    obj.DataEntityState.FromDatabase = (bool)kv.Value;
+                }
+                else if (kv.Value is JsonArray array && (array.Count == 0 || array[0] is JsonObject))
                 {
                     DynamicObjectType itemType = obj.DynamicObjectType.GetItemType(kv.Key);
                     obj[kv.Key] = ToCollection(array, itemType, obj);
@@ -282,6 +288,13 @@ namespace StandIn
                 collection.Add(ToObject(row, collection.DynamicCollectionItemPropertyType));
             }
             return collection;
+        }
+
+        /// <summary>A host's argument object as its set properties, "{Name: value, …}".</summary>
+        public static string Properties(object value)
+        {
+            return "{" + string.Join(", ", value.GetType().GetProperties().Select(p => (p.Name, Value: p.GetValue(value)))
+                .Where(v => v.Value != null).Select(v => v.Name + ": " + Format(v.Value))) + "}";
         }
 
         /// <summary>A readable form of a value for the output.</summary>
