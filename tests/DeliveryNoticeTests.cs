@@ -62,14 +62,14 @@ namespace Tests
         {
             string output = Run.PlugIn("DeliveryNotice.CreDelNoticeControlForWF", """
                 {"formId": "SAL_DELIVERYNOTICE",
-                 "bills": [{"Id": 1, "SAL_DELIVERYNOTICEFIN": [{"Id": 11, "FCrePreBatchOver": false, "FCreMonControlOver": false}]},
-                           {"Id": 2, "SAL_DELIVERYNOTICEFIN": [{"Id": 21, "FCrePreBatchOver": false, "FCreMonControlOver": false}]}],
+                 "bills": [{"Id": 1, "SAL_DELIVERYNOTICEFIN": [{"Id": 11, "CrePreBatchOver": false, "CreMonControlOver": false}]},
+                           {"Id": 2, "SAL_DELIVERYNOTICEFIN": [{"Id": 21, "CrePreBatchOver": false, "CreMonControlOver": false}]}],
                  "answers": {"CreditFuncs.GetOverCreditControls@1": {"CREPREBATCHOVER": true, "CREMONCONTROLOVER": false},
                              "CreditFuncs.GetOverCreditControls@2": {"CREPREBATCHOVER": false, "CREMONCONTROLOVER": true}}}
                 """);
             Assert.Contains("field keys: FCrePreBatchOver, FCreMonControlOver,", output);
-            Assert.Contains("SAL_DELIVERYNOTICEFIN {Id: 11, FCrePreBatchOver: True, FCreMonControlOver: False}", output);
-            Assert.Contains("SAL_DELIVERYNOTICEFIN {Id: 21, FCrePreBatchOver: False, FCreMonControlOver: True}", output);
+            Assert.Contains("SAL_DELIVERYNOTICEFIN {Id: 11, CrePreBatchOver: True, CreMonControlOver: False}", output);
+            Assert.Contains("SAL_DELIVERYNOTICEFIN {Id: 21, CrePreBatchOver: False, CreMonControlOver: True}", output);
         }
 
         private const string WriteBack = """

@@ -52,10 +52,8 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.DeliveryNotice
                 DynamicObject finRowData = (dataEntity["SAL_DELIVERYNOTICEFIN"] as DynamicObjectCollection)[0];
                 //获取压批超信用时和月结超信用时
                 Dictionary<string, object> result = creditFun.GetOverCreditControls(this.Context, this.BusinessInfo, dataEntity);
-                // Unlike the credit plug-in, these are written under keys with the F prefix, so
-                // they must match the property names of the finance entity.
-                finRowData["FCrePreBatchOver"] = result["CREPREBATCHOVER"];
-                finRowData["FCreMonControlOver"] = result["CREMONCONTROLOVER"];
+                finRowData["CrePreBatchOver"] = result["CREPREBATCHOVER"];
+                finRowData["CreMonControlOver"] = result["CREMONCONTROLOVER"];
             }
         }
     }
