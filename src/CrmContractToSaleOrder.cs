@@ -107,10 +107,10 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn
                             orderplandynobj = new DynamicObject(orderplan);
                             orderplandynobj["RecAdvanceRate"] = Convert.ToDecimal(planrow["FRecAdvanceRate"]);
                             orderplandynobj["RecAdvanceAmount"] = Convert.ToDecimal(planrow["FRecAdvanceAmount"]);
-                            // A minimum DateTime read back as text marks an unset due date; it is
+                            // A minimum DateTime marks an unset due date; it is
                             // skipped so MustDate is left unset rather than given the minimum
                             // date.
-                            if (!((object)planrow["FMustDate"]).ToString().Equals("0001-01-01 00:00:00"))
+                            if (Convert.ToDateTime(planrow["FMustDate"]) != DateTime.MinValue)
                             {
                                 orderplandynobj["MustDate"] = Convert.ToDateTime(planrow["FMustDate"]);
                             }
