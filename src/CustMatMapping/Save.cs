@@ -68,8 +68,8 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.CustMatMapping
 
                 if (lstfids.Any())
                 {
-                    // Builds the MERGE statement. On Oracle the WITH clause must come before the
-                    // USING select, and elsewhere MERGE comes first. Oracle also gets a closing
+                    // Builds the MERGE statement. On Oracle the WITH clause goes inside the
+                    // USING select, and elsewhere it comes before MERGE. Oracle also gets a closing
                     // ";". The fids are longs, so joining them into the SQL text gives only digits
                     // and commas.
                     string mergeSql = "merge into " + "t_Sal_CustMatMappingEntry" + " cm USING(";
@@ -91,8 +91,8 @@ inner join temp_checked temp on temp.fsaleorgid = tscm.fsaleorgid and temp.fcust
 where not exists (select 1 from temp_checked temp where temp.fentryid = tscme.fentryid)
 ) c on (cm.fentryid = c.fentryid)
 when matched then
-update set CM.FDEFCARRY='0' {2}", this.Context.DatabaseType == DatabaseType.Oracle ? "" : mergeSql,
-                                this.Context.DatabaseType == DatabaseType.Oracle ? mergeSql : "",
+update set CM.FDEFCARRY='0' {2}", this.Context.DatabaseType == DatabaseType.Oracle ? mergeSql : "",
+                                this.Context.DatabaseType == DatabaseType.Oracle ? "" : mergeSql,
                                 this.Context.DatabaseType == DatabaseType.Oracle ? ";" : "",
                                 string.Join(",", lstfids)); //拼写SQL时的细节差异
                     // Clears FDEFCARRY on every other entry, in any mapping, with the same org,
