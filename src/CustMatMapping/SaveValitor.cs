@@ -8,6 +8,7 @@ using Kingdee.BOS.Resource;
 using Kingdee.BOS.Util;
 using Kingdee.K3.SCM.App.Sal.ServicePlugIn.CustMatMapping;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 
 namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.CustMatMapping
@@ -40,7 +41,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.CustMatMapping
                     DynamicObjectCollection custMatDetail = item.DataEntity["SAL_CustMatMappingEntry"] as DynamicObjectCollection;
                     if (custMatDetail != null && custMatDetail.Count > 0)
                     {
-                        string custMatNumber = "";
+                        HashSet<string> custMatNumbers = new HashSet<string>();
                         foreach (DynamicObject dyItem in custMatDetail)
                         {
                             var custMatNumberTemp = Convert.ToString(dyItem["CustMatNo"]);
@@ -48,10 +49,9 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.CustMatMapping
                             // (FId's second '&' part differs from this row's Id) with the same
                             // sales org, customer and number, compared ignoring case.
                             count = custMatData.Count(p => Convert.ToInt64(p["FId"].ToString().Split('&')[1]) != Convert.ToInt64(dyItem["Id"]) && Convert.ToInt64(p["FSaleOrgId"]) == salOrgId && Convert.ToInt64(p["FCustomerId"]) == custId && p["FNumber"].ToString().EqualsIgnoreCase(Convert.ToString(dyItem["CustMatNo"])));
-                            // The second test catches a repeat of the previous row's number within
-                            // the same bill, so only adjacent duplicates in entry order are caught
-                            // this way, and it is case-sensitive.
-                            if (count > 0 || custMatNumber == custMatNumberTemp)
+                            // The second test catches a repeat of any earlier row's number within
+                            // the same bill, and it is case-sensitive.
+                            if (count > 0 || custMatNumbers.Contains(custMatNumberTemp))
                             {
                                 validateContext.AddError(null, new ValidationErrorInfo("",
                                                            "", item.DataEntityIndex, item.RowIndex,
@@ -60,7 +60,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.CustMatMapping
                                                            "",
                                                            ErrorLevel.FatalError));
                             }
-                            custMatNumber = custMatNumberTemp;
+                            custMatNumbers.Add(custMatNumberTemp);
                         }
                     }
                    
