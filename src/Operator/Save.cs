@@ -124,7 +124,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.Operator
                         // exist in the view come back and are evicted.
                         string updateSql = string.Format(@"select FID from {0} v where EXISTS (SELECT 1 FROM TABLE(fn_StrSplit(@FHeadFId, ',', 1)) B WHERE B.FID = v.fid) ", tableName);
                         var updateData = DBUtils.ExecuteDynamicObject(this.Context, updateSql,null,null,CommandType.Text,new SqlParam[] {
-                                            new SqlParam("@FHeadFId", KDDbType.Int64, operatorBillIds.Distinct().ToArray())
+                                            new SqlParam("@FHeadFId", KDDbType.udt_inttable, operatorBillIds.Distinct().ToArray())
                                             });
                         var fidList = updateData.Select(m => Convert.ToString(m["FID"])).ToList();
                         // Cache keys are the FID values from the view, given as strings.
