@@ -14,7 +14,8 @@ namespace Tests
                                      {"Id": 12, "SrcType": "SAL_ConsignmentSettle", "SoorDerno": "", "FEntity_Link": [{"SId": 502}]}]},
               {"Id": 200, "FFormId": "SAL_OUTSTOCK", "BillTypeID": {"Id": "f9744c3493db410cbe2ef85a5a1290c3"}, "StockOrgId": {"Id": 2},
                "SaleDeptID": {"Id": 32}, "DeliveryDeptID": {"Id": 42}, "SAL_OUTSTOCKENTRY": [{"Id": 21, "SoorDerno": "SO002"}]}],
-             "answers": {"ICommonService.GetSystemProfile@1": "true", "ICommonService.GetSystemProfile@2": "true", "ICommonService.GetSystemProfile@3": "2"}}
+             "answers": {"ICommonService.GetSystemProfile@1": "true", "ICommonService.GetSystemProfile@2": "true", "ICommonService.GetSystemProfile@3": "2",
+                         "IUserParameterService.Load": {"FSaveAndSubmit": true}}}
             """;
 
         private const string Save = """
@@ -88,7 +89,7 @@ namespace Tests
             Assert.Contains("SoorDerno: \"SO001\", PickDeptId_Id: 31,", output);
             Assert.Contains("SoorDerno: \"\", PickDeptId_Id: 41,", output);
             Assert.Contains("SoorDerno: \"SO002\", PickDeptId_Id: 32,", output);
-            Assert.Contains("call IDRPBaseService.AutoCreateBillByConvertRule({SrcFormId: \"SAL_OUTSTOCK\", DestFormId: \"STK_InStock\", DestBillTypeId: \"503b2f425825455ea0a9c545a8045b01\", DestDocumentStatus: \"P\"}, [{PrimaryKeyValue: \"200\",", output);
+            Assert.Contains("call IDRPBaseService.AutoCreateBillByConvertRule({SrcFormId: \"SAL_OUTSTOCK\", DestFormId: \"STK_InStock\", DestBillTypeId: \"503b2f425825455ea0a9c545a8045b01\", DestDocumentStatus: \"B\"}, [{PrimaryKeyValue: \"200\",", output);
             Assert.Contains("TT.FOutQty=ST.FSTOCKOUTQTY | @FID=[501, 502]", output);
             Assert.Contains("MERGE INTO T_SAL_CONSIGSETTLEENTRY_R", output);
             Assert.Contains("update set TT.FSignStatus='B' | @FID=[11, 12, 21]", output);

@@ -204,7 +204,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.OutStock
                     when matched then update set TT.FSignStatus='B'";
 
                     SqlParam[] paramList = new SqlParam[] {
-                                new SqlParam("@FID", KDDbType.Int64, orderEntryIds.Distinct().ToArray()) };
+                                new SqlParam("@FID", KDDbType.udt_inttable, orderEntryIds.Distinct().ToArray()) };
 
                     // Runs inside the audit transaction, so a failure here rolls back the audit.
                     DBUtils.Execute(this.Context, sql, paramList);
@@ -305,9 +305,13 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.OutStock
             ConvertArgs args = new ConvertArgs();
             args.SrcFormId = "SAL_OUTSTOCK";
             args.DestFormId = "STK_InStock";
-            // A new receipt starts in status "P", and "C" is used only when the audit-on-convert
-            // option holds.
-            args.DestDocumentStatus = "P";
+            // A new receipt starts in status "A", "B" is used when the save-and-submit option holds,
+            // and "C" is used only when the audit-on-convert option holds.
+            args.DestDocumentStatus = "A";
+            if (SaveByConvert)
+            {
+                args.DestDocumentStatus = "B";
+            }
             if (AuditByConvert)
             {
                 args.DestDocumentStatus = "C";
