@@ -170,7 +170,7 @@ namespace Tests
             Assert.Contains("bill {Id: 0, BillNo: \"XSCKD001_003\", BillTypeID_Id: \"other\", DisassemblyFlag: True}", output);
             Assert.Contains("DisPriceQty: 2, FBaseARJoinQty: 0, ReturnQty: 0, BaseInvoicedQty: 0,", output);
             Assert.Contains("{Id: 11, PriceUnitQty: 12, PriceBaseQty: 24, FBaseARJoinQty: 6, ARNOTJOINQTY: 9}", output);
-            Assert.Contains("LIKE '100_%'", output);
+            Assert.Contains("LIKE '100/_%' ESCAPE '/'", output);
             Assert.Contains("call IBusinessFlowTrackerService.Audit(", output);
         }
 

@@ -204,7 +204,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.OutStock
             {
                 //拼接SQL查询表已有相同ID的单据数量
                 string sSQL = string.Format(@"select Max(h.FBillNo) from T_SAL_OUTSTOCKENTRY e
-                                inner join T_SAL_OUTSTOCK h on e.FID=h.FID  where e.FSRCENTRYID LIKE '{0}_%' ", lOldFid);
+                                inner join T_SAL_OUTSTOCK h on e.FID=h.FID  where e.FSRCENTRYID LIKE '{0}/_%' ESCAPE '/' ", lOldFid);
                 //查询结果
                 string sCount = DBUtils.ExecuteScalar<string>(ctx, sSQL, "0");
 
