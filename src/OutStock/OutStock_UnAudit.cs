@@ -255,10 +255,10 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.OutStock
         {
             bool isCreateNewOrder = false;
             // Any row means some delivery entry has a source entry id that begins with this bill's
-            // id followed by at least one more character; such bills are treated as split
+            // id followed by an underscore; such bills are treated as split
             // originals.
             string sql = string.Format(@"select 1 from t_sal_outstockentry e
-                                inner join t_sal_outstock h on e.FID=h.FID  where e.FSRCENTRYID LIKE '{0}_%' ", lFId);
+                                inner join t_sal_outstock h on e.FID=h.FID  where e.FSRCENTRYID LIKE '{0}!_%' ESCAPE '!' ", lFId);
             object objRet = DBUtils.ExecuteScalar(ctx, sql, 0);
 
             // ExecuteScalar gives null when no row matches, so the bill passes; the selected
