@@ -216,9 +216,9 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.OutStock
                 && StringUtils.EqualsIgnoreCase(id, "SAL_SaleOrder")
                 && StringUtils.EqualsIgnoreCase(e.SourceCommitField.Key, "FBaseStockOutQty"))
             {
-                // Bill-type parameters are read once per plug-in instance from the first sales
-                // order seen. Later orders reuse the cached value even if their bill type differs.
-                if (m_SOBillTypeId.Equals(""))
+                // Bill-type parameters are cached per bill type and read again whenever a sales
+                // order of a different bill type is met.
+                if (!m_SOBillTypeId.Equals(e.SourceDataObject["BillTypeId_Id"].ToString()))
                 {
                     m_SOBillTypeId = e.SourceDataObject["BillTypeId_Id"].ToString();
                     ICommonService commonService = Kingdee.K3.SCM.Contracts.ServiceFactory.GetCommonService(this.Context);
@@ -703,9 +703,9 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.OutStock
             // 发货通知单出库关闭：按单据类型参数【出库关闭发货通知单】关闭发货通知单
             if (StringUtils.EqualsIgnoreCase(id, "SAL_DELIVERYNOTICE") && StringUtils.EqualsIgnoreCase(e.SourceCommitField.Key, "FBASESUMOUTQTY"))
             {
-                // Cached once from the first delivery notice, like the sales-order bill type
-                // above.
-                if (m_DNBillTypeId.Equals(""))
+                // Cached per bill type and read again when a delivery notice of a different bill
+                // type is met, like the sales-order bill type above.
+                if (!m_DNBillTypeId.Equals(e.SourceDataObject["BillTypeId_Id"].ToString()))
                 {
                     m_DNBillTypeId = e.SourceDataObject["BillTypeId_Id"].ToString();
                     ICommonService commonService = Kingdee.K3.SCM.Contracts.ServiceFactory.GetCommonService(this.Context);
