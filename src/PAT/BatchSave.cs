@@ -441,9 +441,11 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.PAT
             }
             else if (sPriceObject == "B")
             {
-                // Item-group rows never read unit, aux property, BOM or lot. Here lMaterialId and
-                // lMaterialId_Compare both stay 0, so that condition always holds. Only quantity,
-                // dates and custom fields separate two group rows.
+                // Item-group rows never read aux property, BOM or lot. Here lMaterialId and
+                // lMaterialId_Compare hold the unit ids, so only quantity, unit, dates and custom
+                // fields separate two group rows.
+                lMaterialId = Convert.ToInt64(doSalAdjustResult["MatUnitId_Id"]);
+                lMaterialId_Compare = Convert.ToInt64(doSalAdjustResultCompare["MatUnitId_Id"]);
                 if (decToQty == decToQty_Compare && lMaterialId == lMaterialId_Compare && dtSeEffDate == dtSeEffDate_Compare
                                && dtUnEffDate == dtUnEffDate_Compare && sResultDefBaseDataO == sResultDefBaseDataO_Compare
                                && sResultDefBaseDataT == sResultDefBaseDataT_Compare
