@@ -41,6 +41,16 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.PAT
             e.FieldKeys.Add("FAuxPropId");
             e.FieldKeys.Add("FUnEffective");
             e.FieldKeys.Add("FMatUnitId");
+            e.FieldKeys.Add("FBomId");
+            e.FieldKeys.Add("FLot");
+            e.FieldKeys.Add("FBeforeDefBaseDataO");
+            e.FieldKeys.Add("FBeforeDefBaseDataT");
+            e.FieldKeys.Add("FAfterDefBaseDataO");
+            e.FieldKeys.Add("FAfterDefBaseDataT");
+            e.FieldKeys.Add("FAfterDefAssistantO");
+            e.FieldKeys.Add("FAfterDefAssistantT");
+            e.FieldKeys.Add("FAfterDefTextO");
+            e.FieldKeys.Add("FAfterDefTextT");
             base.OnPreparePropertys(e);
         }
 
