@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using Kingdee.BOS;
@@ -101,7 +102,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn
                 var filter = new Kingdee.BOS.Core.SqlBuilder.QueryBuilderParemeter
                 {
                     FormId = "SAL_ADJUSTPRICE",
-                    FilterClauseWihtKey = string.Format(" FPLANEFFECTIVEDATE <=TO_DATE('{0}','YYYY-MM-DD HH:MI:SS') AND FDOCUMENTSTATUS='C' and FEffectiveStatus='K'", systemCurrentTime)
+                    FilterClauseWihtKey = string.Format(" FPLANEFFECTIVEDATE <=TO_DATE('{0}','YYYY-MM-DD HH24:MI:SS') AND FDOCUMENTSTATUS='C' and FEffectiveStatus='K'", systemCurrentTime.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture))
                 };
                 return viewService.Load(ctx, documentType, filter);
             }
@@ -340,10 +341,11 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn
                 #region 根据以上条件更新销售价目表
                 if (sPriceObject == "A")
                 {
-                    // In material mode the dates are not part of the key, but auxiliary property,
-                    // BOM and lot are. BOM and lot are also overwritten, which has no effect
+                    // In material mode the dates are part of the key, together with auxiliary property,
+                    // BOM and lot. BOM and lot are also overwritten, which has no effect
                     // because they already matched.
                     if (nMaterialId == nAdjustMaterialId && nUnitId == nAdjustUnitId && nTo == nAdjustTo && nAuxId == nAdjustAuxId && nBomId == nAdjustBomId && nLotO == nLotT
+                        && sEffDate == sAdjustEffDate && sUnEffDate == sAdjustUnEffDate
                         && nDefBaseDataOId == nAfterDefBaseDataOId && nDefBaseDataTId == nAfterDefBaseDataTId && nDefAssistantOId == nAfterDefAssistantOId && nDefAssistantTId == nAfterDefAssistantTId
                         && nDefTextO == nAfterDefTextO && nDefTextT == nAfterDefTextT && nDefPriceO == nAfterDefPriceO && nDefPriceT == nAfterDefPriceT)
                     {
