@@ -83,33 +83,32 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn
                     var local = returnHead["LocalCurrId"] as DynamicObject;
                     var type = returnHead["ExchangeTypeId"] as DynamicObject;
                     var settle = returnHead["SettleCurrId"] as DynamicObject;
-                    if (local == null || type == null || settle == null)
+                    // A head without currency or rate type keeps its rate as mapped; the
+                    // business type below is still filled.
+                    if (local != null && type != null && settle != null)
                     {
-                        // break, not continue: one head without currency or rate type stops rate
-                        // and business-type filling for every later head too.
-                        break;
-                    }
-                    long localCurrencyID = Convert.ToInt64(local["Id"]);
-                    // 汇率类型
-                    long exchangeTypeID = Convert.ToInt64(type["Id"]);
-                    // 结算币别
-                    long settleCurrencyID = Convert.ToInt64(settle["Id"]);
-                    // Same currency on both sides means a rate of exactly 1, with no lookup.
-                    if (localCurrencyID == settleCurrencyID)
-                    {
-                        returnHead["ExchangeRate"] = 1;
-                    }
-                    else
-                    {
-                        var date = Convert.ToDateTime(head.DataEntity["Date"]);
-                        var currService = ServiceHelper.GetService<Kingdee.K3.SCM.Contracts.ICommonService>();
-                        // Rate is looked up from settlement to local currency for the bill date,
-                        // used as both start and end of the range; Key is the rate and Value its
-                        // decimal places.
-                        var rateInfo = currService.GetExchangeRateAndDecimal(this.Context, settleCurrencyID, localCurrencyID, exchangeTypeID, date, date);
-                        // Rounds to the currency's decimal count, for example 6.83456 with 4
-                        // decimals gives 6.8346.
-                        returnHead["ExchangeRate"] = Math.Round(rateInfo.Key, Convert.ToInt16(rateInfo.Value));
+                        long localCurrencyID = Convert.ToInt64(local["Id"]);
+                        // 汇率类型
+                        long exchangeTypeID = Convert.ToInt64(type["Id"]);
+                        // 结算币别
+                        long settleCurrencyID = Convert.ToInt64(settle["Id"]);
+                        // Same currency on both sides means a rate of exactly 1, with no lookup.
+                        if (localCurrencyID == settleCurrencyID)
+                        {
+                            returnHead["ExchangeRate"] = 1;
+                        }
+                        else
+                        {
+                            var date = Convert.ToDateTime(head.DataEntity["Date"]);
+                            var currService = ServiceHelper.GetService<Kingdee.K3.SCM.Contracts.ICommonService>();
+                            // Rate is looked up from settlement to local currency for the bill date,
+                            // used as both start and end of the range; Key is the rate and Value its
+                            // decimal places.
+                            var rateInfo = currService.GetExchangeRateAndDecimal(this.Context, settleCurrencyID, localCurrencyID, exchangeTypeID, date, date);
+                            // Rounds to the currency's decimal count, for example 6.83456 with 4
+                            // decimals gives 6.8346.
+                            returnHead["ExchangeRate"] = Math.Round(rateInfo.Key, Convert.ToInt16(rateInfo.Value));
+                        }
                     }
                 }
 
