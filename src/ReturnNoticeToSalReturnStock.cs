@@ -99,29 +99,27 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn
                     DynamicObject localCur = head["LocalCurrId"] as DynamicObject;
                     DynamicObject exchgangeTyep = head["ExchangeTypeId"] as DynamicObject;
                     DynamicObject settleCurr = head["SettleCurrId"] as DynamicObject;
-                    // A missing currency or rate type ends the loop, so this head and all later
-                    // heads skip both the rate and business type filling.
-                    if (localCur == null || exchgangeTyep == null || settleCurr == null)
+                    // A missing currency or rate type skips only the rate filling of this head.
+                    if (localCur != null && exchgangeTyep != null && settleCurr != null)
                     {
-                        break;
-                    }
-                    long localID = Convert.ToInt64(localCur["Id"]);
-                    long exchgangeTyepID = Convert.ToInt64(exchgangeTyep["Id"]);
-                    long settleCurrID = Convert.ToInt64(settleCurr["Id"]);
+                        long localID = Convert.ToInt64(localCur["Id"]);
+                        long exchgangeTyepID = Convert.ToInt64(exchgangeTyep["Id"]);
+                        long settleCurrID = Convert.ToInt64(settleCurr["Id"]);
 
-                    // Same local and settlement currency means a rate of exactly 1 with no lookup.
-                    if (localID == settleCurrID)
-                    {
-                        head["ExchangeRate"] = 1;
-                    }
-                    else
-                    {
-                        DateTime lDate = Convert.ToDateTime(linkData.DataEntity["Date"]);
-                        var commonBusinessService = ServiceHelper.GetService<ICommonService>();
-                        // The rate is looked up for the bill date, from settlement currency to
-                        // local currency, and rounded to the decimal places the service returns.
-                        KeyValuePair<decimal, int> temp = commonBusinessService.GetExchangeRateAndDecimal(this.Context, settleCurrID, localID, exchgangeTyepID, lDate, lDate);
-                        head["ExchangeRate"] = Math.Round(temp.Key, Convert.ToInt16(temp.Value));
+                        // Same local and settlement currency means a rate of exactly 1 with no lookup.
+                        if (localID == settleCurrID)
+                        {
+                            head["ExchangeRate"] = 1;
+                        }
+                        else
+                        {
+                            DateTime lDate = Convert.ToDateTime(linkData.DataEntity["Date"]);
+                            var commonBusinessService = ServiceHelper.GetService<ICommonService>();
+                            // The rate is looked up for the bill date, from settlement currency to
+                            // local currency, and rounded to the decimal places the service returns.
+                            KeyValuePair<decimal, int> temp = commonBusinessService.GetExchangeRateAndDecimal(this.Context, settleCurrID, localID, exchgangeTyepID, lDate, lDate);
+                            head["ExchangeRate"] = Math.Round(temp.Key, Convert.ToInt16(temp.Value));
+                        }
                     }
                 }
 
