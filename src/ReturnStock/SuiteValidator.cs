@@ -205,9 +205,17 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.ReturnStock
                 return false;
             }
             List<string> lstRowIdSet = null;
-            // Only parents that have child rows in the return are checked, and the keys are
-            // return-row RowIds compared with upstream FParentRowId values. A parent with no
-            // children, or one whose id is not found upstream, passes here.
+            // A parent with no child rows in the return fails when its upstream parent has children.
+            foreach (string sParentId in lstCurrParentRowIds)
+            {
+                if (!dicCurrSonRowIds.ContainsKey(sParentId) && dicUpSonRowIds.ContainsKey(sParentId) && dicUpSonRowIds[sParentId].Count > 0)
+                {
+                    return false;
+                }
+            }
+            // Here parents that have child rows in the return are checked, and the keys are
+            // return-row RowIds compared with upstream FParentRowId values. A parent whose id
+            // is not found upstream passes here.
             foreach (KeyValuePair<string, List<string>> kvp in dicCurrSonRowIds)
             {
                 if (dicUpSonRowIds.ContainsKey(kvp.Key))  //是否存在相同的父项
