@@ -49,7 +49,7 @@ namespace Tests
                      {"CustTypeID": {"Id": "T'1"}, "IsDefList": true}]}],
                  "answers": {"IOrganizationService.GetBaseDataType": "TYPE"}}
                 """.Replace("TYPE", customerType));
-            Assert.Contains("| @State=\"A\" | @FID=[11, 21]", output);
+            Assert.Contains("| @State=\"A\" | @FID=\"11,21\"", output);
             Assert.Contains("sql Update t_bd_customer set FPRICELISTID =  1 where fcustid = 501 and FTRADINGCURRID = 1", output);
             Assert.DoesNotContain("fcustid = 502", output);
             Assert.Contains("sql Update t_bd_customer set FPRICELISTID =  2 " + typeFilter, output);
@@ -63,7 +63,7 @@ namespace Tests
             string output = Run.PlugIn(plugIn, Lists);
             Assert.Contains("UPDATE T_SAL_PRICELIST AS  A SET FAUDITSTATUS= @State", output);
             Assert.Contains("UPDATE T_SAL_PRICELISTENTRY SET FROWAUDITSTATUS= @State", output);
-            Assert.Equal(2, output.Split("| @State=\"" + state + "\" | @FID=[11, 12, 21]\n").Length - 1);
+            Assert.Equal(2, output.Split("| @State=\"" + state + "\" | @FID=\"11,12,21\"\n").Length - 1);
         }
 
         [Fact]

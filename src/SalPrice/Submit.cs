@@ -81,14 +81,14 @@ EXISTS ( SELECT 1 FROM T_SAL_PRICELISTENTRY AS B WHERE A.FID=B.FID AND EXISTS
             List<SqlParam> lstParam = new List<SqlParam>();
             lstParam.Add(new SqlParam("@State", DbType.AnsiString, destState));
             // Distinct keeps each id once in the list passed to the SQL.
-            lstParam.Add(new SqlParam("@FID", DbType.String, priceListEntryIds.Distinct().ToArray()));
+            lstParam.Add(new SqlParam("@FID", DbType.String, string.Join(",", priceListEntryIds.Distinct())));
             listSqlExt.Add(new SqlObject(StrSqlExt, lstParam));
 
             StrSqlExt = @" UPDATE T_SAL_PRICELISTENTRY SET FROWAUDITSTATUS= @State WHERE 
 EXISTS (SELECT 1 FROM TABLE(fn_StrSplit(@FID, ',',1)) C WHERE T_SAL_PRICELISTENTRY.FENTRYID  = C.FID) ";
             lstParam = new List<SqlParam>();
             lstParam.Add(new SqlParam("@State", DbType.AnsiString, destState));
-            lstParam.Add(new SqlParam("@FID", DbType.String, priceListEntryIds.Distinct().ToArray()));
+            lstParam.Add(new SqlParam("@FID", DbType.String, string.Join(",", priceListEntryIds.Distinct())));
             listSqlExt.Add(new SqlObject(StrSqlExt, lstParam));
             // Both updates are sent in one batch, so header and row status are written together.
             DBUtils.ExecuteBatch(ctx,listSqlExt);
