@@ -36,7 +36,11 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.SaleOrder
         }
         public override void AfterExecuteOperationTransaction(AfterExecuteOperationTransaction e)
         {
-            // Unlike MRPClose, there is no null check on SelectedRows here.
+            // Push-type sub-ledgers have no SelectedRows; as in MRPClose, they are left as they are.
+            if (e.SelectedRows == null)
+            {
+                return;
+            }
             List<long> entryInterIDs = new List<long>();
 
             foreach (ExtendedDataEntity row in e.SelectedRows)
