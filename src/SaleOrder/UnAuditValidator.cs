@@ -149,10 +149,9 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.SaleOrder
                 {
                     fBillNo = Convert.ToString(rd["FBILLNO"]);
                     fSaleOrderId = Convert.ToInt64(rd["FSALEORDERID"]);
-                    // A receipt bill is reported only once across the whole batch. If it is linked
-                    // to several orders or has several entry rows, the error attaches to the first
-                    // order row read.
-                    if (!lstFBillNos.Contains(fBillNo))
+                    // A receipt bill is reported once for each linked order. If it has several
+                    // entry rows for the same order, only one error is added for that order.
+                    if (!lstFBillNos.Contains(fBillNo + "|" + fSaleOrderId))
                     {
                         validateContext.AddError(null, new ValidationErrorInfo(
                             "",
@@ -163,7 +162,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.SaleOrder
                             string.Format(ResManager.LoadKDString("销售订单与收款单{0}相关联，不能反审核", "005129030001114", SubSystemType.SCM), fBillNo),
                             "",
                             ErrorLevel.Error));
-                        lstFBillNos.Add(fBillNo);
+                        lstFBillNos.Add(fBillNo + "|" + fSaleOrderId);
                     }
                 }
             }
