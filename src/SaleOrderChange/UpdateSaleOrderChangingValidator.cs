@@ -22,6 +22,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.SaleOrderChange
     {
         private Context _ctx;
         private ValidateContext _validateContext;
+        private Dictionary<long, string> _changeBillTypes = new Dictionary<long, string>();
         /// <summary>
         /// Runs in three steps. First, per-request checks collect the lines. Then deleted lines are
         /// checked against downstream bills. Then all linked lines are checked in one database
@@ -31,6 +32,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.SaleOrderChange
         {
             _ctx = ctx;
             _validateContext = validateContext;
+            _changeBillTypes = new Dictionary<long, string>();
             string FBillType = "";
             bool SOChangeNotValidatePOMOQty = false;
             Dictionary<long, object> SOChangeClosePara;
@@ -51,6 +53,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.SaleOrderChange
                 EntryCollection = item["SaleOrderChangeEntry"] as DynamicObjectCollection;
                 String CanUpdateStatus = "";
                 FBillType = Convert.ToString((Object)item["FBillTypeID_Id"]);
+                _changeBillTypes[requestId] = FBillType;
 
                 DynamicObject orgObj = item["SaleOrgId"] as DynamicObject;
 
@@ -179,8 +182,8 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.SaleOrderChange
             //变更单分录修改校验
             if (ModifyEntryObj.Count > 0)
             {
-                // The bill type passed is the last one read in the loop and applies to all
-                // requests in this batch.
+                // The bill type passed is the last one read in the loop; each row uses its own
+                // request's bill type when it is known.
                 ValidateModifyEntryIsCorrect(ModifyEntryObj, FBillType, SOChangeNotValidatePOMOQty);
             }
         }
@@ -218,12 +221,16 @@ tmp.*,isnull(e.fid,-1) FSoChangeEntryId from T_SAL_ORDER a
                 {
                     while (reader2.Read())
                     {
-                        // fid here comes from tmp.* after the order columns. The error is tied to
-                        // the source order id, not the change request id.
-                        string fid = reader2["fid"].ToString();
+                        // The error is tied to the change request id from the temp table.
+                        string fid = reader2["fchangefid"].ToString();
                         int frowno = Convert.ToInt32(reader2["frowno"]);
                         String FBillNo = Convert.ToString(reader2["fbillno"]);
                         string reurnType = Convert.ToString(reader2["FRETURNTYPE"]);
+                        string rowBillType;
+                        if (!_changeBillTypes.TryGetValue(Convert.ToInt64(reader2["fchangefid"]), out rowBillType))
+                        {
+                            rowBillType = sBillType;
+                        }
 
                         if (Convert.ToString(reader2["FDocumentStatus"]) != "C")
                         {
@@ -255,7 +262,7 @@ tmp.*,isnull(e.fid,-1) FSoChangeEntryId from T_SAL_ORDER a
                         if (newqty != foldqty)
                         {
                             //销售订单累计
-                            if (sBillType == "6e4b730a35eb4d0da8298ec1e5cc63f1")
+                            if (rowBillType == "6e4b730a35eb4d0da8298ec1e5cc63f1")
                             {
                                 if (newqty < Math.Abs(Convert.ToDecimal(reader2["FDELIVERYJOINQTY"]))
                                     || newqty < Math.Abs(Convert.ToDecimal(reader2["FINVOICEJOINQTY"]))
@@ -269,7 +276,7 @@ tmp.*,isnull(e.fid,-1) FSoChangeEntryId from T_SAL_ORDER a
                                 }
                             }
                             //销售退货
-                            if (sBillType == "3f29921f292b490bbc5775477350ab58")
+                            if (rowBillType == "3f29921f292b490bbc5775477350ab58")
                             {
                                 // Return-type lines are compared against the returned amount.
                                 // Send-type lines below are compared against the delivered amount.
