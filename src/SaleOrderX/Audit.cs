@@ -434,7 +434,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.SaleOrderX
             // The target table is chosen from the first item's form id. All ids are set active in
             // one statement, with the approver and the server time. changeObj must be non-empty.
             // The ids are joined as numbers, and the date is formatted straight into the SQL.
-            string strSqlExcute = string.Format("UPDATE {0} SET FIsActive='B',FActiveDate=TO_DATE('{1}','YYYY-MM-DD HH24:MI:SS'),FActiverId={2} WHERE FID IN ({3})", StringUtils.EqualsIgnoreCase(Convert.ToString(changeObj[0]["FFormId"]), "SAL_XORDER") ? "T_SAL_XORDERFIN" : "T_SAL_ORDERCHANGE", timeService.GetSystemDateTime(ctx), ctx.UserId, string.Join(",", _pkids));
+            string strSqlExcute = string.Format("UPDATE {0} SET FIsActive='B',FActiveDate=TO_DATE('{1}','YYYY-MM-DD HH24:MI:SS'),FActiverId={2} WHERE FID IN ({3})", StringUtils.EqualsIgnoreCase(Convert.ToString(changeObj[0]["FFormId"]), "SAL_XORDER") ? "T_SAL_XORDERFIN" : "T_SAL_ORDERCHANGE", timeService.GetSystemDateTime(ctx).ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture), ctx.UserId, string.Join(",", _pkids));
             DBUtils.Execute(ctx, strSqlExcute);
         }
 
