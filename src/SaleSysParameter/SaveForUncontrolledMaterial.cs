@@ -93,6 +93,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.SaleSysParameter
             foreach (DynamicObject dyData in DataEntitys)
             {
                 listPriceSysParamObj = new List<DynamicObject>();
+                lOrgId = Convert.ToInt64(dyData["OrgIdForApp"]);
                 DynamicObjectCollection pricesysparamCol = dyData["PriceSysParam"] as DynamicObjectCollection;
                 foreach (DynamicObject priceData in pricesysparamCol)
                 {
@@ -199,6 +200,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.SaleSysParameter
             {
                 //受控可用量参数
                 listAvailableQtySysParamObj = new List<DynamicObject>();
+                lOrgId = Convert.ToInt64(dyData["OrgIdForApp"]);
                 // Same order as the price parameters: delete the organization's rows, then save
                 // the rebuilt list.
                 DynamicObjectCollection availableQtyParamCol = dyData["AvailableQtyEntity"] as DynamicObjectCollection;
@@ -336,8 +338,9 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.SaleSysParameter
                 foreach (DynamicObject priceData in priceList)
                 {
                     seq++;
-                    // Uses ToString with no null check. An empty bill type or form value throws
-                    // here instead of being skipped like it is in the save.
+                    // A row with no bill type or form is skipped, like it is in the save.
+                    if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(priceData["BillFormId"]) || ObjectUtils.IsNullOrEmptyOrWhiteSpace(priceData["BillTypeId_Id"]))
+                        continue;
                     string billTypeId = priceData["BillTypeId_Id"].ToString();
                     string billFormId = priceData["BillFormId"].ToString();
                     string limitPriceCtrlTime = priceData["LimitPriceCtrlTime"].ToString();
