@@ -43,13 +43,13 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn
                 #region 校验金额
                 // The self-join sums advance and received amounts over rows at or before each BUY
                 // row's sequence, so it yields running totals, e.g. rows with advance 100/50 and
-                // received 100/30 give totals 150 and 130. A row is returned when any of those
-                // totals differ, and one error is raised per BUY row of that order.
-                string sql = string.Format(@"SELECT FSEQ,A.FID FROM T_SAL_ORDERPLAN A INNER JOIN 
-                        (SELECT SUM(A.FRECADVANCEAMOUNT) AS FRECADVANCEAMOUNT,SUM(A.FRECAMOUNT) AS FRECAMOUNT,A.FID
+                // received 100/30 give totals 150 and 130. A BUY row is returned when its running
+                // totals differ, and one error is raised for each such row.
+                string sql = string.Format(@"SELECT A.FSEQ,A.FID FROM T_SAL_ORDERPLAN A INNER JOIN 
+                        (SELECT SUM(A.FRECADVANCEAMOUNT) AS FRECADVANCEAMOUNT,SUM(A.FRECAMOUNT) AS FRECAMOUNT,B.FID,B.FSEQ
                         FROM T_SAL_ORDERPLAN A INNER JOIN T_SAL_ORDERPLAN B ON A.FID=B.FID AND A.FSEQ<=B.FSEQ
                         WHERE B.FCONTROLSEND='BUY' AND A.FID=B.FID
-                        GROUP BY A.FID) B ON A.FID=B.FID WHERE B.FRECADVANCEAMOUNT<>B.FRECAMOUNT AND A.FID IN ({0}) AND A.FCONTROLSEND='BUY'", string.Join<long>(",", ids.ToArray()));
+                        GROUP BY B.FID,B.FSEQ) B ON A.FID=B.FID AND A.FSEQ=B.FSEQ WHERE B.FRECADVANCEAMOUNT<>B.FRECAMOUNT AND A.FID IN ({0}) AND A.FCONTROLSEND='BUY'", string.Join<long>(",", ids.ToArray()));
                 using (IDataReader reader = DBUtils.ExecuteReader(ctx, sql))
                 {
                     long orderid;
