@@ -185,6 +185,14 @@ namespace Tests
             Assert.Contains("exception KDException: 物料在目标组织不存在，生成销售退货单失败", output);
         }
 
+        [Fact]
+        public void PurMRBToSalReturnFillsLaterBillsWhenOneLacksItsCurrency()
+        {
+            string output = Run.PlugIn("PurMRBToSalReturn", PurMRB.Replace("MATERIAL", "{\"Id\": 501}").Replace("[{\"LocalCurrId\": {\"Id\": 1}, \"ExchangeTypeId\": {\"Id\": 1}, \"SettleCurrId\": {\"Id\": 2}}]", "[{\"LocalCurrId\": null}]"));
+            Assert.Contains("bill {Id: 1, Date: \"2024-05-01\", BillTypeID_Id: \"BT1\", SaleOrgId_Id: 3, CorrespondOrgId_Id: 30, BussinessType: \"RETURN\"", output);
+            Assert.Contains("SettleCurrId: {Id: 1}, SettleCurrId_Id: 1, ExchangeRate: 1}", output);
+        }
+
         private const string PurMRB = """
             {"formId": "SAL_RETURNSTOCK", "entities": {"FEntity": "SAL_RETURNSTOCKENTRY", "SubHeadEntity": "SAL_RETURNSTOCKFIN"},
              "fields": {"FStockOrgId": {"property": "StockOrgId", "kind": "OrgField"}, "FRetcustId": {"property": "RetcustId", "kind": "BaseDataField"},
@@ -224,6 +232,13 @@ namespace Tests
             Assert.Contains("ExchangeRate: 6.4568", output);
             Assert.DoesNotContain("T_SAL_RETURNNOTICEENTRY", output);
             Assert.Contains("{Id: 11, IsReturnCheck: True, MaterialID_Id: 500}", output);
+        }
+
+        [Fact]
+        public void ReturnNoticeToSalReturnStockFillsLaterBillsWhenOneLacksItsCurrency()
+        {
+            string output = Run.PlugIn("ReturnNoticeToSalReturnStock", ReturnNotice.Replace("[{\"LocalCurrId\": {\"Id\": 1}, \"ExchangeTypeId\": {\"Id\": 1}, \"SettleCurrId\": {\"Id\": 2}}]", "[{\"LocalCurrId\": null}]"));
+            Assert.Contains("SettleCurrId: {Id: 1}, SettleCurrId_Id: 1, ExchangeRate: 1}", output);
         }
 
         private const string ReturnNotice = """

@@ -44,7 +44,7 @@ namespace Tests
                 """);
             Assert.Contains("validator SaveValitor AlwaysValidate=True EntityKey=\"FBillHead\"", output);
             Assert.DoesNotContain("error", output);
-            Assert.Contains("where tscme.fdefcarry = 1 AND tscm.fid in (1)\n", output);
+            Assert.Contains("where tscme.fdefcarry = 1 AND tscm.fid in (1)\n)\nmerge into t_Sal_CustMatMappingEntry cm USING(\n", output);
             Assert.Contains("update set CM.FDEFCARRY='0'", output);
             Assert.Contains("@FHeadFId=[1, 2]", output);
             Assert.Contains("cache remove Sal_CustMatMappingView 2&21", output);
@@ -60,6 +60,18 @@ namespace Tests
             Assert.DoesNotContain("【A1】", output);
             Assert.DoesNotContain("FDEFCARRY", output);
             Assert.DoesNotContain("cache remove", output);
+        }
+
+        [Fact]
+        public void SaveStopsOnANumberRepeatedInTheBill()
+        {
+            string output = Run.PlugIn("CustMatMapping.Save", """
+                {"bills": [{"Id": 1, "SaleOrgId": {"Id": 1}, "CustomerId": {"Id": 5}, "SAL_CustMatMappingEntry": [
+                   {"Id": 11, "CustMatNo": "", "DefCarry": true}, {"Id": 12, "CustMatNo": "A1"}, {"Id": 13, "CustMatNo": "A2"}, {"Id": 14, "CustMatNo": "A1"}]}]}
+                """);
+            Assert.Single(output.Split('\n'), l => l.StartsWith("error:"));
+            Assert.Contains("CustMatMappingSaveCheck001 (bill , index 0, row 0): 客户物料编号【A1】", output);
+            Assert.DoesNotContain("FDEFCARRY", output);
         }
     }
 }

@@ -245,6 +245,7 @@ namespace Tests
             Assert.Contains("{Id: 11, ARRIVALSTATUS: \"\", ARRIVALDATE: null, ARRIVALCONFIRMOR_ID: 0, VALIDATESTATUS: \"\", VALIDATEDATE: null, VALIDATECONFIRMOR_ID: 0}", output);
             Assert.Contains("{Id: 21, ARRIVALSTATUS: \"\", ARRIVALDATE: null, ARRIVALCONFIRMOR_ID: 0,", output);
             Assert.Contains("call ISaveService.Save([{Id: 100, DocumentStatus: \"C\", BillTypeID_Id: \"other\"}, {Id: 200,", output);
+            Assert.Contains("e.FSRCENTRYID LIKE '100!_%' ESCAPE '!'", output);
         }
 
         [Theory]

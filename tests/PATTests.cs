@@ -105,7 +105,8 @@ namespace Tests
                       "PriceListId": {"Id": 900, "SAL_PRICELISTENTRY": [{"Id": 91, "SEQ": 1, "MaterialId_Id": 5, "UnitId_Id": 3, "ToQty": 0, "Lot_Text": " ", "Price": 10,
                         "EffectiveDate": "2026-01-01", "ExpiryDate": "2100-01-01"}]},
                       "AfterPrice": 12, "AfterEffDate": "2026-01-01", "AfterUnEffDate": "2100-01-01"},
-                     {"Id": 12, "Seq": 2, "AdjustType": "A", "PriceObject": "B", "MaterialGroupId": {"Id": 8}, "PriceListId": {"Id": 900}, "AfterEffDate": "2026-01-01", "AfterUnEffDate": "2100-01-01"}]},
+                     {"Id": 12, "Seq": 2, "AdjustType": "A", "PriceObject": "B", "MaterialGroupId": {"Id": 8}, "MatUnitId": {"Id": 3}, "PriceListId": {"Id": 900}, "AfterEffDate": "2026-01-01", "AfterUnEffDate": "2100-01-01"},
+                     {"Id": 13, "Seq": 3, "AdjustType": "A", "PriceObject": "B", "MaterialGroupId": {"Id": 8}, "MatUnitId": {"Id": 4}, "PriceListId": {"Id": 900}, "AfterEffDate": "2026-01-01", "AfterUnEffDate": "2100-01-01"}]},
                    {"Id": 2, "SAL_BATCHADJUSTENTRY": [
                      {"Id": 21, "Seq": 1, "PriceListId_Id": 901, "PriceObject": "A", "MaterialId": {"Id": 6}, "MatUnitId_Id": 3, "AfterEffDate": "2026-01-01", "AfterUnEffDate": "2026-12-31"},
                      {"Id": 22, "Seq": 2, "PriceListId_Id": 901, "PriceObject": "A", "MaterialId": {"Id": 6}, "MatUnitId_Id": 3, "AfterEffDate": "2026-06-01", "AfterUnEffDate": "2027-12-31"},

@@ -6,7 +6,8 @@ namespace Tests
     {
         private const string Lists = """
             "IViewService.Load@2": [{"Id": 900, "SAL_PRICELISTENTRY": [
-              {"Id": 91, "MaterialId_Id": 5, "UnitId_Id": 3, "Price": 10, "EffectiveDate": "2026-01-01", "ExpiryDate": "2100-01-01", "ForbidStatus": "A"}]}],
+              {"Id": 91, "MaterialId_Id": 5, "UnitId_Id": 3, "Price": 10, "EffectiveDate": "2026-01-01", "ExpiryDate": "2100-01-01", "ForbidStatus": "A"},
+              {"Id": 92, "MaterialId_Id": 5, "UnitId_Id": 3, "Price": 9, "EffectiveDate": "2025-01-01", "ExpiryDate": "2025-12-31", "ForbidStatus": "A"}]}],
             "IViewService.Load@3": [{"Id": 901, "SAL_PRICELISTENTRY": [
               {"Id": 95, "MaterialId": {"Id": 6}, "UnitId_Id": 3, "Price": 25, "EffectiveDate": "2026-01-01", "ExpiryDate": "2100-01-01", "ForbidStatus": "A"}]}]
             """;
@@ -23,8 +24,9 @@ namespace Tests
                      {"AdjustNo": "", "MaterialId": {"Id": 6, "MaterialAuxPty": []}, "MatUnitId_Id": 3, "AfterPrice": 30, "AfterEffDate": "2026-07-01", "AfterUnEffDate": "2100-01-01"}]}],
                 """ + Lists + "}}");
             Assert.Contains("call IViewService.Load({FormId: SAL_ADJUSTPRICE, filter:  FPLANEFFECTIVEDATE <=TO_DATE(", output);
-            Assert.Contains("AND FDOCUMENTSTATUS='C' and FEffectiveStatus='K'}", output);
+            Assert.Contains("','YYYY-MM-DD HH24:MI:SS') AND FDOCUMENTSTATUS='C' and FEffectiveStatus='K'}", output);
             Assert.Contains("SAL_PRICELISTENTRY {Id: 91, MaterialId_Id: 5, UnitId_Id: 3, Price: 12,", output);
+            Assert.Contains("SAL_PRICELISTENTRY {Id: 92, MaterialId_Id: 5, UnitId_Id: 3, Price: 9,", output);
             Assert.Contains("Price: 30, DownPrice: 0, EffectiveDate: 2026-07-01 00:00:00", output);
             Assert.Contains("sql UPDATE T_SAL_ADJUSTPRICE SET FEFFECTIVESTATUS = 'S' WHERE FID = @FID | @FID=1\n", output);
             Assert.Contains("sql UPDATE T_SAL_ADJUSTPRICE SET FEFFECTIVESTATUS = 'S' WHERE FID = @FID | @FID=2\n", output);

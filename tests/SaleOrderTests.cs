@@ -118,7 +118,7 @@ namespace Tests
                            {"Id": 2, "BillNo": "SO002", "SaleOrderEntry": [{"Id": 21, "ChangeFlag": "C"}]},
                            {"Id": 3, "BillNo": "SO003", "SaleOrderEntry": [{"Id": 31, "ChangeFlag": "N"}]}],
                  "database": [{"contains": "T_SAL_XORDER", "rows": [{"FBILLNO": "X1"}, {"FBILLNO": "X2"}]},
-                              {"contains": "T_AR_RECEIVEBILL", "rows": [{"FBILLNO": "SK1", "FSALEORDERID": 3}, {"FBILLNO": "SK1", "FSALEORDERID": 3}, {"FBILLNO": "SK2", "FSALEORDERID": 3}]}]}
+                              {"contains": "T_AR_RECEIVEBILL", "rows": [{"FBILLNO": "SK1", "FSALEORDERID": 3}, {"FBILLNO": "SK1", "FSALEORDERID": 3}, {"FBILLNO": "SK2", "FSALEORDERID": 3}, {"FBILLNO": "SK1", "FSALEORDERID": 1}]}]}
                 """);
             Assert.Contains("validator UnAuditValidator", output);
             Assert.Contains("error: Error SaleOrderChangingUnAudit (bill 1, index 0, row 0): 销售订单【SO001】正在变更中", output);
@@ -129,6 +129,7 @@ namespace Tests
             Assert.Equal(2, output.Split("Error SaleOrder100 (bill 3, index 2, row 0)").Length - 1);
             Assert.Contains("收款单SK1相关联", output);
             Assert.Contains("收款单SK2相关联", output);
+            Assert.Contains("Error SaleOrder100 (bill 1, index 0, row 0): 销售订单与收款单SK1相关联", output);
         }
 
         private const string Plans = """
@@ -178,7 +179,7 @@ namespace Tests
             string output = Run.PlugIn("SaleOrder.SubmitValidator", """
                 {"bills": [{"Id": 1}, {"Id": 2}, {"Id": 1}], "database": [{"contains": "T_SAL_ORDERPLAN", "rows": [{"FSEQ": 2, "FID": 2}, {"FSEQ": 3, "FID": 2}]}]}
                 """);
-            Assert.Contains("A.FID IN (1,2) AND A.FCONTROLSEND='BUY'", output);
+            Assert.Contains("GROUP BY B.FID,B.FSEQ) B ON A.FID=B.FID AND A.FSEQ=B.FSEQ WHERE B.FRECADVANCEAMOUNT<>B.FRECAMOUNT AND A.FID IN (1,2) AND A.FCONTROLSEND='BUY'", output);
             Assert.Contains("error: Error SaleOrder119 (bill 2, index 1, row 0): 截止到第2行", output);
             Assert.Contains("error: Error SaleOrder119 (bill 2, index 1, row 0): 截止到第3行", output);
             Assert.Contains("1 bill(s) stopped", output);

@@ -28,8 +28,10 @@ namespace Tests
                    {"Id": 11, "Seq": 1, "BillFormId": "SAL_SaleOrder", "LimitPriceCtrlTime": "1", "BillTypeId": {"Id": "T1"}, "OrgId": {"Id": 10},
                     "UnControlMaterialId": [{"UnControlMaterialId": {"Id": 501}}, {"UnControlMaterialId": {"Id": 502}}]},
                    {"Id": 12, "Seq": 2, "BillFormId": "SAL_SaleOrder", "LimitPriceCtrlTime": "1", "BillTypeId": {"Id": "T2"}, "OrgId": {"Id": 10}},
-                   {"Id": 13, "Seq": 3, "BillFormId": "", "LimitPriceCtrlTime": "1", "BillTypeId_Id": ""}],
-                 "AvailableQtyEntity": [{"Id": 31, "BillFormId_U": "sal_saleorder", "OrgId_U": {"Id": 10}}, {"Id": 32, "BillFormId_U": " "}]}]}
+                   {"Id": 13, "Seq": 3, "BillFormId": "", "LimitPriceCtrlTime": "1", "BillTypeId_Id": ""},
+                   {"Id": 14, "Seq": 4, "BillFormId": null, "LimitPriceCtrlTime": "1", "BillTypeId_Id": null}],
+                 "AvailableQtyEntity": [{"Id": 31, "BillFormId_U": "sal_saleorder", "OrgId_U": {"Id": 10}}, {"Id": 32, "BillFormId_U": " "}]},
+                  {"Id": 2, "OrgIdForApp": 20, "PriceSysParam": [], "AvailableQtyEntity": []}]}
                 """);
             Assert.Contains("sql DELETE t_sal_pricesysparam WHERE FOrgId=10;DELETE T_SAL_PRICESYSPARAMUCMAT WHERE FOrgId=10\n"
                 + "call ISaveService.Save(Kingdee.BOS.Core.Metadata.BusinessInfo, [{Id: 11, BillFormId: \"SAL_SaleOrder\", BillTypeId: {Id: \"T1\"}, BillTypeId_Id: \"T1\"", output);
@@ -40,6 +42,8 @@ namespace Tests
             Assert.Contains("sql DELETE T_SAL_AVAILABLEQTYPARAM WHERE FOrgId=10\ncall ISaveService.Save(Kingdee.BOS.Core.Metadata.BusinessInfo, [{Id: 31, BillFormId: \"SAL_SALEORDER\"", output);
             Assert.DoesNotContain("{Id: 32,", output.Substring(output.IndexOf("DELETE T_SAL_AVAILABLEQTYPARAM")));
             Assert.Contains("call ICommonService.RemoveCache(\"SaleSystemParameters\", \"10\")\ncall ICommonService.RemoveCache(\"SaleSystemParameters\", \"All\")", output);
+            Assert.Contains("sql DELETE t_sal_pricesysparam WHERE FOrgId=20;DELETE T_SAL_PRICESYSPARAMUCMAT WHERE FOrgId=20\n", output);
+            Assert.Contains("sql DELETE T_SAL_AVAILABLEQTYPARAM WHERE FOrgId=20\n", output);
         }
     }
 }
