@@ -62,7 +62,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.ReturnStock
              long lOrgId = Convert.ToInt64(this.DynamicObjects[0]["StockOrgId_Id"]);
             ICommonService commService = ServiceFactory.GetCommonService(this.Context);
             // 获取库存单据更新库存主表时间参数
-            Object 存储参数值 = commService.GetSystemProfile(this.Context, lOrgId, "STK_StockParameter", "UpdateStockPoint", (Object)"2");// 库存时间点  1出库/2审核
+            Object 存储参数值 = commService.GetSystemProfile(this.Context, lOrgId, "STK_StockParameter", "UpdateStockPoint", "2");// 库存时间点  1出库/2审核
             string qkey_checkpar = Convert.ToString(存储参数值);
             // The loop body does not use the row, so it adds the same three rule ids each time;
             // the HashSet keeps them unique.

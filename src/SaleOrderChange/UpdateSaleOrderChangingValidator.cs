@@ -47,12 +47,12 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.SaleOrderChange
 
             foreach (ExtendedDataEntity item in dataEntities)
             {
-                string FID = ((Object)item["Id"]).ToString();
-                long requestId = Convert.ToInt64((Object)item["Id"]);   //变更单ID
-                string BillNo = Convert.ToString((Object)item["BillNo"]);
+                string FID = item["Id"].ToString();
+                long requestId = Convert.ToInt64(item["Id"]);   //变更单ID
+                string BillNo = Convert.ToString(item["BillNo"]);
                 EntryCollection = item["SaleOrderChangeEntry"] as DynamicObjectCollection;
                 String CanUpdateStatus = "";
-                FBillType = Convert.ToString((Object)item["FBillTypeID_Id"]);
+                FBillType = Convert.ToString(item["FBillTypeID_Id"]);
                 _changeBillTypes[requestId] = FBillType;
 
                 DynamicObject orgObj = item["SaleOrgId"] as DynamicObject;
@@ -94,18 +94,18 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.SaleOrderChange
 
                 foreach (DynamicObject entryItem in EntryCollection)
                 {
-                    String Seq = Convert.ToString((Object)entryItem["Seq"]);
+                    String Seq = Convert.ToString(entryItem["Seq"]);
                     // Seq is used both as the message row number and, as text, as the temp-table
                     // row number, so it must hold an integer.
-                    Int32 RowIndex = Convert.ToInt32((Object)entryItem["Seq"]);
-                    String ChangeType = Convert.ToString((Object)entryItem["ChangeType"]);
-                    long entryId = Convert.ToInt64((Object)entryItem["Id"]);   //变更单单据体ID
+                    Int32 RowIndex = Convert.ToInt32(entryItem["Seq"]);
+                    String ChangeType = Convert.ToString(entryItem["ChangeType"]);
+                    long entryId = Convert.ToInt64(entryItem["Id"]);   //变更单单据体ID
                     // Lines marked as deleted are left out of every list here. Only lines of other
                     // change types are matched to their source order.
-                    if (((Object)entryItem["ChangeType"]).ToString() != ((Object)PurchaseOrderChangeFlagEnum.ChangeType.删除).ToString())
+                    if (entryItem["ChangeType"].ToString() != PurchaseOrderChangeFlagEnum.ChangeType.删除.ToString())
                     {
-                        decimal NewQty = Convert.ToDecimal((Object)entryItem["NQty"]);
-                        decimal OldQty = Convert.ToDecimal((Object)entryItem["OQty"]);
+                        decimal NewQty = Convert.ToDecimal(entryItem["NQty"]);
+                        decimal OldQty = Convert.ToDecimal(entryItem["OQty"]);
 
                         DynamicObjectCollection SaleOrderEntryLink = entryItem["FSaleOrderEntry_Link"] as DynamicObjectCollection;
                         // The first link row identifies the source order and line. A line with no
@@ -130,7 +130,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.SaleOrderChange
                             // them pass through the database checks.
                             ModifyEntryObj.Add(modifyEntryObj);
 
-                            if (ChangeType == ((Object)PurchaseOrderChangeFlagEnum.ChangeType.新增).ToString())
+                            if (ChangeType == PurchaseOrderChangeFlagEnum.ChangeType.新增.ToString())
                             {
                                 EntryObj addEntryObj = new EntryObj();
                                 addEntryObj.Seq = Seq;
