@@ -122,8 +122,8 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.DeliveryNotice
             bool bOutStockBySuite = false;
             bool bDeliveryNotice = false;
             ICommonService commService = ServiceHelper.GetService<ICommonService>();
-            List<long> SbillId = new List<long>();
-            List<long> byfrmId = new List<long>();
+            List<long> linkEntryIds = new List<long>();
+            List<long> linkBillIds = new List<long>();
             foreach (var dataEntity in dataEntities)
             {
                 DynamicObject curObj = dataEntity.DataEntity;
@@ -183,13 +183,13 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.DeliveryNotice
                                 long linkbillId =   linkentity["SBillID"] == null ? 0 : Convert.ToInt64(linkentity["SBillID"]);
                                 // Source entry ids and bill ids are kept distinct across all
                                 // bills, so one service call covers the whole batch.
-                                if (linktEntryId > 0 && !SbillId.Contains(linktEntryId))
+                                if (linktEntryId > 0 && !linkEntryIds.Contains(linktEntryId))
                                 {
-                                    SbillId.Add(linktEntryId);
+                                    linkEntryIds.Add(linktEntryId);
                                 }
-                                if (linkbillId > 0 && !byfrmId.Contains(linkbillId))
+                                if (linkbillId > 0 && !linkBillIds.Contains(linkbillId))
                                 {
-                                    byfrmId.Add(linkbillId);
+                                    linkBillIds.Add(linkbillId);
                                 }
                             }
                         }
@@ -201,7 +201,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.DeliveryNotice
                 ISaleService saleService = ServiceHelper.GetService<ISaleService>();
                 // This runs even when both lists are empty; any suite rows returned mean the
                 // order's parent and child rows were not all carried over.
-                DynamicObjectCollection saleIdsInfo = saleService.GetOtherEntryIdOfSuite(Context, "SAL_SaleOrder", SbillId, byfrmId);
+                DynamicObjectCollection saleIdsInfo = saleService.GetOtherEntryIdOfSuite(Context, "SAL_SaleOrder", linkEntryIds, linkBillIds);
                 if (saleIdsInfo != null && saleIdsInfo.Count > 0)
                 {
                     // A single fatal error with no entity attached blocks the whole batch, not

@@ -57,11 +57,11 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.OutStock
             bool isOutStock = false;           // 销售出库单
 
             var commonService = ServiceHelper.GetService<ICommonService>();
-            List<long> ids = new List<long>();
             List<long> entryIds = new List<long>();
+            List<long> ids = new List<long>();
             string outStockEntity = string.Empty;
-            List<long> otherEntryIds = new List<long>();
             List<long> otherIds = new List<long>();
+            List<long> otherEntryIds = new List<long>();
             string otherOutStockEntity = string.Empty;
             // Source ids are gathered across all bills first, then checked with at most one
             // service call per source type.
@@ -99,17 +99,17 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.OutStock
                             {
                                 // A missing source id is stored as 0 and then ignored by the > 0
                                 // checks below.
-                                long id = entry_Link["SID"] == null ? 0 : Convert.ToInt64(entry_Link["SID"]);
-                                long entryId = entry_Link["SBillID"] == null ? 0 : Convert.ToInt64(entry_Link["SBillID"]);
+                                long entryId = entry_Link["SID"] == null ? 0 : Convert.ToInt64(entry_Link["SID"]);
+                                long id = entry_Link["SBillID"] == null ? 0 : Convert.ToInt64(entry_Link["SBillID"]);
                                 if (srcType == "SAL_SALEORDER")
                                 {
-                                    if (id > 0 && !ids.Contains(id))
-                                    {
-                                        ids.Add(id);
-                                    }
                                     if (entryId > 0 && !entryIds.Contains(entryId))
                                     {
                                         entryIds.Add(entryId);
+                                    }
+                                    if (id > 0 && !ids.Contains(id))
+                                    {
+                                        ids.Add(id);
                                     }
                                     // The form id is recorded once, so the sales-order lookup runs
                                     // only if at least one line came from a sales order.
@@ -117,13 +117,13 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.OutStock
                                 }
                                 else if (srcType == "SAL_DELIVERYNOTICE")
                                 {
-                                    if (id > 0 && !otherIds.Contains(id))
-                                    {
-                                        otherIds.Add(id);
-                                    }
                                     if (entryId > 0 && !otherEntryIds.Contains(entryId))
                                     {
                                         otherEntryIds.Add(entryId);
+                                    }
+                                    if (id > 0 && !otherIds.Contains(id))
+                                    {
+                                        otherIds.Add(id);
                                     }
                                     if (string.IsNullOrWhiteSpace(otherOutStockEntity)) otherOutStockEntity = "SAL_DELIVERYNOTICE";
                                 }
@@ -138,11 +138,11 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.OutStock
             DynamicObjectCollection otherOutStocks = null;
             if (!string.IsNullOrWhiteSpace(outStockEntity))
             {
-                outStockentrys = saleService.GetOtherEntryIdOfSuite(Context, outStockEntity, ids, entryIds);
+                outStockentrys = saleService.GetOtherEntryIdOfSuite(Context, outStockEntity, entryIds, ids);
             }
             if (!string.IsNullOrWhiteSpace(otherOutStockEntity))
             {
-                otherOutStocks = saleService.GetOtherEntryIdOfSuite(Context, otherOutStockEntity, otherIds, otherEntryIds);
+                otherOutStocks = saleService.GetOtherEntryIdOfSuite(Context, otherOutStockEntity, otherEntryIds, otherIds);
 
             }
             // Any kit line the service returns fails the whole batch with one fatal error, with no

@@ -51,7 +51,7 @@ namespace Kingdee.K3.SCM.Contracts
 
         bool GetCustMatMappingRef(Context ctx, List<string> ids);
 
-        DynamicObjectCollection GetOtherEntryIdOfSuite(Context ctx, string formId, List<long> ids, List<long> entryIds);
+        DynamicObjectCollection GetOtherEntryIdOfSuite(Context ctx, string formId, List<long> entryIds, List<long> ids);
 
         long GetSellerIdFromUserId(Context ctx, long userId, long orgId);
 
