@@ -268,12 +268,12 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.PAT
             long lCompareBomId = 0;
             String sLotId = String.Empty;
             String sCompareLotId = String.Empty;
-            String sBeforeDefOId = "0";
-            String sBeforeDefTId = "0";
+            String sAfterDefOId = "0";
+            String sAfterDefTId = "0";
             String sAfterDefAssistantO = String.Empty;
             String sAfterDefAssistantT = String.Empty;
-            String sBeforeDefOIdCompare = "0";
-            String sBeforeDefTIdCompare = "0";
+            String sAfterDefOIdCompare = "0";
+            String sAfterDefTIdCompare = "0";
             String sAfterDefAssistantOCompare = String.Empty;
             String sAfterDefAssistantTCompare = String.Empty;
             String sAfterDefTextO = String.Empty;
@@ -294,12 +294,10 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.PAT
             lUintId = Convert.ToInt64(doAdjustResult["MatUnitId_Id"]);
             lCompareUintId = Convert.ToInt64(doAdjustResultCompare["MatUnitId_Id"]);
 
-            // Although named "Before", these variables hold the After custom base-data ids; the
-            // After values are the ones compared.
-            sBeforeDefOId = Convert.ToString(doAdjustResult["AfterDefBaseDataO_Id"]).Trim();
-            sBeforeDefOIdCompare = Convert.ToString(doAdjustResultCompare["AfterDefBaseDataO_Id"]).Trim();
-            sBeforeDefTId = Convert.ToString(doAdjustResult["AfterDefBaseDataT_Id"]).Trim();
-            sBeforeDefTIdCompare = Convert.ToString(doAdjustResultCompare["AfterDefBaseDataT_Id"]).Trim();
+            sAfterDefOId = Convert.ToString(doAdjustResult["AfterDefBaseDataO_Id"]).Trim();
+            sAfterDefOIdCompare = Convert.ToString(doAdjustResultCompare["AfterDefBaseDataO_Id"]).Trim();
+            sAfterDefTId = Convert.ToString(doAdjustResult["AfterDefBaseDataT_Id"]).Trim();
+            sAfterDefTIdCompare = Convert.ToString(doAdjustResultCompare["AfterDefBaseDataT_Id"]).Trim();
             sAfterDefAssistantO = Convert.ToString(doAdjustResult["AfterDefAssistantO_Id"]).Trim();
             sAfterDefAssistantOCompare = Convert.ToString(doAdjustResultCompare["AfterDefAssistantO_Id"]).Trim();
             sAfterDefAssistantT = Convert.ToString(doAdjustResult["AfterDefAssistantT_Id"]).Trim();
@@ -326,7 +324,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.PAT
             {
                 // Identical dates plus identical key give the "duplicate" message; only otherwise
                 // does the overlap test below run, so a pair never gets both messages.
-                if (lAuxPropId == lCompareAuxPropId && lUintId == lCompareUintId && dAjustEffeicveDate == dAjustEffeicveDateCompare && dAjustUneffectiveDate == dAjustUneffectiveDateCompare && dWanted == dWantedCompare && lBomId == lCompareBomId && sLotId == sCompareLotId && (sBeforeDefOId == sBeforeDefOIdCompare && sBeforeDefTId == sBeforeDefTIdCompare && sAfterDefAssistantO == sAfterDefAssistantOCompare && sAfterDefAssistantT == sAfterDefAssistantTCompare && sAfterDefTextO == sAfterDefTextOCompare && sAfterDefTextT == sAfterDefTextTCompare))
+                if (lAuxPropId == lCompareAuxPropId && lUintId == lCompareUintId && dAjustEffeicveDate == dAjustEffeicveDateCompare && dAjustUneffectiveDate == dAjustUneffectiveDateCompare && dWanted == dWantedCompare && lBomId == lCompareBomId && sLotId == sCompareLotId && (sAfterDefOId == sAfterDefOIdCompare && sAfterDefTId == sAfterDefTIdCompare && sAfterDefAssistantO == sAfterDefAssistantOCompare && sAfterDefAssistantT == sAfterDefAssistantTCompare && sAfterDefTextO == sAfterDefTextOCompare && sAfterDefTextT == sAfterDefTextTCompare))
                 {
 
                     String sErrorMsg = string.Format(ResManager.LoadKDString("第 {0} 行物料和第 {1} 行物料的 [ 物料编码 + 单位 + BOM版本 + 批号 + 辅助属性 + 至 + 调后生效日 + 调后失效日 + 自定义字段 ] 重复！", "005129000033486", SubSystemType.SCM),
@@ -334,7 +332,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.PAT
                     sbErrorMsg.AppendLine(sErrorMsg);
                     return;
                 }
-                else if (lAuxPropId == lCompareAuxPropId && lUintId == lCompareUintId && dWanted == dWantedCompare && lBomId == lCompareBomId && sLotId == sCompareLotId && (sBeforeDefOId == sBeforeDefOIdCompare && sBeforeDefTId == sBeforeDefTIdCompare && sAfterDefAssistantO == sAfterDefAssistantOCompare && sAfterDefAssistantT == sAfterDefAssistantTCompare && sAfterDefTextO == sAfterDefTextOCompare && sAfterDefTextT == sAfterDefTextTCompare))
+                else if (lAuxPropId == lCompareAuxPropId && lUintId == lCompareUintId && dWanted == dWantedCompare && lBomId == lCompareBomId && sLotId == sCompareLotId && (sAfterDefOId == sAfterDefOIdCompare && sAfterDefTId == sAfterDefTIdCompare && sAfterDefAssistantO == sAfterDefAssistantOCompare && sAfterDefAssistantT == sAfterDefAssistantTCompare && sAfterDefTextO == sAfterDefTextOCompare && sAfterDefTextT == sAfterDefTextTCompare))
                 {
                     // Two ranges are accepted only when one ends strictly before the other starts
                     // and that later range is not reversed. Example: row1 1 Jan–31 Jan and row2 1
@@ -353,7 +351,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.PAT
             }
             else if (sPriceObject == "B")
             {
-                if (dWanted == dWantedCompare && lUintId == lCompareUintId && dAjustEffeicveDate == dAjustEffeicveDateCompare && dAjustUneffectiveDate == dAjustUneffectiveDateCompare && (sBeforeDefOId == sBeforeDefOIdCompare && sBeforeDefTId == sBeforeDefTIdCompare && sAfterDefAssistantO == sAfterDefAssistantOCompare && sAfterDefAssistantT == sAfterDefAssistantTCompare && sAfterDefTextO == sAfterDefTextOCompare && sAfterDefTextT == sAfterDefTextTCompare))
+                if (dWanted == dWantedCompare && lUintId == lCompareUintId && dAjustEffeicveDate == dAjustEffeicveDateCompare && dAjustUneffectiveDate == dAjustUneffectiveDateCompare && (sAfterDefOId == sAfterDefOIdCompare && sAfterDefTId == sAfterDefTIdCompare && sAfterDefAssistantO == sAfterDefAssistantOCompare && sAfterDefAssistantT == sAfterDefAssistantTCompare && sAfterDefTextO == sAfterDefTextOCompare && sAfterDefTextT == sAfterDefTextTCompare))
                 {
 
                     String sErrorMsg = string.Format(ResManager.LoadKDString("第 {0} 行物料分组和第 {1} 行物料分组的 [ 物料分组编码 + 至 + 调后生效日 + 调后失效日 + 自定义字段 ] 重复！", "004103000024982", SubSystemType.SCM),
@@ -362,7 +360,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.PAT
                     sbErrorMsg.AppendLine(sErrorMsg);
                     return;
                 }
-                else if (dWanted == dWantedCompare && lUintId == lCompareUintId && (sBeforeDefOId == sBeforeDefOIdCompare && sBeforeDefTId == sBeforeDefTIdCompare && sAfterDefAssistantO == sAfterDefAssistantOCompare && sAfterDefAssistantT == sAfterDefAssistantTCompare && sAfterDefTextO == sAfterDefTextOCompare && sAfterDefTextT == sAfterDefTextTCompare))
+                else if (dWanted == dWantedCompare && lUintId == lCompareUintId && (sAfterDefOId == sAfterDefOIdCompare && sAfterDefTId == sAfterDefTIdCompare && sAfterDefAssistantO == sAfterDefAssistantOCompare && sAfterDefAssistantT == sAfterDefAssistantTCompare && sAfterDefTextO == sAfterDefTextOCompare && sAfterDefTextT == sAfterDefTextTCompare))
 
                 {
                     if (!((dAjustUneffectiveDateCompare < dAjustEffeicveDate) && (dAjustEffeicveDate <= dAjustUneffectiveDate)) && !((dAjustUneffectiveDate < dAjustEffeicveDateCompare) && (dAjustEffeicveDateCompare <= dAjustUneffectiveDateCompare)))
