@@ -44,12 +44,6 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.SaleSysParameter
             // Runs after the base handling and inside the save transaction, so the deletes and
             // inserts below commit or roll back together with the parameter form itself.
             base.EndOperationTransaction(e);
-            // Seeds the organization from the first entity, so the deletes still target an
-            // organization when every row is skipped.
-            if (e.DataEntitys != null && e.DataEntitys.Length > 0)            
-            {
-                this.lOrgId = Convert.ToInt64(e.DataEntitys[0]["OrgIdForApp"]);
-            }
             //保存销售价格控制参数
             this.SavePriceSysParamData(e.DataEntitys);
             //保存受控可用量参数
