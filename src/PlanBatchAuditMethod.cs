@@ -86,7 +86,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn
 				DateTime systemDateTime = service3.GetSystemDateTime(ctx);
 				QueryBuilderParemeter queryBuilderParemeter = new QueryBuilderParemeter();
 				queryBuilderParemeter.FormId = "SAL_BATCHADJUSTPRICE";
-				queryBuilderParemeter.FilterClauseWihtKey = string.Format(" FPLANEFFECTIVEDATE <=TO_DATE('{0}','YYYY-MM-DD HH:MI:SS') AND FDOCUMENTSTATUS='C' and FEffectiveStatus='K'", systemDateTime);
+				queryBuilderParemeter.FilterClauseWihtKey = string.Format(" FPLANEFFECTIVEDATE <=TO_DATE('{0}','YYYY-MM-DD HH24:MI:SS') AND FDOCUMENTSTATUS='C' and FEffectiveStatus='K'", systemDateTime);
 				return service2.Load(ctx, dynamicObjectType, queryBuilderParemeter);
 			}
 			return service2.Load(ctx, lstPriceList.ToArray(), dynamicObjectType);
@@ -244,8 +244,8 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn
 					num2 = Convert.ToInt64(doSalAdjustPriceMaterial["MaterialId_Id"]);
 					num5 = Convert.ToInt64(dynamicObject["UnitId_Id"]);
 					num6 = Convert.ToInt64(doSalAdjustPriceMaterial["MatUnitId_Id"]);
-					d = Convert.ToInt64(dynamicObject["ToQty"]);
-					d2 = Convert.ToInt64(doSalAdjustPriceMaterial["ToQty"]);
+					d = Convert.ToDecimal(dynamicObject["ToQty"]);
+					d2 = Convert.ToDecimal(doSalAdjustPriceMaterial["ToQty"]);
 					strA = Convert.ToString(dynamicObject["EffectiveDate"]);
 					strB = Convert.ToString(doSalAdjustPriceMaterial["BeforeEffDate"]);
 					strA2 = Convert.ToString(dynamicObject["ExpiryDate"]);
@@ -261,8 +261,8 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn
 				{
 					num3 = Convert.ToInt64(dynamicObject["MaterialGroupId_Id"]);
 					num4 = Convert.ToInt64(doSalAdjustPriceMaterial["MaterialGroupId_Id"]);
-					d = Convert.ToInt64(dynamicObject["ToQty"]);
-					d2 = Convert.ToInt64(doSalAdjustPriceMaterial["ToQty"]);
+					d = Convert.ToDecimal(dynamicObject["ToQty"]);
+					d2 = Convert.ToDecimal(doSalAdjustPriceMaterial["ToQty"]);
 					strA = Convert.ToString(dynamicObject["EffectiveDate"]);
 					strB = Convert.ToString(doSalAdjustPriceMaterial["BeforeEffDate"]);
 					strA2 = Convert.ToString(dynamicObject["ExpiryDate"]);
@@ -323,14 +323,14 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn
 			if (StringUtils.EqualsIgnoreCase(text, "A"))
 			{
 				dynamicObject = (from p in docPriceListMaterials
-				where p["MaterialId"] != null && Convert.ToInt64(p["MaterialId_Id"]) == Convert.ToInt64(doSalAdjustPriceMaterial["MaterialId_Id"]) && Convert.ToInt64(p["AuxPropId_Id"]) == Convert.ToInt64(doSalAdjustPriceMaterial["AuxPropId_Id"]) && Convert.ToInt64(p["UnitId_Id"]) == Convert.ToInt64(doSalAdjustPriceMaterial["MatUnitId_Id"]) && Convert.ToDecimal(p["ToQty"]) == Convert.ToInt64(doSalAdjustPriceMaterial["ToQty"]) && p["ForbidStatus"].ToString() != "B" && Convert.ToInt64(p["BomId_Id"]) == Convert.ToInt64(doSalAdjustPriceMaterial["BomId_Id"]) && Convert.ToString(p["Lot_Text"]) == Convert.ToString(doSalAdjustPriceMaterial["Lot_Text"]) && Convert.ToInt64(p["DefBaseDataO_Id"]) == Convert.ToInt64(doSalAdjustPriceMaterial["AfterDefBaseDataO_Id"]) && Convert.ToInt64(p["DefBaseDataT_Id"]) == Convert.ToInt64(doSalAdjustPriceMaterial["AfterDefBaseDataT_Id"]) && Convert.ToString(p["DefAssistantO_Id"]) == Convert.ToString(doSalAdjustPriceMaterial["AfterDefAssistantO_Id"]) && Convert.ToString(p["DefAssistantT_Id"]) == Convert.ToString(doSalAdjustPriceMaterial["AfterDefAssistantT_Id"]) && Convert.ToString(p["DefTextO"]) == Convert.ToString(doSalAdjustPriceMaterial["AfterDefTextO"]) && Convert.ToString(p["DefTextT"]) == Convert.ToString(doSalAdjustPriceMaterial["AfterDefTextT"]) && Convert.ToString(p["DefaultPriceO"]) == Convert.ToString(doSalAdjustPriceMaterial["AfterDefPriceO"]) && Convert.ToString(p["DefaultPriceT"]) == Convert.ToString(doSalAdjustPriceMaterial["AfterDefPriceT"])
+				where p["MaterialId"] != null && Convert.ToInt64(p["MaterialId_Id"]) == Convert.ToInt64(doSalAdjustPriceMaterial["MaterialId_Id"]) && Convert.ToInt64(p["AuxPropId_Id"]) == Convert.ToInt64(doSalAdjustPriceMaterial["AuxPropId_Id"]) && Convert.ToInt64(p["UnitId_Id"]) == Convert.ToInt64(doSalAdjustPriceMaterial["MatUnitId_Id"]) && Convert.ToDecimal(p["ToQty"]) == Convert.ToDecimal(doSalAdjustPriceMaterial["ToQty"]) && p["ForbidStatus"].ToString() != "B" && Convert.ToInt64(p["BomId_Id"]) == Convert.ToInt64(doSalAdjustPriceMaterial["BomId_Id"]) && Convert.ToString(p["Lot_Text"]) == Convert.ToString(doSalAdjustPriceMaterial["Lot_Text"]) && Convert.ToInt64(p["DefBaseDataO_Id"]) == Convert.ToInt64(doSalAdjustPriceMaterial["AfterDefBaseDataO_Id"]) && Convert.ToInt64(p["DefBaseDataT_Id"]) == Convert.ToInt64(doSalAdjustPriceMaterial["AfterDefBaseDataT_Id"]) && Convert.ToString(p["DefAssistantO_Id"]) == Convert.ToString(doSalAdjustPriceMaterial["AfterDefAssistantO_Id"]) && Convert.ToString(p["DefAssistantT_Id"]) == Convert.ToString(doSalAdjustPriceMaterial["AfterDefAssistantT_Id"]) && Convert.ToString(p["DefTextO"]) == Convert.ToString(doSalAdjustPriceMaterial["AfterDefTextO"]) && Convert.ToString(p["DefTextT"]) == Convert.ToString(doSalAdjustPriceMaterial["AfterDefTextT"]) && Convert.ToString(p["DefaultPriceO"]) == Convert.ToString(doSalAdjustPriceMaterial["AfterDefPriceO"]) && Convert.ToString(p["DefaultPriceT"]) == Convert.ToString(doSalAdjustPriceMaterial["AfterDefPriceT"])
 				orderby p["ExpiryDate"] descending
 				select p).FirstOrDefault<DynamicObject>();
 			}
 			else
 			{
 				dynamicObject = (from p in docPriceListMaterials
-				where p["MaterialGroupId"] != null && Convert.ToInt64(p["MaterialGroupId_Id"]) == Convert.ToInt64(doSalAdjustPriceMaterial["MaterialGroupId_Id"]) && Convert.ToInt64(p["UnitId_Id"]) == Convert.ToInt64(doSalAdjustPriceMaterial["MatUnitId_Id"]) && Convert.ToDecimal(p["ToQty"]) == Convert.ToInt64(doSalAdjustPriceMaterial["ToQty"]) && p["ForbidStatus"].ToString() != "B" && Convert.ToInt64(p["DefBaseDataO_Id"]) == Convert.ToInt64(doSalAdjustPriceMaterial["AfterDefBaseDataO_Id"]) && Convert.ToInt64(p["DefBaseDataT_Id"]) == Convert.ToInt64(doSalAdjustPriceMaterial["AfterDefBaseDataT_Id"]) && Convert.ToString(p["DefAssistantO_Id"]) == Convert.ToString(doSalAdjustPriceMaterial["AfterDefAssistantO_Id"]) && Convert.ToString(p["DefAssistantT_Id"]) == Convert.ToString(doSalAdjustPriceMaterial["AfterDefAssistantT_Id"]) && Convert.ToString(p["DefTextO"]) == Convert.ToString(doSalAdjustPriceMaterial["AfterDefTextO"]) && Convert.ToString(p["DefTextT"]) == Convert.ToString(doSalAdjustPriceMaterial["AfterDefTextT"]) && Convert.ToString(p["DefaultPriceO"]) == Convert.ToString(doSalAdjustPriceMaterial["AfterDefPriceO"]) && Convert.ToString(p["DefaultPriceT"]) == Convert.ToString(doSalAdjustPriceMaterial["AfterDefPriceT"])
+				where p["MaterialGroupId"] != null && Convert.ToInt64(p["MaterialGroupId_Id"]) == Convert.ToInt64(doSalAdjustPriceMaterial["MaterialGroupId_Id"]) && Convert.ToInt64(p["UnitId_Id"]) == Convert.ToInt64(doSalAdjustPriceMaterial["MatUnitId_Id"]) && Convert.ToDecimal(p["ToQty"]) == Convert.ToDecimal(doSalAdjustPriceMaterial["ToQty"]) && p["ForbidStatus"].ToString() != "B" && Convert.ToInt64(p["DefBaseDataO_Id"]) == Convert.ToInt64(doSalAdjustPriceMaterial["AfterDefBaseDataO_Id"]) && Convert.ToInt64(p["DefBaseDataT_Id"]) == Convert.ToInt64(doSalAdjustPriceMaterial["AfterDefBaseDataT_Id"]) && Convert.ToString(p["DefAssistantO_Id"]) == Convert.ToString(doSalAdjustPriceMaterial["AfterDefAssistantO_Id"]) && Convert.ToString(p["DefAssistantT_Id"]) == Convert.ToString(doSalAdjustPriceMaterial["AfterDefAssistantT_Id"]) && Convert.ToString(p["DefTextO"]) == Convert.ToString(doSalAdjustPriceMaterial["AfterDefTextO"]) && Convert.ToString(p["DefTextT"]) == Convert.ToString(doSalAdjustPriceMaterial["AfterDefTextT"]) && Convert.ToString(p["DefaultPriceO"]) == Convert.ToString(doSalAdjustPriceMaterial["AfterDefPriceO"]) && Convert.ToString(p["DefaultPriceT"]) == Convert.ToString(doSalAdjustPriceMaterial["AfterDefPriceT"])
 				orderby p["ExpiryDate"] descending
 				select p).FirstOrDefault<DynamicObject>();
 			}

@@ -161,11 +161,11 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn
                 dyLocalCurrency = dySettleCurrFinance["LocalCurrId"] as DynamicObject;
                 dyExchangeType = dySettleCurrFinance["ExchangeTypeId"] as DynamicObject;
                 dySettleCurrency = dySettleCurrFinance["SettleCurrId"] as DynamicObject;
-                // break, not continue: one header missing local currency, exchange type or settle
-                // currency stops the rate calculation for all headers after it.
+                // A header missing local currency, exchange type or settle currency keeps its rate;
+                // the headers after it are still calculated.
                 if (dyLocalCurrency == null || dyExchangeType == null || dySettleCurrency == null)
                 {
-                    break;
+                    continue;
                 }
                 long localCurId = Convert.ToInt64(dyLocalCurrency["Id"]);
                 long exchgType = Convert.ToInt64(dyExchangeType["Id"]);

@@ -146,7 +146,7 @@ namespace Tests
             Assert.Contains("bill {Id: 2, Date: \"2024-05-02\", CustId_Id: 72, ReceiveId_Id: 82, ReceiveId: {Id: 82}, SettleId_Id: 72, SettleId: {Id: 72}, ChargeId_Id: 72, ChargeId: {Id: 72}, ReceiveContact_Id: 92, ReceiveContact: {Id: 92}, HeadLocId_Id: 62, HeadLocId: {Id: 62}, RECEIVEADDRESS: \"Addr 2\"}", output);
         }
 
-        /// <summary>A source without receiver, location or contact takes them from the customer object that the host loads.</summary>
+        /// <summary>A source without receiver, location or contact takes them from the customer object that the host loads; a head without currency leaves the next head's rate to be set.</summary>
         [Fact]
         public void TransferDirectToConsignmentSettleFillsTheReceiverFromTheCustomer()
         {
@@ -155,7 +155,8 @@ namespace Tests
                  "fields": {"FReceiveId": {"property": "ReceiveId", "kind": "BaseDataField"}, "FReceiveContact": {"property": "ReceiveContact", "kind": "BaseDataField"},
                    "FHeadLocId": {"property": "HeadLocId", "kind": "BaseDataField"}},
                  "bills": [{"Id": 1, "CustId_Id": 71, "SaleCconsignSettleFinance": [{}], "SelBillEntity": [{"Id": 11, "FSelBillEntity_Link": [{"SID": 501}]}]},
-                           {"Id": 2, "CustId_Id": 72, "SaleCconsignSettleFinance": [{}], "SelBillEntity": [{"Id": 21, "FSelBillEntity_Link": [{"SID": 502}]}]}],
+                           {"Id": 2, "CustId_Id": 72, "SaleCconsignSettleFinance": [{"LocalCurrId": {"Id": 1}, "ExchangeTypeId": {"Id": 1}, "SettleCurrId": {"Id": 1}}],
+                            "SelBillEntity": [{"Id": 21, "FSelBillEntity_Link": [{"SID": 502}]}]}],
                  "database": [{"contains": "T_STK_STKTRANSFERINENTRY_LK", "rows": [{"FSTKEntryID": 501}, {"FSTKEntryID": 502}]}],
                  "answers": {"FieldUtils.SetBaseDataFieldValue@1": {"Id": 71, "BD_CUSTCONTACT": [
                                 {"Id": 611, "IsUsed": true, "IsDefaultConsignee": true, "ADDRESS": "Dock A", "TContact_Id": 911},
@@ -165,6 +166,7 @@ namespace Tests
             Assert.Contains("bill {Id: 1, CustId_Id: 71, ReceiveId_Id: 71, SettleId_Id: null, ChargeId_Id: null, ReceiveContact_Id: 911, HeadLocId_Id: 611, RECEIVEADDRESS: \"Dock A\",", output);
             Assert.Contains("bill {Id: 2, CustId_Id: 72, ReceiveId_Id: 72, SettleId_Id: null, ChargeId_Id: null, ReceiveContact_Id: 922, HeadLocId_Id: null,", output);
             Assert.Contains("call FieldUtils.SetBaseDataFieldValue(\"FReceiveId\", 71) -> {Id: 71}", output);
+            Assert.Contains("SettleCurrId_Id: 1, ExchangeRate: 1}", output);
         }
     }
 }

@@ -67,7 +67,7 @@ namespace Tests
                  "answers": {"CreditFuncs.GetOverCreditControls@1": {"CREPREBATCHOVER": true, "CREMONCONTROLOVER": false},
                              "CreditFuncs.GetOverCreditControls@2": {"CREPREBATCHOVER": false, "CREMONCONTROLOVER": true}}}
                 """);
-            Assert.Contains("field keys: FCrePreBatchOver, FCreMonControlOver,", output);
+            Assert.Contains("field keys: FCrePreBatchOver, FCreMonControlOver, FSaleOrgId, FCustomerID, FSettleCurrId, FSalesManID,", output);
             Assert.Contains("SAL_DELIVERYNOTICEFIN {Id: 11, CrePreBatchOver: True, CreMonControlOver: False}", output);
             Assert.Contains("SAL_DELIVERYNOTICEFIN {Id: 21, CrePreBatchOver: False, CreMonControlOver: True}", output);
         }

@@ -86,6 +86,44 @@ namespace Tests
         }
 
         [Fact]
+        public void BatchAuditMakesEffectiveOnlyTheBillsWhoseOrgAsksForIt()
+        {
+            string output = Run.PlugIn("PAT.BatchAudit", Batches.Replace("BEFORE", "2026-01-01")
+                .Replace("\"PL002\", \"SaleOrgId\": {\"Id\": 10}", "\"PL002\", \"SaleOrgId\": {\"Id\": 20}")
+                .Replace("\"SystemParameterServiceHelper.GetParamter\": true", "\"SystemParameterServiceHelper.GetParamter\": true, \"SystemParameterServiceHelper.GetParamter@2\": false"));
+            Assert.Contains("call SystemParameterServiceHelper.GetParamter(20, \"SAL_SystemParameter\", \"AdjustEffectWithoutClick\") -> False", output);
+            Assert.Contains("【PL001】", output);
+            Assert.DoesNotContain("【PL002】", output);
+            Assert.DoesNotContain("IViewService.Load([901])", output);
+            Assert.DoesNotContain("WHERE FID = 2", output);
+        }
+
+        /// <summary>Fractional to-quantities: an update reprices only the row of its own quantity, and an insert finds the row of its quantity instead of adding another.</summary>
+        [Fact]
+        public void BatchEffectiveMatchesFractionalToQuantities()
+        {
+            string output = Run.PlugIn("PAT.BatchEffective", """
+                {"formId": "SAL_BATCHADJUSTPRICE", "bills": [{"Id": 1, "SAL_BATCHADJUSTENTRY": [
+                     {"Id": 11, "PriceListId": {"Id": 900}, "AdjustType": "B", "PriceObject": "A", "MaterialId_Id": 5, "MatUnitId_Id": 3, "ToQty": 10.4,
+                      "BeforeEffDate": "2026-01-01", "BeforeUnEffDate": "2100-01-01", "AfterPrice": 12, "AfterEffDate": "2026-01-01", "AfterUnEffDate": "2100-01-01"},
+                     {"Id": 12, "PriceListId": {"Id": 900}, "AdjustType": "A", "PriceObject": "A", "MaterialId": {"Id": 5, "MaterialAuxPty": []}, "MatUnitId_Id": 3, "ToQty": 10.5,
+                      "AfterPrice": 30, "AfterEffDate": "2026-01-01", "AfterUnEffDate": "2100-01-01"}]}],
+                 "answers": {"IViewService.Load": LIST}}
+                """.Replace("LIST", FractionalList));
+            Assert.Contains("ToQty: 10.2, Price: 10,", output);
+            Assert.Contains("ToQty: 10.4, Price: 12,", output);
+            Assert.Contains("ToQty: 10.5, Price: 30,", output);
+            Assert.DoesNotContain("Seq: 4", output);
+        }
+
+        public const string FractionalList = """
+            [{"Id": 900, "SAL_PRICELISTENTRY": [
+              {"Id": 91, "MaterialId_Id": 5, "MaterialId": {"Id": 5}, "UnitId_Id": 3, "ToQty": 10.2, "Price": 10, "EffectiveDate": "2026-01-01", "ExpiryDate": "2100-01-01", "ForbidStatus": "A"},
+              {"Id": 92, "MaterialId_Id": 5, "MaterialId": {"Id": 5}, "UnitId_Id": 3, "ToQty": 10.4, "Price": 11, "EffectiveDate": "2026-01-01", "ExpiryDate": "2100-01-01", "ForbidStatus": "A"},
+              {"Id": 93, "MaterialId_Id": 5, "MaterialId": {"Id": 5}, "UnitId_Id": 3, "ToQty": 10.5, "Price": 20, "EffectiveDate": "2026-01-01", "ExpiryDate": "2100-01-01", "ForbidStatus": "A"}]}]
+            """;
+
+        [Fact]
         public void BatchEffectiveStopsOnARowThatMatchesNoListRow()
         {
             string output = Run.PlugIn("PAT.BatchEffective", Batches.Replace("BEFORE", "2025-01-01"));

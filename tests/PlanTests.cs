@@ -45,10 +45,27 @@ namespace Tests
                       "AfterPrice": 30, "AfterEffDate": "2026-07-01", "AfterUnEffDate": "2100-01-01"}]}],
                 """ + Lists + "}}");
             Assert.Contains("call IViewService.Load({FormId: SAL_BATCHADJUSTPRICE, filter:  FPLANEFFECTIVEDATE <=TO_DATE(", output);
+            Assert.Contains("','YYYY-MM-DD HH24:MI:SS') AND FDOCUMENTSTATUS='C' and FEffectiveStatus='K'}", output);
             Assert.Contains("SAL_PRICELISTENTRY {Id: 91, MaterialId_Id: 5, UnitId_Id: 3, Price: 12,", output);
             Assert.Contains("Price: 30, DownPrice: 0, EffectiveDate: 2026-07-01 00:00:00", output);
             Assert.Contains(",FEFFECTIVEUSERID=7 WHERE FID = 1\n", output);
             Assert.Contains(",FEFFECTIVEUSERID=7 WHERE FID = 2\n", output);
+        }
+
+        [Fact]
+        public void PlanBatchAuditMatchesFractionalToQuantities()
+        {
+            string output = Run.PlugIn("PlanBatchAudit", """
+                {"answers": {"IViewService.Load@1": [{"Id": 1, "SAL_BATCHADJUSTENTRY": [
+                   {"PriceListId": {"Id": 900}, "AdjustType": "B", "PriceObject": "A", "MaterialId_Id": 5, "MatUnitId_Id": 3, "ToQty": 10.4, "AfterPrice": 12},
+                   {"PriceListId": {"Id": 900}, "AdjustType": "A", "PriceObject": "A", "MaterialId": {"Id": 5, "MaterialAuxPty": []}, "MatUnitId_Id": 3, "ToQty": 10.5,
+                    "AfterPrice": 30, "AfterEffDate": "2026-01-01", "AfterUnEffDate": "2100-01-01"}]}],
+                 "IViewService.Load@2": LIST}}
+                """.Replace("LIST", PATTests.FractionalList));
+            Assert.Contains("ToQty: 10.2, Price: 10,", output);
+            Assert.Contains("ToQty: 10.4, Price: 12,", output);
+            Assert.Contains("ToQty: 10.5, Price: 30,", output);
+            Assert.DoesNotContain("Seq: 4", output);
         }
     }
 }

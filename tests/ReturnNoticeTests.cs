@@ -35,21 +35,21 @@ namespace Tests
         }
 
         [Fact]
-        public void SaveChecksKitsOfOutboundAndNoticeSourcesAndStopsTheFirstBill()
+        public void SaveChecksKitsOfOutboundAndNoticeSourcesAndStopsTheBillWithABrokenKit()
         {
             string output = Run.PlugIn("ReturnNotice.Save", """
                 {"formId": "SAL_RETURNNOTICE",
-                 "bills": [{"Id": 800, "RetorgId": {"Id": 1}, "SAL_RETURNNOTICEENTRY": [
+                 "bills": [{"Id": 801, "RetorgId": {"Id": 2}, "SAL_RETURNNOTICEENTRY": [
+                             {"RowType": "Parent", "RowId": "P5", "SrcType": "SAL_RETURNNOTICE", "FEntity_Link": [{"SBillID": 55, "SID": 551}]}]},
+                           {"Id": 800, "RetorgId": {"Id": 1}, "SAL_RETURNNOTICEENTRY": [
                              {"RowType": "Parent", "RowId": "P1", "SrcType": "SAL_OUTSTOCK", "FEntity_Link": [{"SBillID": 50, "SID": 501}]},
-                             {"RowType": "Son", "RowId": "S1", "ParentRowId": "P1"}]},
-                           {"Id": 801, "RetorgId": {"Id": 2}, "SAL_RETURNNOTICEENTRY": [
-                             {"RowType": "Parent", "RowId": "P5", "SrcType": "SAL_RETURNNOTICE", "FEntity_Link": [{"SBillID": 55, "SID": 551}]}]}],
+                             {"RowType": "Son", "RowId": "S1", "ParentRowId": "P1"}]}],
                  "answers": {"ICommonService.GetSystemProfile": true, "ICommonService.GetSystemProfile@2": false, "ICommonService.GetSystemProfile@4": false,
                    "ISaleService.GetUpSuiteRowInfo": [{"FParentRowId": "P1", "FRowId": "S1"}, {"FParentRowId": "P1", "FRowId": "S2"}]}}
                 """);
             Assert.Contains("sMainOrgKeyProp=\"RetorgId\" sSRCBillTypeKeyProp=\"SrcType\"", output);
             Assert.Contains("call ISaleService.GetUpSuiteRowInfo({501: 50}, {551: 55})", output);
-            Assert.Contains("error: Error ReturnSuiteCheck01 (bill 0, index 0, row 0)", output);
+            Assert.Contains("error: Error ReturnSuiteCheck01 (bill 800, index 1, row 0)", output);
             Assert.Contains("1 bill(s) stopped", output);
         }
     }

@@ -32,7 +32,7 @@ namespace Tests
         {
             string output = Run.PlugIn("ReturnStock.Save", Save.Replace("GENERATED", "false").Replace("KIT", ""));
             Assert.Contains("call ISaleService.GetUpSuiteRowInfo({501: 50}, {})", output);
-            Assert.Contains("error: Error ReturnSuiteCheck01 (bill 0, index 0, row 0)", output);
+            Assert.Contains("error: Error ReturnSuiteCheck01 (bill 900, index 0, row 0)", output);
             Assert.Contains("@FID=[901]", output);
             Assert.DoesNotContain("FENTRYID\": 91", output);
         }

@@ -25,9 +25,9 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.DeliveryNotice
             e.FieldKeys.Add("FCreMonControlOver");//月结超授信控
 
             e.FieldKeys.Add("FSaleOrgId");//销售组织
-            e.FieldKeys.Add("FCustId");//客户
+            e.FieldKeys.Add("FCustomerID");//客户
             e.FieldKeys.Add("FSettleCurrId");//币别
-            e.FieldKeys.Add("FSalerId");//销售员
+            e.FieldKeys.Add("FSalesManID");//销售员
             e.FieldKeys.Add("FSaleGroupId");//销售小组
             e.FieldKeys.Add("FSaleDeptId");//销售部门
             e.FieldKeys.Add("FSettleId");//结算组织

@@ -84,24 +84,21 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.PAT
         /// </summary>
         public override void EndOperationTransaction(Kingdee.BOS.Core.DynamicForm.PlugIn.Args.EndOperationTransactionArgs e)
         {
-            // Only the first entity's org is used, so one parameter value applies to every bill in
-            // the operation. With no entities the org is 0, and SetEffective still receives the
-            // null or empty set.
-            long controlOrgId = ((OperationTransactionArgs)e).DataEntitys != null && ((OperationTransactionArgs)e).DataEntitys.Any() ? Convert.ToInt64(((OperationTransactionArgs)e).DataEntitys[0]["SaleOrgId_Id"]) : 0;
+            // Each bill follows the parameter of its own sales org, since bills audited together can
+            // belong to different orgs. With no entities nothing is made effective.
+            DynamicObject[] effectBills = (((OperationTransactionArgs)e).DataEntitys ?? new DynamicObject[0]).Where(bill => Convert.ToBoolean(SystemParameterServiceHelper
+                .GetParamter(this.Context, Convert.ToInt64(bill["SaleOrgId_Id"]), 0, "SAL_SystemParameter", "AdjustEffectWithoutClick"))).ToArray();
 
-            bool isParam = Convert.ToBoolean(SystemParameterServiceHelper
-                .GetParamter(this.Context, controlOrgId, 0, "SAL_SystemParameter", "AdjustEffectWithoutClick"));
-
-            if (isParam)
+            if (effectBills.Any())
             {
                 //有点击生效的，直接调用生效
                 var batchEffective = new BatchEffective();
-                // All bills are made effective in a single call, and one success flag covers the
-                // whole batch.
-                bool isSuccess = batchEffective.SetEffective(this.Context, ((OperationTransactionArgs)e).DataEntitys);
-                // Each bill audited together is stamped effective and reported by its number; the
-                // key is "ID" here, while Audit uses "Id".
-                foreach (DynamicObject bill in isSuccess ? ((OperationTransactionArgs)e).DataEntitys : new DynamicObject[0])
+                // The bills whose org asks for it are made effective in a single call, and one
+                // success flag covers them all.
+                bool isSuccess = batchEffective.SetEffective(this.Context, effectBills);
+                // Each bill made effective is stamped and reported by its number; the key is "ID"
+                // here, while Audit uses "Id".
+                foreach (DynamicObject bill in isSuccess ? effectBills : new DynamicObject[0])
                 {
                     batchEffective.UpdateBillActiveData(base.Context, Convert.ToInt64(bill["ID"]));
 

@@ -391,9 +391,8 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.PAT
                 //物料
                 materialId = Convert.ToInt64(doSalAdjustPriceMaterial["MaterialId_Id"]);
                 matUnitId = Convert.ToInt64(doSalAdjustPriceMaterial["MatUnitId_Id"]);
-                // ToQty is truncated to a whole number, matching the truncation applied to the
-                // price-list side below.
-                toQty = Convert.ToInt64(doSalAdjustPriceMaterial["ToQty"]);
+                // ToQty keeps its fractional part, as on the price-list side below.
+                toQty = Convert.ToDecimal(doSalAdjustPriceMaterial["ToQty"]);
                 beforeEffDate = Convert.ToString(doSalAdjustPriceMaterial["BeforeEffDate"]);
                 beforeUnEffDate = Convert.ToString(doSalAdjustPriceMaterial["BeforeUnEffDate"]);
                 befauxPropId = Convert.ToInt64(doSalAdjustPriceMaterial["AuxPropId_Id"]);
@@ -405,7 +404,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.PAT
             {
                 //物料分组
                 materialGroupId = Convert.ToInt64(doSalAdjustPriceMaterial["MaterialGroupId_Id"]);
-                toQty = Convert.ToInt64(doSalAdjustPriceMaterial["ToQty"]);
+                toQty = Convert.ToDecimal(doSalAdjustPriceMaterial["ToQty"]);
                 beforeEffDate = Convert.ToString(doSalAdjustPriceMaterial["BeforeEffDate"]);
                 beforeUnEffDate = Convert.ToString(doSalAdjustPriceMaterial["BeforeUnEffDate"]);
             }
@@ -431,7 +430,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.PAT
                     //把物料id、计价单位id、至数量、生效日期、失效日期,辅助属性取出来，与调价表的进行对比
                     newMaterialId = Convert.ToInt64(doPriceListMaterial["MaterialId_Id"]);
                     newMatUnitId = Convert.ToInt64(doPriceListMaterial["UnitId_Id"]);
-                    newToQty = Convert.ToInt64(doPriceListMaterial["ToQty"]);
+                    newToQty = Convert.ToDecimal(doPriceListMaterial["ToQty"]);
                     afterEffDate = Convert.ToString(doPriceListMaterial["EffectiveDate"]);
                     afterUnEffDate = Convert.ToString(doPriceListMaterial["ExpiryDate"]);
                     auxPropId = Convert.ToInt64(doPriceListMaterial["AuxPropId_Id"]);
@@ -442,7 +441,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.PAT
                 {
                     //物料分组
                     newMaterialGroupId = Convert.ToInt64(doPriceListMaterial["MaterialGroupId_Id"]);
-                    newToQty = Convert.ToInt64(doPriceListMaterial["ToQty"]);
+                    newToQty = Convert.ToDecimal(doPriceListMaterial["ToQty"]);
                     afterEffDate = Convert.ToString(doPriceListMaterial["EffectiveDate"]);
                     afterUnEffDate = Convert.ToString(doPriceListMaterial["ExpiryDate"]);
                 }
@@ -558,7 +557,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.PAT
                                             && Convert.ToInt64(p["UnitId_Id"]) ==
                                                 Convert.ToInt64(doSalAdjustPriceMaterial["MatUnitId_Id"])
                                                     && Convert.ToDecimal(p["ToQty"]) ==
-                                                        Convert.ToInt64(doSalAdjustPriceMaterial["ToQty"])
+                                                        Convert.ToDecimal(doSalAdjustPriceMaterial["ToQty"])
                                                             && p["ForbidStatus"].ToString() != "B"
                                                                 //--满足物料-BOM 价目表
                                                                 && Convert.ToInt64(p["BomId_Id"]) == Convert.ToInt64(doSalAdjustPriceMaterial["BomId_Id"])
@@ -591,7 +590,7 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.PAT
                                 && Convert.ToInt64(p["UnitId_Id"]) ==
                                     Convert.ToInt64(doSalAdjustPriceMaterial["MatUnitId_Id"])
                                             && Convert.ToDecimal(p["ToQty"]) ==
-                                                Convert.ToInt64(doSalAdjustPriceMaterial["ToQty"])
+                                                Convert.ToDecimal(doSalAdjustPriceMaterial["ToQty"])
                                                     && p["ForbidStatus"].ToString() != "B"
                                                     //自定义维度新增
                                                     && Convert.ToString(p["DefBaseDataO_Id"]) == Convert.ToString(doSalAdjustPriceMaterial["AfterDefBaseDataO_Id"])

@@ -54,12 +54,13 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.ReturnStock
             }
 
             ICommonService commonService = ServiceHelper.GetService<ICommonService>();
-            // These maps collect the upstream entry ids of every validated document, and the check
-            // at the end runs once for the whole batch.
+            // These maps collect the upstream entry ids of every validated document, so the upstream
+            // rows are read once for the whole batch; the check at the end runs for each document.
             Dictionary<long, long> dicUp4XSCK = new Dictionary<long, long>();       //上游销售出库单分录内码+单据内码
             Dictionary<long, long> dicUp4XSTZD = new Dictionary<long, long>();      //上游销售退货通知单分录内码+单据内码
             Dictionary<string, List<string>> dicCurrSonRowIds = new Dictionary<string, List<string>>();     //参数：销售退货单的套件商品的子项物料的行内码
             List<string> lstCurrParentRowIds = new List<string>();      //退货单的父项行内码
+            List<Tuple<ExtendedDataEntity, Dictionary<string, List<string>>, List<string>>> lstCheckedBills = new List<Tuple<ExtendedDataEntity, Dictionary<string, List<string>>, List<string>>>();   //校验的退货单及其子项、父项行内码
 
             string sCurrSRCType = "";       //销售出库单
             string sParentRowId = "";
@@ -81,6 +82,9 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.ReturnStock
                 if (!bUseSuite) continue;       //不启用套件不需要校验
                 bNotNeedReturnSuite = Convert.ToBoolean(commonService.GetSystemProfile(this.Context, lOrgId, "SAL_SystemParameter", "NotNeedReturnSuite", false));  //不限制整套退货
                 if (bNotNeedReturnSuite) continue;       //不限制整套退货不需要校验
+                dicCurrSonRowIds = new Dictionary<string, List<string>>();
+                lstCurrParentRowIds = new List<string>();
+                lstCheckedBills.Add(Tuple.Create(extendedDataEntity, dicCurrSonRowIds, lstCurrParentRowIds));
                 
                 DynamicObjectCollection retaileEntry = extendedDataEntity[sEntryKeyProp] as DynamicObjectCollection;  //退货单分录
                 foreach (DynamicObject retaileRow in retaileEntry)
@@ -163,17 +167,22 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.ReturnStock
             //规则一致判断:dicUpSonRowIds 中 key为上游单据的套件父项行内码，value为上游套件父项对应的子项行内码集合
             //规则一致判断:lstCurrParentRowIds 中 记录最新生成（待保存）的销售退货单的所有父项行的行内码
             //规则一致判断:dicCurrSonRowIds 中 key为最新生成（待保存）的销售退货单的父项行内码，value为关联父项行的所有子项
-            if (!CheckParentHasSameSonItem(dicUpSonRowIds, dicCurrSonRowIds, lstCurrParentRowIds))
+            foreach (Tuple<ExtendedDataEntity, Dictionary<string, List<string>>, List<string>> checkedBill in lstCheckedBills)
             {
-                //字段标识写空、行号直接取固定值0
-                validateContext.AddError(null, new ValidationErrorInfo(
-                    "",
-                    "0",
-                    0,
-                    0,
-                    "ReturnSuiteCheck01",
-                    ResManager.LoadKDString("销售退货单默认限制整套退货（检查直接上游单据父项对应的子项行数是否一致）。如不需要限制整套退货，请修改销售管理系统参数设置！", "004103000032210", SubSystemType.SCM, new object[0]),
-                    "", ErrorLevel.Error));
+                // Each document is held against the upstream children of its own parent rows.
+                Dictionary<string, List<string>> dicBillUpSonRowIds = dicUpSonRowIds.Where(p => checkedBill.Item3.Contains(p.Key)).ToDictionary(p => p.Key, p => p.Value);
+                if (!CheckParentHasSameSonItem(dicBillUpSonRowIds, checkedBill.Item2, checkedBill.Item3))
+                {
+                    //字段标识写空，错误记在该退货单上
+                    validateContext.AddError(null, new ValidationErrorInfo(
+                        "",
+                        Convert.ToString(checkedBill.Item1.DataEntity["Id"]),
+                        checkedBill.Item1.DataEntityIndex,
+                        checkedBill.Item1.RowIndex,
+                        "ReturnSuiteCheck01",
+                        ResManager.LoadKDString("销售退货单默认限制整套退货（检查直接上游单据父项对应的子项行数是否一致）。如不需要限制整套退货，请修改销售管理系统参数设置！", "004103000032210", SubSystemType.SCM, new object[0]),
+                        "", ErrorLevel.Error));
+                }
             }
         }
 
