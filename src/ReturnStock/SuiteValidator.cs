@@ -58,8 +58,8 @@ namespace Kingdee.K3.SCM.App.Sal.ServicePlugIn.ReturnStock
             // rows are read once for the whole batch; the check at the end runs for each document.
             Dictionary<long, long> dicUp4XSCK = new Dictionary<long, long>();       //上游销售出库单分录内码+单据内码
             Dictionary<long, long> dicUp4XSTZD = new Dictionary<long, long>();      //上游销售退货通知单分录内码+单据内码
-            Dictionary<string, List<string>> dicCurrSonRowIds = new Dictionary<string, List<string>>();     //参数：销售退货单的套件商品的子项物料的行内码
-            List<string> lstCurrParentRowIds = new List<string>();      //退货单的父项行内码
+            Dictionary<string, List<string>> dicCurrSonRowIds = null;     //参数：销售退货单的套件商品的子项物料的行内码
+            List<string> lstCurrParentRowIds = null;      //退货单的父项行内码
             List<Tuple<ExtendedDataEntity, Dictionary<string, List<string>>, List<string>>> lstCheckedBills = new List<Tuple<ExtendedDataEntity, Dictionary<string, List<string>>, List<string>>>();   //校验的退货单及其子项、父项行内码
 
             string sCurrSRCType = "";       //销售出库单
